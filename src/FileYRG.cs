@@ -1,0 +1,55 @@
+using System;
+using System.IO;
+using System.Numerics;
+
+class FileYRG
+{
+    public bool read(ref BinaryReader br, ref Byte[] output, ref MusicInfo minfo)
+    {
+        minfo.clear();
+        try
+        {
+            int len = (int)br.BaseStream.Length;
+
+            if (output != null)
+            {
+                output = null;
+            }
+            output = br.ReadBytes(len);
+            minfo.frameCount = len / 16;
+            minfo.loopFrame = 0;
+            minfo.frate = 50;
+            br.Close();
+        }
+        catch (IOException)
+        {
+            minfo.error_string = "I/O Error!";
+            return false;
+        }
+        return true;
+    }
+
+    public bool write(ref BinaryWriter bw, ref Byte[] output, ref MusicInfo minfo)
+    {
+        try
+        {
+            byte[] output2 = output;
+
+            if (minfo.patterninfo)
+            {
+                output2 = (byte[])output.Clone();
+                for (int i = 0; i < minfo.frameCount; i++)
+                {
+                    output2[i * 16 + 14] = 0;
+                    output2[i * 16 + 15] = 0;
+                }
+            }
+            bw.Write(output2, 0, minfo.frameCount * 16);
+        }
+        catch (System.IO.IOException)
+        {
+            return false;
+        }
+        return true;
+    }
+}
