@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using AuraHost.Models;
 
 namespace AuraHost.Services;
 
@@ -8,7 +7,7 @@ internal static partial class MidiParser
     // -------------------------------
     // Immutable playback state types
     // -------------------------------
-    private readonly partial struct MidiVoice : IEquatable<MidiVoice>
+    private readonly partial record struct MidiVoice : IEquatable<MidiVoice>
     {
         /// <summary>
         /// Lets a voice be unpacked by position; the out parameters must keep this order for

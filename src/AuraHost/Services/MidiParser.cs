@@ -23,6 +23,6 @@ namespace AuraHost.Services {
         /// Defaults describe a freshly struck voice, so callers need only pass Key, Serial and
         /// Velocity; Note defaults to zero.
         /// </summary>
-        private readonly record struct MidiVoice(int Key, long Serial, byte Velocity, byte Note = 0, bool Released = false, bool Sustained = false, bool SostenutoLatched = false);
+        private readonly partial record struct MidiVoice(int Key, long Serial, byte Velocity, byte Note = 0, bool Released = false, bool Sustained = false, bool SostenutoLatched = false);
     }
 }

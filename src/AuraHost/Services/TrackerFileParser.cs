@@ -1,5 +1,3 @@
-using AuraHost.Audio;
-using AuraHost.VirtualHardware;
 using System.Text.Json;
 using System.Buffers.Binary;
 using System.Text;
@@ -181,7 +179,7 @@ internal static class TrackerFileParser
         // The whole track is a single wait event spanning all frames; the sound comes from the PCM
         // plan.
         return new VgmFile(
-            path, 0, (uint)frames, [VgmEvent.Wait((uint)frames)], 0, 0,
+            path, 0, frames, [VgmEvent.Wait(frames)], 0, 0,
             [info.AmigaResampler ? "Amiga Paula (A500) / MOD" : info.FormatLong],
             warnings, info.Subsong, info.Subsongs,
             null, null, null, null,
