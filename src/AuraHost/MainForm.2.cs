@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Runtime;
 using System.Runtime.InteropServices;
-using System.Runtime.Loader;
 using AuraHost.Services;
 
 namespace AuraHost;

@@ -20,4 +20,70 @@ public sealed partial class MainForm : Form
     /// Two positions are equal only when Sample and EventIndex both match.
     /// </summary>
     private readonly record struct PhrasePosition(long Sample, int EventIndex);
+
+    /// <summary>
+    /// What the routed engine of a row has been told so far, so a single source change can be
+    /// replayed as the full voice state on another engine.
+    /// </summary>
+    private sealed class RoutedPlaybackVoiceState
+    {
+        public MidiMelodicEngineKind SourceEngine { get; set; } = MidiMelodicEngineKind.Apg32;
+        public bool Gate { get; set; }
+        public byte Note { get; set; }
+        public byte Velocity { get; set; }
+        public byte Volume { get; set; } = 200;
+        public byte Pan { get; set; } = 128;
+        public byte Waveform { get; set; }
+        public byte Detune { get; set; } = 128;
+        public byte Duty { get; set; } = 128;
+        public byte Pwm32Waveform { get; set; }
+        public byte Pwm32Flags { get; set; }
+        public byte Pwm32DutyLfoDepth { get; set; }
+        public byte Pwm32DutyLfoRate { get; set; }
+        public byte Sid16Waveform { get; set; } = (byte)AuraFirmwareConstants.AURA_REG_SID16_WAVEFORM_PULSE;
+        public byte Sid16Flags { get; set; }
+        public byte Organ16Mode { get; set; } = 1;
+        public byte Organ16Preset { get; set; }
+        public byte Organ16RotarySend { get; set; }
+        public byte Organ16Flags { get; set; }
+    }
+
+    private sealed class PhraseMarker
+    {
+        public int Slot { get; init; }
+        public string Name { get; set; } = string.Empty;
+    }
+
+    private sealed class LiveChannelState
+    {
+    }
+
+    private sealed class ExControlBinding
+    {
+    }
+
+    private sealed class FmPitchChannelDisplayState
+    {
+    }
+
+    private sealed class PlaylistEntry
+    {
+    }
+
+    private sealed class ToneLibrary
+    {
+    }
+
+    private readonly record struct MusicLoadProgress(string Path, string Text);
+
+    private enum SourceVolumeScale
+    {
+        Percent,
+        BusPercent,
+    }
+
+    private enum ScaleMode
+    {
+        EqualTemperament,
+    }
 }

@@ -8,7 +8,7 @@ using System.Text.Json;
 using System.Windows.Forms;
 using SysTimer = System.Windows.Forms.Timer;
 using AuraHost.Services;
-using static AuraHost.Services.MidiImportOperationPolicy;
+using static AuraHost.Services.AuraFirmwareConstants;
 
 namespace AuraHost;
 
@@ -604,13 +604,15 @@ public sealed partial class MainForm
     }
     private static byte MapSourceWaveformToApg(RoutedPlaybackVoiceState state)
     {
-        // SID waveform codes are translated: 1 becomes square, 2 saw, and anything else triangle.
+        // SID waveform bits are translated: pulse becomes square, then noise, saw, and anything else
+        // triangle.
         if (state.SourceEngine == MidiMelodicEngineKind.Sid16)
         {
             return state.Sid16Waveform switch
             {
-                1 => (byte)ApgWaveform.Square,
-                2 => (byte)ApgWaveform.Saw,
+                var waveform when (waveform & AURA_REG_SID16_WAVEFORM_PULSE) != 0 => (byte)ApgWaveform.Square,
+                var waveform when (waveform & AURA_REG_SID16_WAVEFORM_NOISE) != 0 => (byte)ApgWaveform.Noise,
+                var waveform when (waveform & AURA_REG_SID16_WAVEFORM_SAW) != 0 => (byte)ApgWaveform.Saw,
                 _ => (byte)ApgWaveform.Triangle,
             };
         }
@@ -662,10 +664,8 @@ public sealed partial class MainForm
             return write;
         }
 
-        RegisterWrite adjusted = write;
         // RegisterWrite is copied by value, so only the returned copy carries the adjusted volume.
-        adjusted.Value = EngineMixerVolume(slot, write.Value);
-        return adjusted;
+        return write with { Value = EngineMixerVolume(slot, write.Value) };
     }
 
     private static bool TryGetMixerVolumeSlot(ushort address, out MidiEngineSlot slot)

@@ -23,7 +23,7 @@ internal class StartupSplashForm : Form
 
     internal bool StartupCompleted { get; private set; }
 
-    protected StartupSplashForm(string stage)
+    internal StartupSplashForm(string stage)
     {
         _progress = new() { Dock = DockStyle.Bottom, Height = 3, TabStop = false, Style = ProgressBarStyle.Marquee, MarqueeAnimationSpeed = 25 };
         _stage = stage;

@@ -1,0 +1,5 @@
+namespace AuraHost;
+
+internal sealed class QuickHelpForm : Form
+{
+}

@@ -1,0 +1,6 @@
+namespace AuraHost;
+
+/// <summary>Edits one wave cycle of a tone.</summary>
+internal sealed class ToneCycleEditorControl : Control
+{
+}
