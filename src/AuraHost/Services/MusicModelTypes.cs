@@ -24,3 +24,6 @@ internal sealed record ZipMusicTrack(string Path, string ArchivePath, string Arc
 
 /// <summary>The PCM flash slot each MIDI drum tone plays; -1 where a tone has no slot.</summary>
 internal sealed record MidiPcmDrumSlotSource(IReadOnlyList<int> ToneSlots);
+
+/// <summary>The PCM flash slot that the MIDI PCM wavetable engine plays on each MIDI channel.</summary>
+internal sealed record MidiPcmWaveSlotSource(IReadOnlyList<ushort> ChannelSlots);
