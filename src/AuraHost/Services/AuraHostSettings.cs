@@ -14,7 +14,7 @@ internal sealed class AuraHostSettings
     internal static string FilePath { get; set; } =
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AuraHost", "settings.json");
 
-    public string PortName { get; set; } = string.Empty;
+    public string PortName { get; set; } = "/tmp/ttyAURA";
     public bool AutoConnect { get; set; } = true;
     public int MelodyGainPercent { get; set; } = 100;
     public int Wave32GainPercent { get; set; } = 100;
