@@ -145,7 +145,8 @@ internal static class NativeDecoderProcess
             if (parent.HasExited) { parent.Dispose(); return true; }
             var monitor = new Thread(() =>
             {
-                try { parent.WaitForExit(); Environment.Exit(125); }
+                // Polled: Mono's WaitForExit returns at once for a process this one did not start.
+                try { while (!parent.HasExited) Thread.Sleep(250); Environment.Exit(125); }
                 catch (InvalidOperationException) { }
                 finally { parent.Dispose(); }
             }) { IsBackground = true, Name = "AURA decoder parent monitor" };
