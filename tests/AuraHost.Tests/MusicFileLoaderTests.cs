@@ -1,0 +1,154 @@
+using System.IO.Compression;
+using System.Text;
+
+namespace AuraHost.Tests;
+
+/// <summary>MusicFileLoader on small files written here: AY frames, VGM/VGZ, a MOD, and unsupported sources (J3).</summary>
+public sealed class MusicFileLoaderTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "AuraLoaderTests-" + Guid.NewGuid().ToString("N"))).FullName;
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
+    [Fact]
+    public void YrgFramesBecomeChangedRegisterBatchesWithFrameWaits()
+    {
+        var frames = new byte[64];
+        for (int frame = 0; frame < 4; frame++)
+        {
+            // R0, R1, mixer, amplitude A, R13 "no write", and bytes 14/15 that must never be sent.
+            new byte[] { 0x10, 0x01, 0, 0, 0, 0, 0, 0x38, 0x0F, 0, 0, 0, 0, 0xFF, 0xAA, 0x55 }.CopyTo(frames, frame * 16);
+        }
+        frames[16] = frames[32] = frames[48] = 0x20;
+        frames[32 + 13] = 0x08;
+
+        var file = Load(Write("tune.yrg", frames));
+
+        Assert.Equal(Enumerable.Range(156, 13).Select(address => (ushort)address), file.Events[0].Writes.Select(write => write.Address));
+        Assert.Equal(new byte[] { 0x10, 0x01, 0x38, 0x0F }, file.Events[0].Writes.Where(write => write.Value != 0).Select(write => write.Value));
+        Assert.Equal(["W882", "156=20", "W882", "169=08", "W1764"], Describe(file.Events.Skip(1)));
+        Assert.Equal((4 * 882, 15, 0), (file.TotalWaitSamples, file.SupportedWrites, file.UnsupportedCommands));
+        Assert.Equal(["AY-3-8910"], file.DetectedChips);
+        Assert.Equal(["AY-3-8910"], file.ConvertedChips);
+        Assert.Equal("ZX Spectrum AY", file.Metadata.SystemName);
+    }
+
+    [Fact]
+    public void PsgFramesUseTheHeaderFrameRateAndItsSkips()
+    {
+        // "PSG" 0x1A, revision 10, 60 frames a second; then register/value pairs, 0xFF ends a frame,
+        // 0xFE n repeats the frame 4n times.
+        byte[] header = [.. Encoding.ASCII.GetBytes("PSG\x1A"), 10, 60, .. new byte[10]];
+        byte[] data = [0, 0x55, 7, 0x3E, 8, 0x0C, 13, 0x0E, 0xFF, 0, 0x66, 0xFF, 0xFE, 1];
+
+        var file = Load(Write("tune.psg", [.. header, .. data]));
+
+        Assert.Equal(14, file.Events[0].Writes.Count);
+        Assert.Contains(new RegisterWrite(169, 0x0E), file.Events[0].Writes);
+        Assert.Equal(["W735", "156=66", "W3675"], Describe(file.Events.Skip(1)));
+        Assert.Equal(6 * 735, file.TotalWaitSamples);
+    }
+
+    [Theory]
+    [InlineData("tune.vgm")]
+    [InlineData("tune.vgz")]
+    public void VgmConvertsAyAndOplWritesAndReadsItsGd3Tag(string name)
+    {
+        byte[] vgm = BuildVgm(
+            // AY mixer, amplitude A, tone A; YM3812 channel 0 (level, F-number, key on); SN76489.
+            0xA0, 7, 0x38, 0xA0, 8, 0x0F, 0xA0, 0, 0xFE,
+            0x5A, 0x20, 0x01, 0x5A, 0x43, 0x00, 0x5A, 0xA0, 0x98, 0x5A, 0xB0, 0x31,
+            0x50, 0x9F,
+            0x61, 0x44, 0xAC,
+            // AY amplitude off; 735 + 882; AY IO port and a data block (both unsupported); wait 1.
+            0xA0, 8, 0, 0x62, 0x63, 0xA0, 0x0E, 0x12, 0x67, 0x66, 0x00, 4, 0, 0, 0, 1, 2, 3, 4, 0x70,
+            0x66);
+        if (name.EndsWith(".vgz"))
+        {
+            using var packed = new MemoryStream();
+            using (var gzip = new GZipStream(packed, CompressionMode.Compress)) gzip.Write(vgm, 0, vgm.Length);
+            vgm = packed.ToArray();
+        }
+
+        var file = Load(Write(name, vgm));
+
+        Assert.Equal(["163=38 164=0F 156=FE", "W44100", "164=00", "W1618"], Describe(file.Events));
+        Assert.Equal((0x171u, 45718, 8, 3), (file.Version, file.TotalWaitSamples, file.SupportedWrites, file.UnsupportedCommands));
+        Assert.Equal(["SN76489", "YM3812", "AY8910"], file.DetectedChips);
+        Assert.Equal(["AY8910", "YM3812"], file.ConvertedChips);
+        Assert.Equal(("Test Tune", "Aura Game", "MSX", "Tester", "2024"), (file.Metadata.TrackName, file.Metadata.GameName, file.Metadata.SystemName, file.Metadata.Composer, file.Metadata.ReleaseDate));
+        Assert.True(file.PwmPcmPlan.HasPayload);
+        Assert.Equal((PcmOscCompatibilityKind.OplHostPcm, 45718L), (file.PwmPcmPlan.CompatibilityKind, file.PwmPcmPlan.SourceFrames));
+    }
+
+    [Fact]
+    public void ModIsRenderedByTheDecoderWorkerIntoAStereoPcmPlan()
+    {
+        var module = new List<byte>(Encoding.ASCII.GetBytes("aura square".PadRight(20, '\0')));
+        module.AddRange([.. Encoding.ASCII.GetBytes("square".PadRight(22, '\0')), 0, 128, 0, 64, 0, 0, 0, 128]);
+        for (int sample = 2; sample <= 31; sample++) module.AddRange([.. new byte[28], 0, 1]);
+        module.AddRange([1, 127, .. new byte[128], .. Encoding.ASCII.GetBytes("M.K.")]);
+        var pattern = new byte[64 * 4 * 4];
+        pattern[0] = (428 >> 8) & 0x0F;
+        pattern[1] = 428 & 0xFF;
+        pattern[2] = 0x10;
+        module.AddRange(pattern);
+        for (int cycle = 0; cycle < 32; cycle++) module.AddRange([0x40, 0x40, 0x40, 0x40, 0xC0, 0xC0, 0xC0, 0xC0]);
+
+        var file = Load(Write("square.mod", [.. module]));
+
+        var wait = Assert.Single(file.Events);
+        Assert.Equal((VgmEventKind.Wait, file.TotalWaitSamples), (wait.Kind, wait.WaitSamples));
+        Assert.True(file.TotalWaitSamples > 44100);
+        Assert.True(file.PwmPcmPlan.HasPayload);
+        Assert.Equal(2, file.PwmPcmPlan.PcmLaneRawSample16Words.Count);
+        Assert.Equal((1, 1, "aura square"), (file.TrackNumber, file.TrackCount, file.Metadata.TrackName));
+    }
+
+    [Fact]
+    public void UnsupportedSourcesAndWrongContentAreRefused()
+    {
+        var nsf = Assert.Throws<UnsupportedMusicSourceException>(() => Load(Write("game.nsf", new byte[128])));
+        Assert.IsAssignableFrom<NotSupportedException>(nsf);
+        Assert.Equal("unsupported sound source: .nsf", nsf.Message);
+        Assert.Contains(".mid", Assert.Throws<UnsupportedMusicSourceException>(() => Load(Write("song.mid", new byte[32]))).Message);
+        // A VGM with only SN76489 writes has nothing the board can play.
+        Assert.Contains("SN76489", Assert.Throws<UnsupportedMusicSourceException>(() => Load(Write("sn.vgm", BuildVgm(0x50, 0x9F, 0x62, 0x66)))).Message);
+        Assert.Throws<InvalidDataException>(() => Load(Write("bad.vgm", new byte[128])));
+        Assert.Contains("PSG", Assert.Throws<InvalidDataException>(() => Load(Write("bad.psg", new byte[32]))).Message);
+    }
+
+    private static VgmFile Load(string path) => MusicFileLoader.Load(
+        path, null, false, new MidiPcmDrumSlotSource([]), false, false, [], [], [],
+        new MidiFilterSettings(), null, new MidiEngineSelection([]), false, null);
+
+    private string Write(string name, byte[] content)
+    {
+        string path = Path.Combine(_folder, name);
+        File.WriteAllBytes(path, content);
+        return path;
+    }
+
+    /// <summary>"Wn" for a wait of n samples, "address=value" pairs for a register batch.</summary>
+    private static IEnumerable<string> Describe(IEnumerable<VgmEvent> events) => events.Select(item => item.Kind == VgmEventKind.Wait
+        ? "W" + item.WaitSamples
+        : string.Join(" ", item.Writes.Select(write => write.Address + "=" + write.Value.ToString("X2"))));
+
+    /// <summary>A v1.71 VGM: 256-byte header (SN76489, YM3812 and AY8910 clocks), the commands, then a GD3 tag.</summary>
+    private static byte[] BuildVgm(params byte[] commands)
+    {
+        var header = new byte[0x100];
+        void Put(int offset, int value) => BitConverter.GetBytes(value).CopyTo(header, offset);
+        Encoding.ASCII.GetBytes("Vgm ").CopyTo(header, 0);
+        Put(0x08, 0x171);
+        Put(0x0C, 3_579_545);
+        Put(0x34, 0x100 - 0x34);
+        Put(0x50, 3_579_545);
+        Put(0x74, 1_789_773);
+        byte[] strings = Encoding.Unicode.GetBytes(string.Join("\0", "Test Tune", "", "Aura Game", "", "MSX", "", "Tester", "", "2024", "me", "") + "\0");
+        byte[] gd3 = [.. Encoding.ASCII.GetBytes("Gd3 "), 0, 1, 0, 0, .. BitConverter.GetBytes(strings.Length), .. strings];
+        Put(0x14, 0x100 + commands.Length - 0x14);
+        Put(0x04, 0x100 + commands.Length + gd3.Length - 4);
+        return [.. header, .. commands, .. gd3];
+    }
+}
