@@ -74,7 +74,8 @@ public sealed partial class MainForm : Form
     {
     }
 
-    private readonly record struct MusicLoadProgress(string Path, string Text);
+    /// <summary>The load that owns the status animation, so an older load cannot stop a newer one's.</summary>
+    private readonly record struct MusicLoadProgress(IProgress<string>? Owner, string Path);
 
     private enum SourceVolumeScale
     {
@@ -82,8 +83,14 @@ public sealed partial class MainForm : Form
         BusPercent,
     }
 
+    // Until MainForm.11.cs comes into the build with the real ones ("transport:").
     private enum ScaleMode
     {
-        EqualTemperament,
+        Normal = 0,
+    }
+
+    private enum WaveMemoryQualityMode
+    {
+        Normal = 1,
     }
 }

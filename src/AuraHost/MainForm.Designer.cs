@@ -52,6 +52,15 @@ public sealed partial class MainForm
         _midiTab = new TabPage("MIDI");
         _logTab = new TabPage("Log");
         _mainTabs.TabPages.AddRange([_playerTab, _mixerTab, _tonesTab, _pcmFlashTab, _midiTab, _logTab]);
+        _loadVgmButton = new Button { Text = "Open...", AutoSize = true };
+        _vgmPathTextBox = new TextBox { Width = 520, ReadOnly = true };
+        _vgmStatusLabel = new Label { AutoSize = true, Text = "No file loaded", Margin = new Padding(6, 7, 6, 0) };
+        _chipStatusLabel = new Label { AutoSize = true, Margin = new Padding(6, 7, 6, 0) };
+        var fileBar = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(4) };
+        fileBar.Controls.AddRange([_loadVgmButton, _vgmPathTextBox, _chipStatusLabel]);
+        fileBar.SetFlowBreak(_chipStatusLabel, true);
+        fileBar.Controls.Add(_vgmStatusLabel);
+        _playerTab.Controls.Add(fileBar);
         _logTextBox = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Font = new Font(FontFamily.GenericMonospace, 9F) };
         _logTab.Controls.Add(_logTextBox);
 
@@ -69,6 +78,9 @@ public sealed partial class MainForm
             about.ShowDialog(this);
         };
         _refreshPortsButton!.Click += (_, _) => RefreshPorts();
+        _loadVgmButton!.Click += async (_, _) => await OpenMusicFileAsync();
+        _musicLoadAnimationTimer.Interval = 200;
+        _musicLoadAnimationTimer.Tick += (_, _) => AnimateMusicLoad();
         _connectButton!.Click += async (_, _) =>
         {
             if (_client.IsOpen) await ReleaseBoardAsync("disconnect");

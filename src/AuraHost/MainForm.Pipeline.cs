@@ -48,7 +48,7 @@ public sealed partial class MainForm
         _ymFmHostPcmEnabled = _settings.YmFmHostPcmEnabled;
         _c352PcmOutputEnabled = _settings.C352PcmOutputEnabled;
         _waveMemoryQualityFilterEnabled = _settings.WaveMemoryQualityFilterEnabled;
-        _waveMemoryQualityMode = _settings.WaveMemoryQualityMode;
+        _waveMemoryQualityMode = (WaveMemoryQualityMode)_settings.WaveMemoryQualityMode;
     }
 
     private bool SaveSettingsFile() => _settings.Save();

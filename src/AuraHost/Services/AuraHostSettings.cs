@@ -42,7 +42,8 @@ internal sealed class AuraHostSettings
     public bool YmFmHostPcmEnabled { get; set; } = true;
     public bool C352PcmOutputEnabled { get; set; } = true;
     public bool WaveMemoryQualityFilterEnabled { get; set; }
-    public WaveMemoryQualityMode WaveMemoryQualityMode { get; set; } = WaveMemoryQualityMode.Normal;
+    /// <summary>The main window's wave memory quality mode, by its number (1 = normal).</summary>
+    public int WaveMemoryQualityMode { get; set; } = 1;
     public bool[] MidiPcmDrumToneEnabled { get; set; } = NormalizeMidiPcmDrumToneEnabled(null);
     public bool[] MidiPcmDrumTonePitchEnabled { get; set; } = NormalizeMidiPcmDrumTonePitchEnabled(null);
     public bool MidiPcmDrumSlotAssignmentEnabled { get; set; }
@@ -111,9 +112,4 @@ internal sealed class AuraHostSettings
         values?.Take(MidiPcmDrumToneCount).ToArray().CopyTo(normalized, 0);
         return normalized;
     }
-}
-
-internal enum WaveMemoryQualityMode
-{
-    Normal,
 }
