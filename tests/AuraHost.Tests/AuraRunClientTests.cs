@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using static AuraHost.Services.AuraFirmwareConstants;
@@ -6,45 +5,23 @@ using static AuraHost.Services.AuraFirmwareConstants;
 namespace AuraHost.Tests;
 
 /// <summary>
-/// AuraRunClient against the board stand-in (stubs/board/aura-board, one per test) over a pty;
-/// the test process needs LD_PRELOAD of stubs/board/libptyshim.so (see README).
+/// AuraRunClient against the board stand-in (stubs/board/aura-board, one per test) over a pty.
 /// </summary>
 public sealed class AuraRunClientTests : IDisposable
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "aura-client-" + Guid.NewGuid().ToString("N"));
+    private readonly BoardStandIn _boardStandIn = new("aura-client-");
+    private readonly string _dir;
     private readonly string _link;
-    private readonly Process _board;
-    private readonly AuraRunClient _client = new();
+    private readonly AuraRunClient _client;
 
     public AuraRunClientTests()
     {
-        var root = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root.TrimEnd('/'))!;
-        Directory.CreateDirectory(Path.Combine(_dir, "state"));
-        _link = Path.Combine(_dir, "ttyAURA");
-        var start = new ProcessStartInfo(Path.Combine(root, "stubs/board/aura-board"), $"--link {_link} --log {_dir}/board.log --state {_dir}/state")
-        {
-            UseShellExecute = false,
-            RedirectStandardOutput = true,
-        };
-        _board = Process.Start(start)!;
-        Assert.StartsWith("ready ", _board.StandardOutput.ReadLine());
+        (_dir, _link, _client) = (_boardStandIn.Dir, _boardStandIn.Link, _boardStandIn.Client);
     }
 
-    public void Dispose()
-    {
-        _client.Dispose();
-        if (!_board.HasExited) _board.Kill();
-        _board.WaitForExit(2000);
-        _board.Dispose();
-        Directory.Delete(_dir, recursive: true);
-    }
+    public void Dispose() => _boardStandIn.Dispose();
 
-    private async Task ConnectAndRunAsync()
-    {
-        await _client.ConnectAsync(_link, 2000, CancellationToken.None);
-        Assert.True(await _client.EnterRunAsync(true, false, 2000, CancellationToken.None));
-    }
+    private Task ConnectAndRunAsync() => _boardStandIn.ConnectAndRunAsync();
 
     [Fact]
     public async Task HandshakeFillsFirmwareInfoAndGateCapability()
