@@ -286,7 +286,7 @@ public sealed partial class MainForm : Form
                 // The load is posted with BeginInvoke so it runs after this finally completes and
                 // the token is disposed; calling it inline would start new playback while this one
                 // is still unwinding.
-                BeginInvoke(new Action(() => _ = LoadVgmByTrackAndMaybePlayAsync(autoAdvancePath, autoAdvanceNextTrack, autoAdvanceTrackCount)));
+                BeginInvoke(new Action(() => _ = SwitchNsfTrackAsync(autoAdvanceNextTrack, autoAdvanceTrackCount, autoAdvancePath)));
             }
         }
     }

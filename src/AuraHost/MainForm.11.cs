@@ -1,4 +1,3 @@
-using AuraHost.Drivers;
 using AuraHost.Services;
 using System.Globalization;
 

@@ -52,6 +52,12 @@ public sealed partial class MainForm : Form
     {
         public int Slot { get; init; }
         public string Name { get; set; } = string.Empty;
+        public long StartSample { get; set; } = -1;
+        public long EndSample { get; set; } = -1;
+        public int StartEventIndex { get; set; } = -1;
+        public int EndEventIndex { get; set; } = -1;
+        public bool LoopEnabled { get; set; }
+        public byte[]? RegisterSnapshotAtStart { get; set; }
     }
 
     private sealed class LiveChannelState
@@ -81,16 +87,5 @@ public sealed partial class MainForm : Form
     {
         Percent,
         BusPercent,
-    }
-
-    // Until MainForm.11.cs comes into the build with the real ones ("transport:").
-    private enum ScaleMode
-    {
-        Normal = 0,
-    }
-
-    private enum WaveMemoryQualityMode
-    {
-        Normal = 1,
     }
 }

@@ -165,7 +165,7 @@ public sealed partial class MainForm : Form
         // Playback restarts from 0 only if a file loaded and the board is still open.
         if (_loadedVgm != null && _client.IsOpen)
         {
-            await PlayVgmFromAsync(0);
+            await PlayLoadedVgmFromAsync(0);
         }
     }
 }

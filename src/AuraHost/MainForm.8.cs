@@ -287,6 +287,6 @@ public sealed partial class MainForm : Form
         // Playback restarts from the start only if the load left a file in place and the port is
         // still open.
         if (shouldRestartPlayback && _loadedVgm != null && _client.IsOpen)
-            await PlayVgmFromAsync(0);
+            await PlayLoadedVgmFromAsync(0);
     }
 }

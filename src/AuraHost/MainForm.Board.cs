@@ -115,6 +115,13 @@ public sealed partial class MainForm
 
     private void RestoreSyncStatusAfterMusicLoad()
     {
+        if (!IsMusicPlaybackActive())
+        {
+            _playButton!.Enabled = _reversePlayButton!.Enabled = _client.IsOpen && _loadedVgm is not null;
+            UpdateNsfTrackControls();
+            UpdatePhraseButtons();
+        }
+
         var firmware = _firmwareVersionInfo;
         _connectButton!.Text = _client.IsOpen ? "Disconnect" : "Connect";
         _syncStatusLabel!.Text = !_client.IsOpen || firmware is null
@@ -137,6 +144,21 @@ public sealed partial class MainForm
         {
             _deviceLoadPollInProgress = 0;
         }
+    }
+
+    /// <summary>
+    /// The lines of the session itself (handshake, RUN, flash, reset and every error); the register,
+    /// PCM and load lines of playback stay out of the log unless all traffic is asked for.
+    /// </summary>
+    private static bool IsSessionTraffic(string line)
+    {
+        if (line.StartsWith("<", StringComparison.Ordinal))
+        {
+            return line.StartsWith("< ERR", StringComparison.Ordinal) || line == "< OK" || line.StartsWith("< OK HELLO", StringComparison.Ordinal) || line.StartsWith("< OK RUN", StringComparison.Ordinal) || line.StartsWith("< OK FLASH ", StringComparison.Ordinal);
+        }
+
+        string verb = line.Length > 2 ? line.Substring(2).Split(' ')[0] : string.Empty;
+        return verb is not ("W" or "A" or "PCM" or "PCMS" or "LOAD" or "FLASHW" or "FLASHR");
     }
 
     /// <summary>Thread-safe: the line is queued and the log timer writes it to the log view.</summary>

@@ -60,15 +60,60 @@ public sealed partial class MainForm
         fileBar.Controls.AddRange([_loadVgmButton, _vgmPathTextBox, _chipStatusLabel]);
         fileBar.SetFlowBreak(_chipStatusLabel, true);
         fileBar.Controls.Add(_vgmStatusLabel);
-        _playerTab.Controls.Add(fileBar);
+        _playButton = PlaybackButton("Play", false);
+        _reversePlayButton = PlaybackButton("Reverse", false);
+        _pauseButton = PlaybackButton("Pause", false);
+        _stopButton = PlaybackButton("Stop", false);
+        _playlistPlayButton = PlaybackButton("Play List", false);
+        _speedNumeric = new NumericUpDown { Minimum = 10, Maximum = 400, Value = 100, Increment = 10, Width = 60 };
+        _singleLoopNumeric = new NumericUpDown { Minimum = 1, Maximum = 99, Value = 1, Width = 50 };
+        _playbackFadeOutCheckBox = new CheckBox { Text = "Fade out", AutoSize = true, Margin = new Padding(6, 8, 6, 0) };
+        _masterVolumeNumeric = new NumericUpDown { Minimum = 0, Maximum = 255, Value = _masterVolume, Width = 60 };
+        _previousTrackButton = PlaybackButton("< Track", false);
+        _nextTrackButton = PlaybackButton("Track >", false);
+        _autoAdvanceSubSongsCheckBox = new CheckBox { Text = "Auto-advance", AutoSize = true, Enabled = false, Margin = new Padding(6, 8, 6, 0) };
+        _trackNumberLabel = new Label { Text = "Track -", AutoSize = true, Margin = new Padding(6, 9, 6, 0) };
+        var transportBar = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(4) };
+        transportBar.Controls.AddRange([_playButton, _reversePlayButton, _pauseButton, _stopButton, Caption("Speed %"), _speedNumeric, Caption("Loops"), _singleLoopNumeric, _playbackFadeOutCheckBox, Caption("Master"), _masterVolumeNumeric, _previousTrackButton, _nextTrackButton, _trackNumberLabel, _autoAdvanceSubSongsCheckBox, _playlistPlayButton]);
+        _playProgressBar = new TrackBar { Dock = DockStyle.Fill, Minimum = 0, Maximum = PlayProgressMaximum, TickStyle = TickStyle.None, LargeChange = 50 };
+        _playPositionLabel = new Label { Dock = DockStyle.Right, Width = 160, Text = "00:00.0 / 00:00.0", TextAlign = ContentAlignment.MiddleLeft };
+        var positionBar = new Panel { Dock = DockStyle.Top, Height = 36 };
+        positionBar.Controls.AddRange([_playProgressBar, _playPositionLabel]);
+
+        _phraseListView = new ListView { View = View.Details, FullRowSelect = true, HideSelection = false, MultiSelect = false, Dock = DockStyle.Fill };
+        _phraseListView.Columns.Add("Slot", 40);
+        _phraseListView.Columns.Add("Name", 120);
+        _phraseListView.Columns.Add("Start", 70);
+        _phraseListView.Columns.Add("End", 70);
+        _phraseListView.Columns.Add("Loop", 45);
+        foreach (var phrase in _phraseMarkers) _phraseListView.Items.Add(new ListViewItem([phrase.Slot.ToString(System.Globalization.CultureInfo.InvariantCulture), phrase.Name, "-", "-", string.Empty]));
+        _phraseListView.Items[0].Selected = true;
+        _phraseNameTextBox = new TextBox { Width = 110, Text = _phraseMarkers[0].Name };
+        _phraseLoopCheckBox = new CheckBox { Text = "Loop", AutoSize = true, Margin = new Padding(4, 6, 4, 0) };
+        _phraseSetStartButton = new Button { Text = "Set Start", AutoSize = true, Enabled = false };
+        _phraseSetEndButton = new Button { Text = "Set End", AutoSize = true, Enabled = false };
+        _phrasePlayButton = new Button { Text = "Play Phrase", AutoSize = true, Enabled = false };
+        _phraseClearButton = new Button { Text = "Clear", AutoSize = true, Enabled = false };
+        var phraseButtons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
+        phraseButtons.Controls.AddRange([_phraseNameTextBox, _phraseLoopCheckBox, _phraseSetStartButton, _phraseSetEndButton, _phrasePlayButton, _phraseClearButton]);
+        var phraseGroup = new GroupBox { Text = "Phrase memory", Dock = DockStyle.Left, Width = 420 };
+        phraseGroup.Controls.AddRange([_phraseListView, phraseButtons]);
+        _liveRegisterTextBox = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Font = new Font(FontFamily.GenericMonospace, 9F) };
+        var liveGroup = new GroupBox { Text = "Live registers", Dock = DockStyle.Fill };
+        liveGroup.Controls.Add(_liveRegisterTextBox);
+
+        _playerTab.Controls.AddRange([liveGroup, phraseGroup, positionBar, transportBar, fileBar]);
         _logTextBox = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Font = new Font(FontFamily.GenericMonospace, 9F) };
-        _logTab.Controls.Add(_logTextBox);
+        _allSerialTrafficLogCheckBox = new CheckBox { Text = "Log all serial traffic (every register and PCM line)", AutoSize = true, Dock = DockStyle.Top };
+        _logTab.Controls.AddRange([_logTextBox, _allSerialTrafficLogCheckBox]);
 
         Controls.Add(_mainTabs);
         Controls.Add(connectionBar);
         Controls.Add(_mainMenu);
         ResumeLayout(true);
     }
+
+    private static Label Caption(string text) => new() { Text = text, AutoSize = true, Margin = new Padding(8, 9, 2, 0) };
 
     private void WireEvents()
     {
@@ -79,6 +124,54 @@ public sealed partial class MainForm
         };
         _refreshPortsButton!.Click += (_, _) => RefreshPorts();
         _loadVgmButton!.Click += async (_, _) => await OpenMusicFileAsync();
+        _playButton!.Click += async (_, _) => await PlayFromSliderAsync();
+        _reversePlayButton!.Click += async (_, _) => await PlayLoadedVgmReverseAsync();
+        _pauseButton!.Click += (_, _) => TogglePause();
+        _stopButton!.Click += async (_, _) =>
+        {
+            StopPlaylistPlayback();
+            await StopPlaybackAndWaitAsync();
+        };
+        _masterVolumeNumeric!.ValueChanged += (_, _) => SetMasterVolume((byte)_masterVolumeNumeric.Value);
+        _previousTrackButton!.Click += async (_, _) => await PlayAdjacentSubSongAsync(-1);
+        _nextTrackButton!.Click += async (_, _) => await PlayAdjacentSubSongAsync(1);
+        _playProgressBar!.Scroll += (_, _) =>
+        {
+            if (_updatingPlayPosition || _loadedVgm is not { } file || _playbackCancellation is not null) return;
+            int eventIndex = SliderValueToEventIndex(file, _playProgressBar.Value);
+            SetPlaybackPosition(file, eventIndex, TimeSpan.FromSeconds(GetSamplePositionAtEvent(file, eventIndex) / 44100.0));
+        };
+        _phraseListView!.SelectedIndexChanged += (_, _) =>
+        {
+            if (_updatingPhraseUi || _phraseListView.SelectedIndices.Count == 0) return;
+            _selectedPhraseSlot = _phraseListView.SelectedIndices[0];
+            RefreshPhraseList();
+        };
+        _phraseNameTextBox!.TextChanged += (_, _) =>
+        {
+            if (_updatingPhraseUi) return;
+            SelectedPhraseMarker().Name = _phraseNameTextBox.Text;
+            _phraseListView.Items[_selectedPhraseSlot].SubItems[1].Text = _phraseNameTextBox.Text;
+        };
+        _phraseLoopCheckBox!.CheckedChanged += (_, _) =>
+        {
+            if (_updatingPhraseUi) return;
+            SelectedPhraseMarker().LoopEnabled = _phraseLoopCheckBox.Checked;
+            RefreshPhraseList();
+        };
+        _phraseSetStartButton!.Click += (_, _) => SetPhraseStart();
+        _phraseSetEndButton!.Click += (_, _) => SetPhraseEnd();
+        _phrasePlayButton!.Click += async (_, _) => await PlaySelectedPhraseAsync();
+        _phraseClearButton!.Click += (_, _) =>
+        {
+            ClearPhrase(SelectedPhraseMarker());
+            RefreshPhraseList();
+        };
+        _player.ProgressChanged += OnPlaybackProgress;
+        _player.RegisterBatchApplied += OnRegisterBatchApplied;
+        _liveUiTimer.Interval = LiveRegisterDumpFlushIntervalMs;
+        _liveUiTimer.Tick += (_, _) => FlushLiveUi();
+        _liveUiTimer.Start();
         _musicLoadAnimationTimer.Interval = 200;
         _musicLoadAnimationTimer.Tick += (_, _) => AnimateMusicLoad();
         _connectButton!.Click += async (_, _) =>
@@ -91,10 +184,9 @@ public sealed partial class MainForm
             _settings.AutoConnect = _autoConnectCheckBox.Checked;
             SaveSettingsFile();
         };
-        // The once-a-second load poll stays out of the log; the load shows beside the port.
         _client.TrafficLogged += line =>
         {
-            if (!line.StartsWith("> LOAD", StringComparison.Ordinal) && !line.StartsWith("< OK LOAD", StringComparison.Ordinal)) AppendLog("SERIAL " + line);
+            if (_allSerialTrafficLogCheckBox!.Checked || IsSessionTraffic(line)) AppendLog("SERIAL " + line);
         };
         _logUiTimer.Interval = DefaultSerialLogFlushIntervalMs;
         _logUiTimer.Tick += (_, _) => FlushLog();

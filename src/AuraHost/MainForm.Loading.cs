@@ -59,6 +59,11 @@ public sealed partial class MainForm
                 _loadedMidiEngineSelectionVersion = IsMidiFile(file.Path) ? engineSelectionVersion : -1;
                 _vgmPathTextBox!.Text = path;
                 _chipStatusLabel!.Text = "Chips: " + (file.DetectedChips.Count == 0 ? "-" : string.Join(", ", file.DetectedChips));
+                SetPlaybackPosition(file, 0, TimeSpan.Zero);
+                ResetPhraseMemory();
+                SyncVolumeUiToMusicData(file, forceResend: true);
+                ClearLiveVgmDisplay(force: true);
+                UpdateNsfTrackControls();
                 RestoreSyncStatusAfterMusicLoad();
                 AppendLoadedMusicFileDetails(file);
             }

@@ -170,30 +170,23 @@ public sealed class VgmPlayerTests : IDisposable
         Assert.Equal(Line(Ay(0, 2)), _board.ReceivedLines().Last(line => line.StartsWith("W ")));
     }
 
-    /// <summary>
-    /// The plan has the shape TrackerFileParser gives a module: left and right lanes at 44.1 kHz,
-    /// pans 0 and 255. It is made here because TrackerFileParser.Load fails under Mono for now: the
-    /// decoder worker's parent watch (Process.WaitForExit on a process that is not its child)
-    /// returns at once, so the worker exits with 125.
-    /// </summary>
     [Fact]
-    public async Task TrackerShapedLanePcmReachesTheBoardPanned()
+    public async Task ATrackerModulesPcmReachesTheBoardsCapture()
     {
+        var path = Path.Combine(_board.Dir, "two.s3m");
+        File.WriteAllBytes(path, TestModules.S3m());
+        var file = TrackerFileParser.Load(path);
         await _board.ConnectAndRunAsync();
-        const int frames = 44100;
-        var left = Enumerable.Repeat((short)8000, frames).ToArray();
-        var right = Enumerable.Repeat((short)-4000, frames).ToArray();
-        var plan = new PwmPcmPlan([], frames, frames, 8000, 1, 44100, null, 44100, PcmOscCompatibilityKind.TrackerModule, 128, null, 0, 100,
-            left.Select(value => (short)(value / 2)).ToArray(), [left, right], [0, 255]);
-        var file = new VgmFile("made.mod", 0, frames, [VgmEvent.Wait(frames)], 0, 0, [], [], pwmPcmPlan: plan);
         var levels = new Dictionary<int, byte>();
-        _player.PcmActivity += activity => levels[activity.Lane] = activity.Level;
+        _player.PcmActivity += activity => levels[activity.Lane] = Math.Max(activity.Level, levels.TryGetValue(activity.Lane, out var level) ? level : (byte)0);
 
-        await PlayAsync(file, endSample: frames / 2);
+        await PlayAsync(file, endSample: 22050);
 
         var pcm = File.ReadAllBytes(_board.StatePath("pcm.raw"));
-        Assert.InRange(pcm.Length / 4, frames / 2 - 2048, frames / 2);
-        Assert.All(Enumerable.Range(0, pcm.Length / 4), frame => Assert.Equal((8000, -4000), (BitConverter.ToInt16(pcm, frame * 4), BitConverter.ToInt16(pcm, (frame * 4) + 2))));
-        Assert.Equal(new Dictionary<int, byte> { [0] = 8000 * 255 / 32767, [1] = 4000 * 255 / 32767 }, levels);
+        Assert.InRange(pcm.Length / 4, 22050 - 2048, 22050);
+        var frames = Enumerable.Range(0, pcm.Length / 4).Select(frame => (Left: BitConverter.ToInt16(pcm, frame * 4), Right: BitConverter.ToInt16(pcm, (frame * 4) + 2))).ToList();
+        Assert.Contains(frames, frame => frame.Left != 0);
+        Assert.Contains(frames, frame => frame.Left != frame.Right);
+        Assert.True(levels[0] > 0 && levels.ContainsKey(1));
     }
 }

@@ -1,0 +1,132 @@
+using System.Diagnostics;
+
+namespace AuraHost.Tests;
+
+/// <summary>Play, seek, phrase, reverse and sub-songs through the main window, on the board stand-in (J4-J6, J8).</summary>
+public sealed class TransportTests : IDisposable
+{
+    private readonly BoardStandIn _board = new("aura-transport-");
+    private readonly MainForm _form;
+
+    public TransportTests()
+    {
+        AuraHostSettings.FilePath = Path.Combine(_board.Dir, "settings.json");
+        _form = new MainForm();
+        _form.Show();
+        FormAccess.Field<ComboBox>(_form, "_portComboBox").Text = _board.Link;
+        Assert.True(Pump(FormAccess.Call<Task<bool>>(_form, "ConnectAsync", 3000, false)));
+    }
+
+    public void Dispose()
+    {
+        _form.Dispose();
+        _board.Dispose();
+    }
+
+    /// <summary>Runs the form's message loop until its task ends, as the program's own loop would.</summary>
+    private static T Pump<T>(Task<T> task, int timeoutMs = 20000)
+    {
+        Pump((Task)task, timeoutMs);
+        return task.Result;
+    }
+
+    private static void Pump(Task task, int timeoutMs = 20000)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!task.IsCompleted)
+        {
+            Assert.True(clock.ElapsedMilliseconds < timeoutMs, "the form's task did not end");
+            Application.DoEvents();
+            Thread.Sleep(2);
+        }
+
+        task.GetAwaiter().GetResult();
+    }
+
+    /// <summary>Ten AY frames, each setting tone A's low byte to its frame number.</summary>
+    private VgmFile LoadFrames(int frames = 10)
+    {
+        var path = Path.Combine(_board.Dir, "frames.yrg");
+        File.WriteAllBytes(path, Enumerable.Range(0, frames).SelectMany(frame => new byte[] { (byte)frame, 0, 0, 0, 0, 0, 0, 0x3E, 0x0F, 0, 0, 0, 0, 0xFF, 0, 0 }).ToArray());
+        Assert.True(Pump(FormAccess.Call<Task<bool>>(_form, "LoadVgmPathAsync", path, "Loaded", null)));
+        return FormAccess.Field<VgmFile>(_form, "_loadedVgm");
+    }
+
+    /// <summary>The tone A low byte of each register line the board got, in order.</summary>
+    private IReadOnlyList<int> ToneALowBytes() => _board.ReceivedLines()
+        .Where(line => line.StartsWith("W ", StringComparison.Ordinal))
+        .SelectMany(line => line.Split(' ').Skip(1))
+        .Where(write => write.StartsWith("009C", StringComparison.Ordinal))
+        .Select(write => Convert.ToInt32(write.Substring(4), 16))
+        .ToList();
+
+    private string Status => FormAccess.Field<Label>(_form, "_vgmStatusLabel").Text;
+
+    [Fact]
+    public void PlayRunsTheFileToItsEnd()
+    {
+        LoadFrames();
+
+        Pump(FormAccess.Call<Task>(_form, "PlayFromSliderAsync"));
+
+        Assert.Equal(Enumerable.Range(0, 10), ToneALowBytes());
+        Assert.Equal("Playback complete", Status);
+    }
+
+    [Fact]
+    public void PlayFromTheSliderPreloadsTheStateBeforeIt()
+    {
+        LoadFrames();
+        FormAccess.Field<TrackBar>(_form, "_playProgressBar").Value = 500;
+
+        Pump(FormAccess.Call<Task>(_form, "PlayFromSliderAsync"));
+
+        Assert.Equal([4, 5, 6, 7, 8, 9], ToneALowBytes());
+    }
+
+    [Fact]
+    public void APhraseLoopsUntilPlayContinuesItToTheEnd()
+    {
+        var file = LoadFrames();
+        FormAccess.Call<object?>(_form, "SetPlaybackPosition", file, 4, TimeSpan.FromSeconds(2 * 882 / 44100.0));
+        FormAccess.Call<object?>(_form, "SetPhraseStart");
+        FormAccess.Call<object?>(_form, "SetPlaybackPosition", file, 10, TimeSpan.FromSeconds(5 * 882 / 44100.0));
+        FormAccess.Call<object?>(_form, "SetPhraseEnd");
+        FormAccess.Field<CheckBox>(_form, "_phraseLoopCheckBox").Checked = true;
+
+        var phrase = FormAccess.Call<Task>(_form, "PlaySelectedPhraseAsync");
+        Pump(Task.Delay(400));
+        Pump(FormAccess.Call<Task>(_form, "PlayFromSliderAsync"));
+        Pump(phrase);
+
+        var played = ToneALowBytes();
+        Assert.True(played.Count(value => value == 2) >= 2, string.Join(",", played));
+        Assert.Equal([5, 6, 7, 8, 9], played.SkipWhile(value => value != 5).Distinct());
+        Assert.Equal("Playback complete", Status);
+    }
+
+    [Fact]
+    public void ReversePlaysTheFramesBackwards()
+    {
+        LoadFrames();
+
+        Pump(FormAccess.Call<Task>(_form, "PlayLoadedVgmReverseAsync"));
+
+        Assert.Equal(Enumerable.Range(0, 10).Reverse(), ToneALowBytes());
+        Assert.Equal("Reverse playback complete", Status);
+    }
+
+    [Fact]
+    public void NextTrackLoadsTheModulesSecondSubSong()
+    {
+        var path = Path.Combine(_board.Dir, "two.s3m");
+        File.WriteAllBytes(path, TestModules.S3m());
+        Assert.True(Pump(FormAccess.Call<Task<bool>>(_form, "LoadVgmPathAsync", path, "Loaded", null)));
+
+        Pump(FormAccess.Call<Task>(_form, "PlayAdjacentSubSongAsync", 1));
+
+        var file = FormAccess.Field<VgmFile>(_form, "_loadedVgm");
+        Assert.Equal((2, 2), (file.TrackNumber, file.TrackCount));
+        Assert.Equal("Track 2/2", FormAccess.Field<Label>(_form, "_trackNumberLabel").Text);
+    }
+}
