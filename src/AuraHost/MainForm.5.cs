@@ -64,10 +64,6 @@ public sealed partial class MainForm : Form
     {
     }
 
-    private sealed class ExControlBinding
-    {
-    }
-
     private sealed class FmPitchChannelDisplayState
     {
     }

@@ -103,6 +103,7 @@ public sealed partial class MainForm
         liveGroup.Controls.Add(_liveRegisterTextBox);
 
         _playerTab.Controls.AddRange([liveGroup, phraseGroup, positionBar, transportBar, fileBar]);
+        _mixerTab.Controls.Add(BuildMixerPanel());
         _logTextBox = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Font = new Font(FontFamily.GenericMonospace, 9F) };
         _allSerialTrafficLogCheckBox = new CheckBox { Text = "Log all serial traffic (every register and PCM line)", AutoSize = true, Dock = DockStyle.Top };
         _logTab.Controls.AddRange([_logTextBox, _allSerialTrafficLogCheckBox]);
@@ -172,6 +173,13 @@ public sealed partial class MainForm
         _liveUiTimer.Interval = LiveRegisterDumpFlushIntervalMs;
         _liveUiTimer.Tick += (_, _) => FlushLiveUi();
         _liveUiTimer.Start();
+        _player.PcmActivity += OnPcmActivity;
+        _meterUiTimer.Interval = MeterUiIntervalMs;
+        _meterUiTimer.Tick += (_, _) => UpdateMeters();
+        _meterUiTimer.Start();
+        _autoSendTimer.Interval = 50;
+        _autoSendTimer.Tick += async (_, _) => await SendPendingMixerChangesAsync();
+        _autoSendTimer.Start();
         _musicLoadAnimationTimer.Interval = 200;
         _musicLoadAnimationTimer.Tick += (_, _) => AnimateMusicLoad();
         _connectButton!.Click += async (_, _) =>

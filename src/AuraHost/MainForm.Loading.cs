@@ -56,12 +56,14 @@ public sealed partial class MainForm
             {
                 _loadedVgm = file;
                 ApplyLoadedFileEngineSelection(file);
+                RefreshMidiLogicalChannelUi();
                 _loadedMidiEngineSelectionVersion = IsMidiFile(file.Path) ? engineSelectionVersion : -1;
                 _vgmPathTextBox!.Text = path;
                 _chipStatusLabel!.Text = "Chips: " + (file.DetectedChips.Count == 0 ? "-" : string.Join(", ", file.DetectedChips));
                 SetPlaybackPosition(file, 0, TimeSpan.Zero);
                 ResetPhraseMemory();
                 SyncVolumeUiToMusicData(file, forceResend: true);
+                RefreshChannelControls();
                 ClearLiveVgmDisplay(force: true);
                 UpdateNsfTrackControls();
                 RestoreSyncStatusAfterMusicLoad();

@@ -66,6 +66,7 @@ public sealed partial class MainForm
             new((ushort)AURA_REG_DAC_EQ_HIGH, _dacEqHigh),
         };
         writes.AddRange(BuildUserMixWrites());
+        for (var row = 0; row < ChannelCount; row++) writes.AddRange(BuildRowExWrites(row, ExOffsets.Select(item => item.Offset)));
         return writes;
     }
 

@@ -113,4 +113,24 @@ public sealed class MainFormTests : IDisposable
         Assert.Equal(0b0011_1110, Transform(form, new RegisterWrite((ushort)(AURA_REG_AY_BASE + 7), 0b1011_1000)).Single().Value);
         Assert.Empty(Transform(form, apgGates));
     }
+
+    [Fact]
+    public void AHeldVolumeAndAnEnabledEnvelopeGoToTheSetupAndThePlayback()
+    {
+        using var form = FormAccess.NewForm(_folder);
+        FormAccess.Field<bool[]>(form, "_channelVolumeUserLocked")[3] = true;
+        FormAccess.Field<byte[]>(form, "_channelVolumes")[3] = 90;
+        FormAccess.Field<byte[][]>(form, "_channelExValues")[3][0] = 40;
+        FormAccess.Field<CheckBox[]>(form, "_channelAdsrCheckBoxes")[3].Checked = true;
+        var apgVolume = AuraRegisters.ApgStateAddress(3, 4);
+        var file = new VgmFile("made.vgm", 0, 0, [], 0, 0, [], []);
+
+        var setup = FormAccess.Call<IReadOnlyList<RegisterWrite>>(form, "BuildPlaybackSetupWrites", file);
+
+        Assert.Equal(new RegisterWrite((ushort)AURA_REG_MASTER_VOLUME, 200), setup[0]);
+        Assert.Contains(new RegisterWrite(apgVolume, 90), setup);
+        Assert.Contains(AuraRegisters.BuildChannelEx(3, 0, 40), setup);
+        Assert.DoesNotContain(setup, write => write.Address == AuraRegisters.ApgStateAddress(4, 4));
+        Assert.Equal([new RegisterWrite(apgVolume, 90), new RegisterWrite(AuraRegisters.ApgStateAddress(4, 4), 200)], Transform(form, new RegisterWrite(apgVolume, 250), new RegisterWrite(AuraRegisters.ApgStateAddress(4, 4), 200)));
+    }
 }
