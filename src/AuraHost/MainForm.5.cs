@@ -68,8 +68,15 @@ public sealed partial class MainForm : Form
     {
     }
 
+    /// <summary>A class, not a record: the playlist finds an entry again by reference, so duplicates stay apart.</summary>
     private sealed class PlaylistEntry
     {
+        public string Path { get; init; } = string.Empty;
+        public bool IsArchive { get; init; }
+        public string? ArchivePath { get; init; }
+        public string? ArchiveEntry { get; init; }
+        public int ArchiveEntryIndex { get; init; }
+        public int Loops { get; set; } = 1;
     }
 
     private sealed class ToneLibrary

@@ -118,6 +118,7 @@ public sealed partial class MainForm
         if (!IsMusicPlaybackActive())
         {
             _playButton!.Enabled = _reversePlayButton!.Enabled = _client.IsOpen && _loadedVgm is not null;
+            _playlistPlayButton!.Enabled = _client.IsOpen && _playlist.Count > 0;
             UpdateNsfTrackControls();
             UpdatePhraseButtons();
         }

@@ -102,7 +102,10 @@ public sealed partial class MainForm
         var liveGroup = new GroupBox { Text = "Live registers", Dock = DockStyle.Fill };
         liveGroup.Controls.Add(_liveRegisterTextBox);
 
-        _playerTab.Controls.AddRange([liveGroup, phraseGroup, positionBar, transportBar, fileBar]);
+        _playerTab.Controls.AddRange([liveGroup, BuildPlaylistPanel(), phraseGroup, positionBar, transportBar, fileBar]);
+        _midiPcmDrumsCheckBox = new CheckBox { Text = "MIDI channel 10 as PCM drums", AutoSize = true, Dock = DockStyle.Top };
+        _midiPcmDrumStatusLabel = new Label { AutoSize = true, Dock = DockStyle.Top };
+        _midiTab.Controls.AddRange([_midiPcmDrumStatusLabel, _midiPcmDrumsCheckBox]);
         _mixerTab.Controls.Add(BuildMixerPanel());
         _logTextBox = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Font = new Font(FontFamily.GenericMonospace, 9F) };
         _allSerialTrafficLogCheckBox = new CheckBox { Text = "Log all serial traffic (every register and PCM line)", AutoSize = true, Dock = DockStyle.Top };
@@ -127,6 +130,7 @@ public sealed partial class MainForm
         _loadVgmButton!.Click += async (_, _) => await OpenMusicFileAsync();
         _playButton!.Click += async (_, _) => await PlayFromSliderAsync();
         _reversePlayButton!.Click += async (_, _) => await PlayLoadedVgmReverseAsync();
+        _playlistPlayButton!.Click += async (_, _) => await PlayPlaylistAsync();
         _pauseButton!.Click += (_, _) => TogglePause();
         _stopButton!.Click += async (_, _) =>
         {

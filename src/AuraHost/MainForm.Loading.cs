@@ -66,8 +66,13 @@ public sealed partial class MainForm
                 RefreshChannelControls();
                 ClearLiveVgmDisplay(force: true);
                 UpdateNsfTrackControls();
+                RefreshFmNoisePercussionUi();
                 RestoreSyncStatusAfterMusicLoad();
+                UpdateMidiPcmDrumStatus(file);
+                UpdateMidiEngineSelectionStatus(CountMidiEngineSelections());
                 AppendLoadedMusicFileDetails(file);
+                AppendMidiPcmDrumSummary(file);
+                AppendPcePmdSummary(file);
             }
 
             UpdateVgmStatus(string.Create(CultureInfo.InvariantCulture, $"{statusText}: {file.Metadata.PlaybackTitle(Path.GetFileName(path))}"));

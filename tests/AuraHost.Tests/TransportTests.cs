@@ -2,66 +2,98 @@ using System.Diagnostics;
 
 namespace AuraHost.Tests;
 
-/// <summary>Play, seek, phrase, reverse and sub-songs through the main window, on the board stand-in (J4-J6, J8).</summary>
-public sealed class TransportTests : IDisposable
+/// <summary>The main window connected to a board stand-in, driven through its own members.</summary>
+public abstract class ConnectedFormTests : IDisposable
 {
-    private readonly BoardStandIn _board = new("aura-transport-");
-    private readonly MainForm _form;
+    private protected readonly BoardStandIn _board = new("aura-form-");
+    protected readonly MainForm _form;
 
-    public TransportTests()
+    private static readonly PumpContext Context = new();
+
+    protected ConnectedFormTests()
     {
         AuraHostSettings.FilePath = Path.Combine(_board.Dir, "settings.json");
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        SynchronizationContext.SetSynchronizationContext(Context);
         _form = new MainForm();
         _form.Show();
         FormAccess.Field<ComboBox>(_form, "_portComboBox").Text = _board.Link;
         Assert.True(Pump(FormAccess.Call<Task<bool>>(_form, "ConnectAsync", 3000, false)));
     }
 
-    public void Dispose()
+    public virtual void Dispose()
     {
         _form.Dispose();
         _board.Dispose();
     }
 
     /// <summary>Runs the form's message loop until its task ends, as the program's own loop would.</summary>
-    private static T Pump<T>(Task<T> task, int timeoutMs = 20000)
+    protected static T Pump<T>(Task<T> task, int timeoutMs = 20000)
     {
         Pump((Task)task, timeoutMs);
         return task.Result;
     }
 
-    private static void Pump(Task task, int timeoutMs = 20000)
+    protected static void Pump(Task task, int timeoutMs = 20000)
     {
         var clock = Stopwatch.StartNew();
         while (!task.IsCompleted)
         {
             Assert.True(clock.ElapsedMilliseconds < timeoutMs, "the form's task did not end");
             Application.DoEvents();
+            Context.RunPosted();
             Thread.Sleep(2);
         }
 
         task.GetAwaiter().GetResult();
     }
 
-    /// <summary>Ten AY frames, each setting tone A's low byte to its frame number.</summary>
-    private VgmFile LoadFrames(int frames = 10)
+    /// <summary>
+    /// The form's awaits come back here, to the test's own thread, whichever thread xunit runs the
+    /// class on; Pump runs them, as the program's message loop would.
+    /// </summary>
+    private sealed class PumpContext : SynchronizationContext
     {
-        var path = Path.Combine(_board.Dir, "frames.yrg");
-        File.WriteAllBytes(path, Enumerable.Range(0, frames).SelectMany(frame => new byte[] { (byte)frame, 0, 0, 0, 0, 0, 0, 0x3E, 0x0F, 0, 0, 0, 0, 0xFF, 0, 0 }).ToArray());
+        private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback Callback, object? State)> _posted = new();
+
+        public override void Post(SendOrPostCallback d, object? state) => _posted.Enqueue((d, state));
+
+        public void RunPosted()
+        {
+            while (_posted.TryDequeue(out var work)) work.Callback(work.State);
+        }
+    }
+
+    /// <summary>Ten AY frames, each setting tone A's low byte to its frame number.</summary>
+    private protected VgmFile LoadFrames(int frames = 10)
+    {
+        var path = WriteFrames("frames.yrg", 0, frames);
         Assert.True(Pump(FormAccess.Call<Task<bool>>(_form, "LoadVgmPathAsync", path, "Loaded", null)));
         return FormAccess.Field<VgmFile>(_form, "_loadedVgm");
     }
 
+    /// <summary>AY frames, each setting tone A's low byte to the next number from first.</summary>
+    protected string WriteFrames(string name, int first, int frames)
+    {
+        var path = Path.Combine(_board.Dir, name);
+        File.WriteAllBytes(path, Enumerable.Range(first, frames).SelectMany(frame => new byte[] { (byte)frame, 0, 0, 0, 0, 0, 0, 0x3E, 0x0F, 0, 0, 0, 0, 0xFF, 0, 0 }).ToArray());
+        return path;
+    }
+
     /// <summary>The tone A low byte of each register line the board got, in order.</summary>
-    private IReadOnlyList<int> ToneALowBytes() => _board.ReceivedLines()
+    protected IReadOnlyList<int> ToneALowBytes() => _board.ReceivedLines()
         .Where(line => line.StartsWith("W ", StringComparison.Ordinal))
         .SelectMany(line => line.Split(' ').Skip(1))
         .Where(write => write.StartsWith("009C", StringComparison.Ordinal))
         .Select(write => Convert.ToInt32(write.Substring(4), 16))
         .ToList();
 
-    private string Status => FormAccess.Field<Label>(_form, "_vgmStatusLabel").Text;
+    protected string Status => FormAccess.Field<Label>(_form, "_vgmStatusLabel").Text;
+}
 
+/// <summary>Play, seek, phrase, reverse and sub-songs through the main window, on the board stand-in (J4-J6, J8).</summary>
+public sealed class TransportTests : ConnectedFormTests
+{
     [Fact]
     public void PlayRunsTheFileToItsEnd()
     {
