@@ -115,6 +115,7 @@ public sealed partial class MainForm
 
     private void RestoreSyncStatusAfterMusicLoad()
     {
+        _musicLoadAnimationTimer.Stop();
         if (!IsMusicPlaybackActive())
         {
             _playButton!.Enabled = _reversePlayButton!.Enabled = _client.IsOpen && _loadedVgm is not null;

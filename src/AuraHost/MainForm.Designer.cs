@@ -40,9 +40,9 @@ public sealed partial class MainForm
         _connectButton = new Button { Text = "Connect", AutoSize = true };
         _autoConnectCheckBox = new CheckBox { Text = "Connect at start", AutoSize = true, Checked = _settings.AutoConnect, Margin = new Padding(8, 6, 8, 0) };
         _syncStatusLabel = new Label { Text = "Not connected", AutoSize = true, Margin = new Padding(8, 7, 8, 0) };
-        _counterLabel = new Label { AutoSize = true, Margin = new Padding(8, 7, 0, 0) };
-        var connectionBar = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = true, Padding = new Padding(4, 2, 4, 2) };
-        connectionBar.Controls.AddRange([new Label { Text = "Port:", AutoSize = true, Margin = new Padding(0, 7, 2, 0) }, _portComboBox, _refreshPortsButton, _connectButton, _autoConnectCheckBox, _syncStatusLabel, _counterLabel]);
+        _counterLabel = new Label { Dock = DockStyle.Bottom, Height = 22, Padding = new Padding(6, 4, 0, 0) };
+        var connectionBar = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = false, Padding = new Padding(4, 2, 4, 2) };
+        connectionBar.Controls.AddRange([new Label { Text = "Port:", AutoSize = true, Margin = new Padding(0, 7, 2, 0) }, _portComboBox, _refreshPortsButton, _connectButton, _autoConnectCheckBox, _syncStatusLabel]);
 
         _mainTabs = new TabControl { Dock = DockStyle.Fill };
         _playerTab = new TabPage("Player");
@@ -112,6 +112,7 @@ public sealed partial class MainForm
         _logTab.Controls.AddRange([_logTextBox, _allSerialTrafficLogCheckBox]);
 
         Controls.Add(_mainTabs);
+        Controls.Add(_counterLabel);
         Controls.Add(connectionBar);
         Controls.Add(_mainMenu);
         ResumeLayout(true);

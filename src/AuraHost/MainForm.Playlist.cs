@@ -34,6 +34,10 @@ public sealed partial class MainForm
             if (_updatingPlaylistUi) return;
             RefreshPlaylistList(_playlistListBox.SelectedIndex);
         };
+        _playlistListBox.DoubleClick += async (_, _) =>
+        {
+            if (_playlistListBox.SelectedIndex >= 0) await PlayPlaylistAsync(_playlistListBox.SelectedIndex);
+        };
         _playlistLoopNumeric.ValueChanged += (_, _) =>
         {
             if (_updatingPlaylistUi || _playlistListBox.SelectedIndex < 0) return;
