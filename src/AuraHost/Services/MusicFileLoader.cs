@@ -78,9 +78,9 @@ internal static class MusicFileLoader
         }
         if (extension is ".mid" or ".midi")
         {
-            // MIDI: the later MidiParser change reads the file here, with the drum, filter, wave
-            // slot and engine arguments above. Until then it is unsupported like the rest.
-            throw new UnsupportedMusicSourceException(extension);
+            return MidiParser.Load(
+                path, midiPcmDrumsEnabled, drumSlotSource, midiPcmDrumToneEnabled, midiPcmDrumTonePitchEnabled,
+                filter, waveSlotSource, engineSelection, keepMidiToneSelection);
         }
         throw new UnsupportedMusicSourceException(extension);
     }
