@@ -119,6 +119,9 @@ public sealed partial class MainForm
     private IReadOnlyList<RegisterWrite> TransformPlaybackWrites(IReadOnlyList<RegisterWrite> writes, bool playBuffer)
     {
         bool anySolo = _channelSoloEnabled.Any(solo => solo);
+        // A MIDI file is rendered onto the engines selected when it loaded; its voices move only
+        // when the selection has changed since.
+        bool renderedForSelection = _loadedVgm is { } loaded && IsMidiFile(loaded.Path) && _loadedMidiEngineSelectionVersion == _midiEngineSelectionVersion;
         var output = new List<RegisterWrite>(writes.Count);
         foreach (var write in writes)
         {
@@ -148,7 +151,7 @@ public sealed partial class MainForm
                     }
 
                     var gateSlot = MidiEngineSelection.SlotFor(_midiEngineSelections[gateRow], gateRow);
-                    if (gateSlot.Engine != gateSource)
+                    if (gateSlot.Engine != gateSource && !renderedForSelection)
                     {
                         output.AddRange(MuteRowWrites(gateRow, anySolo, BuildSelectedEngineRoutingWrites(gateRow, gateSlot, gateKind)));
                     }
@@ -171,7 +174,7 @@ public sealed partial class MainForm
             bool volumeHeld = updateKind == RoutedPlaybackUpdateKind.Volume && IsPlaybackVolumeHeld(row);
             bool panHeld = updateKind == RoutedPlaybackUpdateKind.Pan && _channelPanUserLocked[row];
             var slot = MidiEngineSelection.SlotFor(_midiEngineSelections[row], row);
-            if (slot.Engine != sourceEngine)
+            if (slot.Engine != sourceEngine && !renderedForSelection)
             {
                 if (!volumeHeld && !panHeld)
                 {
