@@ -113,7 +113,7 @@ public sealed partial class MainForm : Form
             return;
         }
 
-        var wave = _pcmDrumFlashPack.BuildAuditionWave(slotIndex, true);
+        var wave = _pcmDrumFlashPack.BuildAuditionWave(slotIndex, waveMode);
         if (wave.Length == 0)
         {
             _pcmDrumFlashStatusLabel.Text = "PCM Flash audition has no sample data";

@@ -105,7 +105,10 @@ public sealed partial class MainForm
         _playerTab.Controls.AddRange([liveGroup, BuildPlaylistPanel(), phraseGroup, positionBar, transportBar, fileBar]);
         _midiPcmDrumsCheckBox = new CheckBox { Text = "MIDI channel 10 as PCM drums", AutoSize = true, Dock = DockStyle.Top };
         _midiPcmDrumStatusLabel = new Label { AutoSize = true, Dock = DockStyle.Top };
-        _midiTab.Controls.AddRange([_midiPcmDrumStatusLabel, _midiPcmDrumsCheckBox]);
+        _midiTab.Controls.AddRange([BuildMidiPcmDrumToneAssignmentPanel(), _midiPcmDrumStatusLabel, _midiPcmDrumsCheckBox]);
+        _midiTab.Controls[0].Dock = DockStyle.Top;
+        _tonesTab.Controls.Add(BuildToneControllerPanel());
+        _pcmFlashTab.Controls.Add(BuildPcmDrumFlashPanel());
         _mixerTab.Controls.Add(BuildMixerPanel());
         _logTextBox = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Font = new Font(FontFamily.GenericMonospace, 9F) };
         _allSerialTrafficLogCheckBox = new CheckBox { Text = "Log all serial traffic (every register and PCM line)", AutoSize = true, Dock = DockStyle.Top };
@@ -132,6 +135,13 @@ public sealed partial class MainForm
         _playButton!.Click += async (_, _) => await PlayFromSliderAsync();
         _reversePlayButton!.Click += async (_, _) => await PlayLoadedVgmReverseAsync();
         _playlistPlayButton!.Click += async (_, _) => await PlayPlaylistAsync();
+        _midiPcmDrumsCheckBox!.CheckedChanged += (_, _) => UpdateMidiPcmDrumToneAssignmentUiEnabled();
+        for (var row = 0; row < ChannelCount; row++)
+        {
+            int index = row;
+            _channelToneButtons[row].Click += async (_, _) => await OpenChannelToneDialogAsync(index);
+        }
+
         _pauseButton!.Click += (_, _) => TogglePause();
         _stopButton!.Click += async (_, _) =>
         {

@@ -174,7 +174,9 @@ public sealed partial class MainForm
     private MidiPcmDrumSlotSource CreateCurrentMidiPcmDrumSlotSource(bool forMidiFile) =>
         new(_settings.MidiPcmDrumSlotAssignmentEnabled ? _settings.MidiPcmDrumToneSlots.ToArray() : Enumerable.Repeat(-1, 10).ToArray());
 
-    private MidiPcmWaveSlotSource? CurrentMidiPcmWaveSlotSource() => new(_midiChannelPcmWaveSlots.ToArray());
+    /// <summary>The slots the MIDI PCM wavetable engine plays per channel; none when no slot of the pack has Wave on.</summary>
+    private MidiPcmWaveSlotSource? CurrentMidiPcmWaveSlotSource() =>
+        Enumerable.Range(0, (int)Services.AuraFirmwareConstants.AURA_PCM_DRUM_SLOT_COUNT).Any(slot => _pcmDrumFlashPack.GetSlot(slot).WaveEnabled) ? new(_midiChannelPcmWaveSlots.ToArray()) : null;
 
     private MidiFilterSettings CurrentMidiFilterSettings() => new MidiFilterSettings().CloneNormalized();
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using AuraHost.Services;
 using static AuraHost.Services.AuraFirmwareConstants;
 
@@ -160,7 +161,146 @@ public sealed partial class MainForm
     private Task<bool> EnsureLoadedPcmDrumFlashPackAsync() =>
         EnsurePcmDrumFlashPackForLoadedFileAsync(_loadedVgm, _loadedVgm?.MidiRhythmSource ?? CurrentMidiPcmDrumSlotSource());
 
-    /// <summary>A file that plays no PCM drum flash slot needs nothing on the board's flash.</summary>
-    private Task<bool> EnsurePcmDrumFlashPackForLoadedFileAsync(VgmFile? file, MidiPcmDrumSlotSource slotSource, bool forLiveMidi = false) =>
-        Task.FromResult(true);
+    /// <summary>The tone a row plays now on its engine, for the dialog to start from.</summary>
+    private ToneComboOption CurrentToneOption(int row, MidiMelodicEngineKind engine, IReadOnlyList<ToneComboOption> options)
+    {
+        int channel = MidiEngineSelection.MidiChannelForVoice(row);
+        if (_selectedUserTones.TryGetValue((row, engine), out var patch)) return options.FirstOrDefault(option => option.UserPatch?.Name == patch.Name) ?? options[0];
+        int value = engine switch
+        {
+            MidiMelodicEngineKind.Apg32 => _midiChannelApgWaveforms[channel],
+            MidiMelodicEngineKind.Wave32 => _channelWave32Presets[row],
+            MidiMelodicEngineKind.Sid16 => _midiChannelSid16Waveforms[channel],
+            MidiMelodicEngineKind.Organ16 => _midiChannelOrgan16Presets[channel],
+            MidiMelodicEngineKind.PcmWavetable => _midiChannelPcmWaveSlots[channel],
+            _ => 0,
+        };
+        int extra = engine == MidiMelodicEngineKind.Organ16 && _midiChannelOrgan16Modes[channel] == AURA_REG_ORGAN16_MODE_DIGITAL ? 1 : 0;
+        return options.FirstOrDefault(option => option.UserPatch is null && option.Value == value && option.Extra == extra) ?? options[0];
+    }
+
+    private async Task OpenChannelToneDialogAsync(int row)
+    {
+        var engine = _midiEngineSelections[row];
+        var options = engine == MidiMelodicEngineKind.PcmWavetable
+            ? ToneComboOption.OptionsFor(engine).Where(option => _pcmDrumFlashPack.GetSlot(option.Value).WaveEnabled).ToArray()
+            : ToneComboOption.OptionsFor(engine);
+        if (options.Count == 0)
+        {
+            UpdateMidiEngineSelectionStatus(CountMidiEngineSelections(), "No PCM Flash slot has Wave on");
+            return;
+        }
+
+        int channel = MidiEngineSelection.MidiChannelForVoice(row);
+        var current = CurrentToneOption(row, engine, options);
+        byte paramA = engine switch
+        {
+            MidiMelodicEngineKind.Apg32 => _midiChannelApgDuties[channel],
+            MidiMelodicEngineKind.Pwm32 => _midiChannelPwm32Duties[channel],
+            MidiMelodicEngineKind.Sid16 => _midiChannelSid16Duties[channel],
+            _ => current.ParamADefault ?? 128,
+        };
+        byte paramB = engine switch
+        {
+            MidiMelodicEngineKind.Pwm32 => _midiChannelPwm32DutyLfoDepths[channel],
+            MidiMelodicEngineKind.Sid16 => _midiChannelSid16FilterCutoffs[channel],
+            MidiMelodicEngineKind.Organ16 => _midiChannelOrgan16RotarySends[channel],
+            _ => current.ParamBDefault ?? 128,
+        };
+        using var dialog = new ChannelToneDialog(row, channel, engine, current, paramA, paramB, options, (tone, a, b) => PreviewTone(row, engine, tone, a, b));
+        // Read while the dialog still has its tree: under Mono the selected node is gone once it closes.
+        (ToneComboOption Tone, byte A, byte B) chosen = (current, paramA, paramB);
+        dialog.FormClosing += (_, _) => chosen = (dialog.SelectedTone, dialog.ParamA, dialog.ParamB);
+        if (dialog.ShowDialog(this) != DialogResult.OK) return;
+        await ApplyToneToRowAsync(row, engine, chosen.Tone, chosen.A, chosen.B);
+    }
+
+    /// <summary>
+    /// The row's MIDI channel takes the tone on the engine (the tone is then held against program
+    /// changes), and the board's voice gets it at once.
+    /// </summary>
+    private async Task ApplyToneToRowAsync(int row, MidiMelodicEngineKind engine, ToneComboOption tone, byte paramA, byte paramB)
+    {
+        int channel = MidiEngineSelection.MidiChannelForVoice(row);
+        if (tone.UserPatch is { } patch) _selectedUserTones[(row, engine)] = patch;
+        else _selectedUserTones.Remove((row, engine));
+        switch (engine)
+        {
+            case MidiMelodicEngineKind.Apg32:
+                _midiChannelApgWaveforms[channel] = (byte)tone.Value;
+                _midiChannelApgDuties[channel] = paramA;
+                _midiChannelApgToneUserLocked[channel] = true;
+                break;
+            case MidiMelodicEngineKind.Wave32:
+                _channelWave32Presets[row] = (byte)tone.Value;
+                _channelWave32ToneUserLocked[row] = true;
+                break;
+            case MidiMelodicEngineKind.Pwm32:
+                _midiChannelPwm32Duties[channel] = paramA;
+                _midiChannelPwm32DutyLfoDepths[channel] = paramB;
+                _midiChannelPwm32Flags[channel] = paramB != 0 ? (byte)AURA_REG_PWM32_FLAG_DUTY_LFO : (byte)0;
+                _midiChannelPwm32ToneUserLocked[channel] = true;
+                break;
+            case MidiMelodicEngineKind.Sid16:
+                _midiChannelSid16Waveforms[channel] = tone.UserPatch?.Waveform ?? (byte)tone.Value;
+                _midiChannelSid16Duties[channel] = paramA;
+                _midiChannelSid16FilterCutoffs[channel] = paramB;
+                _midiChannelSid16ToneUserLocked[channel] = true;
+                break;
+            case MidiMelodicEngineKind.Organ16:
+                _midiChannelOrgan16Modes[channel] = (byte)(tone.Extra == 1 ? AURA_REG_ORGAN16_MODE_DIGITAL : AURA_REG_ORGAN16_MODE_HAMMOND);
+                _midiChannelOrgan16Presets[channel] = (byte)tone.Value;
+                _midiChannelOrgan16Flags[channel] = tone.Organ16FlagsDefault;
+                _midiChannelOrgan16RotarySends[channel] = paramB;
+                _midiChannelOrgan16ToneUserLocked[channel] = true;
+                break;
+            case MidiMelodicEngineKind.PcmWavetable:
+                _midiChannelPcmWaveSlots[channel] = (ushort)tone.Value;
+                _midiChannelPcmWaveToneUserLocked[channel] = true;
+                break;
+        }
+
+        _channelToneButtons[row].Text = tone.Text.Length > 10 ? tone.Text.Substring(0, 10) : tone.Text;
+        UpdateMidiEngineSelectionStatus(CountMidiEngineSelections(), string.Create(CultureInfo.InvariantCulture, $"CH{row + 1} tone {MidiEngineSelection.ShortName(engine)} {tone.Text}"));
+        if (!_client.IsOpen || engine == MidiMelodicEngineKind.PcmWavetable) return;
+        var slot = MidiEngineSelection.SlotFor(engine, row);
+        await _client.SendBatchFastAsync(BuildToneVoiceWrites(engine, slot.Channel, 60, 0, _channelVolumes[row], _channelPans[row], tone, paramA, paramB, false), CancellationToken.None);
+    }
+
+    /// <summary>The edited cycle goes to the board's wave memory and sounds as a short note.</summary>
+    private async Task PreviewToneCycleAsync(AuraTonePatch patch)
+    {
+        if (!_client.IsOpen) throw new InvalidOperationException("Connect to the AURA board to preview the cycle.");
+        var tone = new ToneComboOption(patch.Name, "User", patch.Waveform, paramADefault: patch.Duty, paramBDefault: patch.Detune, userPatch: patch);
+        var channel = (byte)Math.Clamp(patch.Channel, 0, ToneControlChannelLimit(patch.Engine) - 1);
+        var writes = new List<RegisterWrite>();
+        if (patch.Engine == MidiMelodicEngineKind.Apg32 && patch.Waveform == AURA_REG_WAVEFORM_APG_CUSTOM32) writes.AddRange(BuildApgCustomCycleWrites(channel, patch.Samples));
+        writes.AddRange(BuildToneVoiceWrites(patch.Engine, channel, patch.Note, 220, patch.Volume, 128, tone, patch.Duty, patch.Detune, true));
+        var changed = writes.Where(write => !_toneWaveRamShadow.TryGetValue(write.Address, out var value) || value != write.Value || AuraRegisters.IsGateRegister(write.Address)).ToArray();
+        foreach (var write in writes) _toneWaveRamShadow[write.Address] = write.Value;
+        await _client.SendBatchFastAsync(changed, CancellationToken.None);
+        await Task.Delay(420);
+        await _client.SendBatchFastAsync(BuildToneVoiceWrites(patch.Engine, channel, patch.Note, 0, patch.Volume, 128, tone, patch.Duty, patch.Detune, false), CancellationToken.None);
+    }
+
+    /// <summary>A 32-sample APG cycle goes to the user wave bank of the channel, one sample at a time.</summary>
+    private static IEnumerable<RegisterWrite> BuildApgCustomCycleWrites(byte channel, byte[] samples) =>
+        samples.Take(32).SelectMany((sample, index) => new RegisterWrite[]
+        {
+            new((ushort)AURA_REG_WAVE32_USER_BANK, channel),
+            new((ushort)AURA_REG_WAVE32_USER_INDEX, (byte)index),
+            new((ushort)AURA_REG_WAVE32_USER_DATA_LO, sample),
+            new((ushort)AURA_REG_WAVE32_USER_DATA_HI, sample),
+            new((ushort)AURA_REG_WAVE32_COMMAND, (byte)AURA_REG_WAVE32_COMMAND_WRITE_USER_SAMPLE),
+        });
+
+    /// <summary>The edited cycle becomes a user tone, offered in the tone dialog's User group.</summary>
+    private Task RegisterToneCycleAsync(AuraTonePatch patch)
+    {
+        UserToneCatalog.Shared.Register(patch);
+        _userToneCacheVersion++;
+        AppendLog(string.Create(CultureInfo.InvariantCulture, $"INFO User tone registered: {patch.Name} ({MidiEngineSelection.ShortName(patch.Engine)})."));
+        UpdateMidiEngineSelectionStatus(CountMidiEngineSelections(), "User tone " + patch.Name + " registered");
+        return Task.CompletedTask;
+    }
 }

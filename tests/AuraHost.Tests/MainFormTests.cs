@@ -25,9 +25,13 @@ internal static class FormAccess
         }
     }
 
+    /// <summary>A main window whose settings live in folder and that connects to no board by itself.</summary>
     public static MainForm NewForm(string folder)
     {
         AuraHostSettings.FilePath = Path.Combine(folder, "settings.json");
+        var settings = AuraHostSettings.LoadOrCreate();
+        settings.AutoConnect = false;
+        settings.Save();
         return new MainForm();
     }
 }

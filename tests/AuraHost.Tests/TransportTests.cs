@@ -12,10 +12,9 @@ public abstract class ConnectedFormTests : IDisposable
 
     protected ConnectedFormTests()
     {
-        AuraHostSettings.FilePath = Path.Combine(_board.Dir, "settings.json");
         WindowsFormsSynchronizationContext.AutoInstall = false;
         SynchronizationContext.SetSynchronizationContext(Context);
-        _form = new MainForm();
+        _form = FormAccess.NewForm(_board.Dir);
         _form.Show();
         FormAccess.Field<ComboBox>(_form, "_portComboBox").Text = _board.Link;
         Assert.True(Pump(FormAccess.Call<Task<bool>>(_form, "ConnectAsync", 3000, false)));

@@ -1,0 +1,33 @@
+using static AuraHost.Services.AuraFirmwareConstants;
+
+namespace AuraHost.Tests;
+
+/// <summary>Tone choice and the tone cycle editor through the main window, on the board stand-in (J11, J12).</summary>
+public sealed class ToneTests : ConnectedFormTests
+{
+    [Fact]
+    public void AToneChosenForARowGoesToItsChannelAndToTheEngine()
+    {
+        var saw = ToneComboOption.OptionsFor(MidiMelodicEngineKind.Sid16).First(option => option.Text == "Saw");
+
+        Pump(FormAccess.Call<Task>(_form, "ApplyToneToRowAsync", 2, MidiMelodicEngineKind.Sid16, saw, (byte)100, (byte)0));
+
+        Assert.Equal(2, FormAccess.Field<byte[]>(_form, "_midiChannelSid16Waveforms")[2]);
+        Assert.True(FormAccess.Field<bool[]>(_form, "_midiChannelSid16ToneUserLocked")[2]);
+        var sent = _board.ReceivedLines().Last(line => line.StartsWith("W ", StringComparison.Ordinal));
+        Assert.Contains($"{AuraRegisters.Sid16StateAddress(2, AURA_REG_SID16_WAVEFORM_OFFSET):X4}02", sent);
+        Assert.Contains($"{AuraRegisters.Sid16StateAddress(2, 7):X4}64", sent);
+    }
+
+    [Fact]
+    public void ARegisteredCycleBecomesAUserTone()
+    {
+        var name = "Test cycle " + Guid.NewGuid().ToString("N").Substring(0, 8);
+        var patch = new AuraTonePatch { Name = name, Engine = MidiMelodicEngineKind.Wave32, Samples = Enumerable.Range(0, 32).Select(index => (byte)(index * 8)).ToArray() }.Normalize();
+
+        Pump(FormAccess.Call<Task>(_form, "RegisterToneCycleAsync", patch));
+
+        var option = Assert.Single(ToneComboOption.OptionsFor(MidiMelodicEngineKind.Wave32), option => option.UserPatch?.Name == name);
+        Assert.Equal(patch.Samples, option.UserPatch!.Samples);
+    }
+}
