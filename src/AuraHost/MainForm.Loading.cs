@@ -17,14 +17,14 @@ public sealed partial class MainForm
         }
     }
 
-    private async Task<bool> LoadVgmPathAsync(string path, string statusText, int? trackNumber = null)
+    private async Task<bool> LoadVgmPathAsync(string path, string statusText, int? trackNumber = null, bool keepEngineSelection = false)
     {
         if (_musicLoadInProgress) return false;
         _musicLoadInProgress = true;
         IProgress<string>? progress = null;
         try
         {
-            ApplyDefaultMidiEngineSelectionForLoad(path);
+            if (!keepEngineSelection) ApplyDefaultMidiEngineSelectionForLoad(path);
             bool midiPcmDrumsEnabled = _midiPcmDrumsCheckBox?.Checked == true;
             bool[] midiPcmDrumToneEnabled = CurrentMidiPcmDrumToneAssignments();
             bool[] midiPcmDrumTonePitchEnabled = CurrentPcmDrumFlashTonePitchAssignments();

@@ -24,6 +24,8 @@ public sealed partial class MainForm
     {
         if (ReferenceEquals(_playbackCancellation, cancellation)) _playbackCancellation = null;
         _playbackCompletion?.TrySetResult(true);
+        // A finished or stopped run leaves the slider at the start, where the next Play begins.
+        if (_loadedVgm is { } file) SetPlaybackPosition(file, 0, TimeSpan.Zero);
         _player.Paused = _playbackPaused = false;
         _pauseButton!.Text = "Pause";
     }
@@ -96,7 +98,7 @@ public sealed partial class MainForm
     {
         var file = _loadedVgm;
         if (file is null || !IsMidiFile(file.Path) || _loadedMidiEngineSelectionVersion == _midiEngineSelectionVersion) return Task.FromResult(true);
-        return LoadVgmPathAsync(file.Path, "Reloaded for the engine selection", file.TrackNumber);
+        return LoadVgmPathAsync(file.Path, "Reloaded for the engine selection", file.TrackNumber, keepEngineSelection: true);
     }
 
     /// <summary>Live MIDI input stays quiet while a file plays; its voices are released and set up again afterwards.</summary>
