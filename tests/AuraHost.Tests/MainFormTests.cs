@@ -14,10 +14,10 @@ internal static class FormAccess
 
     public static T Call<T>(object target, string name, params object?[] arguments)
     {
-        var method = target.GetType().GetMethods(Flags).Single(method => method.Name == name && method.GetParameters().Length == arguments.Length);
+        var method = target.GetType().GetMethods(Flags).Single(method => method.Name == name && method.GetParameters().Length >= arguments.Length && method.GetParameters().Skip(arguments.Length).All(parameter => parameter.IsOptional));
         try
         {
-            return (T)method.Invoke(target, arguments)!;
+            return (T)method.Invoke(target, arguments.Concat(method.GetParameters().Skip(arguments.Length).Select(_ => Type.Missing)).ToArray())!;
         }
         catch (TargetInvocationException ex) when (ex.InnerException is not null)
         {
