@@ -139,6 +139,7 @@ public sealed partial class MainForm
             _pendingDeviceLoad = await _client.QueryLoadAsync(_connectionLifetime.Token);
             if (_pendingDeviceLoad is { } load)
             {
+                FeedPlaybackOverloadLimiter(load);
                 _counterLabel!.Text = string.Create(CultureInfo.InvariantCulture, $"Load {load.InstantPercent}% (avg {load.AveragePercent}%, peak {load.PeakPercent}%) {load.Breakdown.ToCompactString()}");
             }
         }

@@ -103,10 +103,13 @@ public sealed partial class MainForm
         liveGroup.Controls.Add(_liveRegisterTextBox);
 
         _playerTab.Controls.AddRange([liveGroup, BuildPlaylistPanel(), phraseGroup, positionBar, transportBar, fileBar]);
-        _midiPcmDrumsCheckBox = new CheckBox { Text = "MIDI channel 10 as PCM drums", AutoSize = true, Dock = DockStyle.Top };
-        _midiPcmDrumStatusLabel = new Label { AutoSize = true, Dock = DockStyle.Top };
-        _midiTab.Controls.AddRange([BuildMidiPcmDrumToneAssignmentPanel(), _midiPcmDrumStatusLabel, _midiPcmDrumsCheckBox]);
-        _midiTab.Controls[0].Dock = DockStyle.Top;
+        _midiPcmDrumsCheckBox = new CheckBox { Text = "MIDI channel 10 as PCM drums", AutoSize = true };
+        _midiPcmDrumStatusLabel = new Label { AutoSize = true };
+        var midiPage = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true };
+        var drumAssignments = BuildMidiPcmDrumToneAssignmentPanel();
+        drumAssignments.Dock = DockStyle.None;
+        midiPage.Controls.AddRange([_midiPcmDrumsCheckBox, drumAssignments, _midiPcmDrumStatusLabel, BuildMidiInputPanel(), BuildOverloadLimiterPanel()]);
+        _midiTab.Controls.Add(midiPage);
         _tonesTab.Controls.Add(BuildToneControllerPanel());
         _pcmFlashTab.Controls.Add(BuildPcmDrumFlashPanel());
         _mixerTab.Controls.Add(BuildMixerPanel());
@@ -135,7 +138,11 @@ public sealed partial class MainForm
         _playButton!.Click += async (_, _) => await PlayFromSliderAsync();
         _reversePlayButton!.Click += async (_, _) => await PlayLoadedVgmReverseAsync();
         _playlistPlayButton!.Click += async (_, _) => await PlayPlaylistAsync();
-        _midiPcmDrumsCheckBox!.CheckedChanged += (_, _) => UpdateMidiPcmDrumToneAssignmentUiEnabled();
+        _midiPcmDrumsCheckBox!.CheckedChanged += async (_, _) =>
+        {
+            UpdateMidiPcmDrumToneAssignmentUiEnabled();
+            await ApplyLiveMidiDrumModeAsync();
+        };
         for (var row = 0; row < ChannelCount; row++)
         {
             int index = row;

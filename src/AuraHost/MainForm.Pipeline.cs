@@ -151,6 +151,7 @@ public sealed partial class MainForm
                     }
 
                     var gateSlot = MidiEngineSelection.SlotFor(_midiEngineSelections[gateRow], gateRow);
+                    if (playBuffer && !AdmitPlaybackGate(gateRow, gateOn)) continue;
                     if (gateSlot.Engine != gateSource && !renderedForSelection)
                     {
                         output.AddRange(MuteRowWrites(gateRow, anySolo, BuildSelectedEngineRoutingWrites(gateRow, gateSlot, gateKind)));

@@ -88,6 +88,10 @@ internal static partial class MidiParser
             .Concat(AuraRegisters.BuildDirectChannelPwm(spec.Channel, false, 128))
             .Concat(NoiseDrumWrites(spec, 60, 0, false)));
 
+    /// <summary>A live channel 10 note as its noise drum; nothing for a note with no drum tone.</summary>
+    internal static IReadOnlyList<RegisterWrite> BuildLiveNoiseDrumWrites(byte note, byte velocity, bool gate) =>
+        DrumToneForNote(note) is var tone and >= 0 ? NoiseDrumWrites(DrumSpecs[tone], note, velocity, gate) : [];
+
     /// <summary>The PCM drum slots that MIDI channel 10 plays.</summary>
     internal sealed class MidiPcmDrumKit
     {
