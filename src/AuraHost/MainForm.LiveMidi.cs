@@ -249,16 +249,7 @@ public sealed partial class MainForm
             {
                 if (kit.TryGetSlot(note, out int slot, out bool pitched, out int gain))
                 {
-                    writes.AddRange(new RegisterWrite[]
-                    {
-                        new((ushort)AURA_REG_PCM_FLASH_SLOT_HIGH, (byte)(slot >> 8)),
-                        new((ushort)AURA_REG_PCM_FLASH_SLOT, (byte)slot),
-                        new((ushort)AURA_REG_PCM_FLASH_VOLUME, (byte)Math.Clamp(velocity * 2 * gain / 100, 0, 255)),
-                        new((ushort)AURA_REG_PCM_FLASH_PAN, (byte)(_liveMidiChannelPans[channel] * 2)),
-                        new((ushort)AURA_REG_PCM_FLASH_MODE, (byte)(pitched ? AURA_REG_PCM_FLASH_MODE_WAVE : AURA_REG_PCM_FLASH_MODE_DRUM)),
-                        new((ushort)AURA_REG_PCM_FLASH_NOTE, pitched ? note : (byte)60),
-                        new((ushort)AURA_REG_PCM_FLASH_COMMAND, (byte)AURA_REG_PCM_FLASH_COMMAND_PLAY),
-                    });
+                    writes.AddRange(AuraRegisters.BuildPcmFlashPlay(slot, (byte)Math.Clamp(velocity * 2 * gain / 100, 0, 255), (byte)(_liveMidiChannelPans[channel] * 2), pitched, pitched ? note : (byte)60));
                 }
 
                 return;

@@ -269,18 +269,7 @@ public sealed partial class MainForm
     private IReadOnlyList<RegisterWrite> BuildPcmWavetablePlayWritesForRow(int row, byte note, byte velocity, byte volume, byte pan)
     {
         ushort slot = _midiChannelPcmWaveSlots[MidiEngineSelection.MidiChannelForVoice(row)];
-        return
-        [
-            new((ushort)AURA_REG_PCM_FLASH_SLOT_HIGH, (byte)(slot >> 8)),
-            new((ushort)AURA_REG_PCM_FLASH_SLOT, (byte)slot),
-            new((ushort)AURA_REG_PCM_FLASH_VOLUME, (byte)(volume * velocity / 255)),
-            new((ushort)AURA_REG_PCM_FLASH_PAN, pan),
-            new((ushort)AURA_REG_PCM_FLASH_MODE, (byte)AURA_REG_PCM_FLASH_MODE_WAVE),
-            new((ushort)AURA_REG_PCM_FLASH_NOTE, note),
-            new((ushort)AURA_REG_PCM_WT_OWNER, (byte)row),
-            new((ushort)AURA_REG_PCM_WT_KEY, note),
-            new((ushort)AURA_REG_PCM_FLASH_COMMAND, (byte)AURA_REG_PCM_FLASH_COMMAND_PLAY),
-        ];
+        return AuraRegisters.BuildPcmFlashPlay(slot, (byte)(volume * velocity / 255), pan, true, note, (byte)row);
     }
 
     /// <summary>Loads a Wave32 preset cycle into a direct channel's wave memory, once per preset.</summary>

@@ -107,18 +107,7 @@ public sealed partial class MainForm
     private async Task<bool> SendPcmFlashPlayRegisterAsync(int slot, byte volume, byte pan, bool waveMode, byte note, CancellationToken cancellationToken)
     {
         _pcmWtAuditionSerial++;
-        RegisterWrite[] writes =
-        [
-            new((ushort)AURA_REG_PCM_FLASH_SLOT_HIGH, (byte)(slot >> 8)),
-            new((ushort)AURA_REG_PCM_FLASH_SLOT, (byte)slot),
-            new((ushort)AURA_REG_PCM_FLASH_VOLUME, volume),
-            new((ushort)AURA_REG_PCM_FLASH_PAN, pan),
-            new((ushort)AURA_REG_PCM_FLASH_MODE, (byte)(waveMode ? AURA_REG_PCM_FLASH_MODE_WAVE : AURA_REG_PCM_FLASH_MODE_DRUM)),
-            new((ushort)AURA_REG_PCM_FLASH_NOTE, note),
-            new((ushort)AURA_REG_PCM_WT_OWNER, ToneAuditionOwner),
-            new((ushort)AURA_REG_PCM_WT_KEY, note),
-            new((ushort)AURA_REG_PCM_FLASH_COMMAND, (byte)AURA_REG_PCM_FLASH_COMMAND_PLAY),
-        ];
+        var writes = AuraRegisters.BuildPcmFlashPlay(slot, volume, pan, waveMode, note, ToneAuditionOwner);
         return await _client.SendBatchFastAsync(writes, cancellationToken);
     }
 

@@ -95,6 +95,31 @@ internal static class AuraRegisters
     /// Owner is the PCM-WT voice owner (the routed row). Release lets the owner's notes fade
     /// through their release instead of cutting them.
     /// </summary>
+    /// <summary>
+    /// The PCM flash play block: slot, volume, pan, mode and note, then the play command; an owner
+    /// makes the voice one that BuildPcmWtNoteOff(owner) releases, keyed by its note.
+    /// </summary>
+    public static IReadOnlyList<RegisterWrite> BuildPcmFlashPlay(int slot, byte volume, byte pan, bool waveMode, byte note, byte? owner = null)
+    {
+        var writes = new List<RegisterWrite>
+        {
+            new((ushort)AURA_REG_PCM_FLASH_SLOT_HIGH, (byte)(slot >> 8)),
+            new((ushort)AURA_REG_PCM_FLASH_SLOT, (byte)slot),
+            new((ushort)AURA_REG_PCM_FLASH_VOLUME, volume),
+            new((ushort)AURA_REG_PCM_FLASH_PAN, pan),
+            new((ushort)AURA_REG_PCM_FLASH_MODE, (byte)(waveMode ? AURA_REG_PCM_FLASH_MODE_WAVE : AURA_REG_PCM_FLASH_MODE_DRUM)),
+            new((ushort)AURA_REG_PCM_FLASH_NOTE, note),
+        };
+        if (owner is { } voice)
+        {
+            writes.Add(new((ushort)AURA_REG_PCM_WT_OWNER, voice));
+            writes.Add(new((ushort)AURA_REG_PCM_WT_KEY, note));
+        }
+
+        writes.Add(new((ushort)AURA_REG_PCM_FLASH_COMMAND, (byte)AURA_REG_PCM_FLASH_COMMAND_PLAY));
+        return writes;
+    }
+
     public static IReadOnlyList<RegisterWrite> BuildPcmWtNoteOff(byte owner) =>
     [
         new((ushort)AURA_REG_PCM_WT_OWNER, owner),

@@ -444,18 +444,7 @@ internal static partial class MidiParser
         private IReadOnlyList<RegisterWrite> PcmWavetablePlay(int midiChannel, byte row, byte note, byte velocity, byte volume, byte pan)
         {
             ushort slot = _waveSlots is { } slots && midiChannel < slots.ChannelSlots.Count ? slots.ChannelSlots[midiChannel] : (ushort)0;
-            return
-            [
-                new((ushort)AURA_REG_PCM_FLASH_SLOT_HIGH, (byte)(slot >> 8)),
-                new((ushort)AURA_REG_PCM_FLASH_SLOT, (byte)slot),
-                new((ushort)AURA_REG_PCM_FLASH_VOLUME, (byte)(volume * velocity / 255)),
-                new((ushort)AURA_REG_PCM_FLASH_PAN, pan),
-                new((ushort)AURA_REG_PCM_FLASH_MODE, (byte)AURA_REG_PCM_FLASH_MODE_WAVE),
-                new((ushort)AURA_REG_PCM_FLASH_NOTE, note),
-                new((ushort)AURA_REG_PCM_WT_OWNER, row),
-                new((ushort)AURA_REG_PCM_WT_KEY, note),
-                new((ushort)AURA_REG_PCM_FLASH_COMMAND, (byte)AURA_REG_PCM_FLASH_COMMAND_PLAY),
-            ];
+            return AuraRegisters.BuildPcmFlashPlay(slot, (byte)(volume * velocity / 255), pan, true, note, row);
         }
 
         /// <summary>A direct Wave32 channel gets its preset's cycle whenever the preset changes.</summary>

@@ -266,16 +266,7 @@ internal sealed class VgmPlayer
             var volume = e.PcmDrumFlashApplySlotGain
                 ? Math.Clamp(e.PcmDrumFlashVolume * player.PcmDrumSlotGainPercentProvider(slot) / 100, 0, 255)
                 : e.PcmDrumFlashVolume;
-            return
-            [
-                new((ushort)AURA_REG_PCM_FLASH_SLOT_HIGH, (byte)(slot >> 8)),
-                new((ushort)AURA_REG_PCM_FLASH_SLOT, (byte)slot),
-                new((ushort)AURA_REG_PCM_FLASH_VOLUME, (byte)volume),
-                new((ushort)AURA_REG_PCM_FLASH_PAN, e.PcmDrumFlashPan),
-                new((ushort)AURA_REG_PCM_FLASH_MODE, (byte)(e.PcmDrumFlashWaveMode ? AURA_REG_PCM_FLASH_MODE_WAVE : AURA_REG_PCM_FLASH_MODE_DRUM)),
-                new((ushort)AURA_REG_PCM_FLASH_NOTE, e.PcmDrumFlashNote),
-                new((ushort)AURA_REG_PCM_FLASH_COMMAND, (byte)AURA_REG_PCM_FLASH_COMMAND_PLAY),
-            ];
+            return AuraRegisters.BuildPcmFlashPlay(slot, (byte)volume, e.PcmDrumFlashPan, e.PcmDrumFlashWaveMode, e.PcmDrumFlashNote);
         }
 
         private async Task ApplyBatchAsync(IReadOnlyList<RegisterWrite> writes)
