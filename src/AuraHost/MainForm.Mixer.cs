@@ -226,7 +226,7 @@ public sealed partial class MainForm
             _ => (GateMaskTarget.Apg, slot.Channel),
         };
         if (block is null) return AuraRegisters.BuildPcmWtNoteOff((byte)row);
-        var gate = GateMaskBlocks.First(item => item.Target == block);
+        var gate = AuraRegisters.GateBlocks.First(item => item.Target == block);
         return [new RegisterWrite((ushort)(gate.ClearBase + (channel / 8)), (byte)(1 << (channel % 8)))];
     }
 

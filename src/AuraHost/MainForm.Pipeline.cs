@@ -201,19 +201,9 @@ public sealed partial class MainForm
             .Select(write => IsPlaybackVolumeWrite(write.Address) || IsPlaybackVelocityWrite(write.Address) ? write with { Value = 0 } : write);
     }
 
-    private static readonly (GateMaskTarget Target, uint SetBase, uint ClearBase, uint ByteCount)[] GateMaskBlocks =
-    [
-        (GateMaskTarget.Direct, AURA_REG_GATE_DIRECT_SET_BASE, AURA_REG_GATE_DIRECT_CLEAR_BASE, AURA_REG_GATE_DIRECT_BYTE_COUNT),
-        (GateMaskTarget.Apg, AURA_REG_GATE_APG_SET_BASE, AURA_REG_GATE_APG_CLEAR_BASE, AURA_REG_GATE_APG_BYTE_COUNT),
-        (GateMaskTarget.Pwm32, AURA_REG_GATE_PWM32_SET_BASE, AURA_REG_GATE_PWM32_CLEAR_BASE, AURA_REG_GATE_PWM32_BYTE_COUNT),
-        (GateMaskTarget.Sid16, AURA_REG_GATE_SID16_SET_BASE, AURA_REG_GATE_SID16_CLEAR_BASE, AURA_REG_GATE_SID16_BYTE_COUNT),
-        (GateMaskTarget.Organ16, AURA_REG_GATE_ORGAN16_SET_BASE, AURA_REG_GATE_ORGAN16_CLEAR_BASE, AURA_REG_GATE_ORGAN16_BYTE_COUNT),
-        (GateMaskTarget.Pcm5, AURA_REG_GATE_PCM5_SET_BASE, AURA_REG_GATE_PCM5_CLEAR_BASE, AURA_REG_GATE_PCM5_BYTE_COUNT),
-    ];
-
     private static bool TryDecodeGateMaskAddress(ushort address, out GateMaskTarget target, out int firstChannel, out bool gateOn)
     {
-        foreach (var block in GateMaskBlocks)
+        foreach (var block in AuraRegisters.GateBlocks)
         {
             gateOn = address < block.ClearBase;
             var start = gateOn ? block.SetBase : block.ClearBase;
@@ -277,12 +267,7 @@ public sealed partial class MainForm
     {
         if (_routedWave32AppliedPresets[channel] == preset) return [];
         _routedWave32AppliedPresets[channel] = preset;
-        var samples = Wave32PresetCatalog.BuildSamples(preset, 255);
-        return Enumerable.Range(0, (int)AURA_REG_CH_WAVE32_STRIDE).SelectMany(index => new RegisterWrite[]
-        {
-            new((ushort)(AURA_REG_CH_WAVE32_DATA_LO_BASE + (channel * AURA_REG_CH_WAVE32_STRIDE) + index), samples[index]),
-            new((ushort)(AURA_REG_CH_WAVE32_DATA_HI_BASE + (channel * AURA_REG_CH_WAVE32_STRIDE) + index), samples[index]),
-        }).ToArray();
+        return BuildWave32CycleWrites(channel, Wave32PresetCatalog.BuildSamples(preset, 255)).ToArray();
     }
 
     private static byte[] BuildToneOrganDrawbars(byte preset) => OrganDrawbarPresets[preset % OrganDrawbarPresets.Length].ToArray();

@@ -112,14 +112,7 @@ public sealed partial class MainForm
     private void QueuePlaylistRestart(int startIndex, bool requeueCurrent)
     {
         _pendingPlaylistStartIndex = startIndex;
-        if (!requeueCurrent) return;
-        try
-        {
-            _playbackCancellation?.Cancel();
-        }
-        catch (ObjectDisposedException)
-        {
-        }
+        if (requeueCurrent) CancelRun(_playbackCancellation);
     }
 
     private void RefreshPlaylistList(int selectedIndex)

@@ -79,11 +79,7 @@ public sealed partial class MainForm
     private async Task<bool> ResetTonePreviewVoicesAsync()
     {
         Array.Clear(_routedWave32AppliedPresets, 0, _routedWave32AppliedPresets.Length);
-        var writes = GateMaskBlocks
-            .SelectMany(block => Enumerable.Range(0, (int)block.ByteCount).Select(index => new RegisterWrite((ushort)(block.ClearBase + index), 0xFF)))
-            .Concat(BuildPcmWtAuditionOffWrites())
-            .ToArray();
-        return await _client.SendBatchFastAsync(writes, CancellationToken.None);
+        return await _client.SendBatchFastAsync(AuraRegisters.AllGatesOff.Concat(BuildPcmWtAuditionOffWrites()).ToArray(), CancellationToken.None);
     }
 
     /// <summary>The extended envelopes (APG_ENV_EXT, PWM32_ENV) need firmware 1.016 or later.</summary>

@@ -39,13 +39,7 @@ public sealed partial class MainForm
         try
         {
             _player.Paused = false;
-            try
-            {
-                cancellation.Cancel();
-            }
-            catch (ObjectDisposedException)
-            {
-            }
+            CancelRun(cancellation);
 
             if (completion is not null) await completion.Task;
         }
@@ -63,10 +57,15 @@ public sealed partial class MainForm
         bool playlistOwnsPlayback = _playlistPlaybackActive || _playlistPlaybackStartInProgress;
         _playlistPlaybackActive = false;
         _pendingPlaylistStartIndex = -1;
-        if (!playlistOwnsPlayback) return;
+        if (playlistOwnsPlayback) CancelRun(_playbackCancellation);
+    }
+
+    /// <summary>Cancels a playback run; one already over and disposed has nothing left to cancel.</summary>
+    private static void CancelRun(CancellationTokenSource? cancellation)
+    {
         try
         {
-            _playbackCancellation?.Cancel();
+            cancellation?.Cancel();
         }
         catch (ObjectDisposedException)
         {
@@ -215,7 +214,7 @@ public sealed partial class MainForm
                     continue;
                 }
 
-                var block = GateMaskBlocks.First(candidate => candidate.Target == target);
+                var block = AuraRegisters.GateBlocks.First(candidate => candidate.Target == target);
                 var setAddress = (ushort)(block.SetBase + (firstChannel / 8));
                 gatesOn.TryGetValue(setAddress, out var bits);
                 gatesOn[setAddress] = gateOn ? (byte)(bits | write.Value) : (byte)(bits & ~write.Value);

@@ -10,18 +10,24 @@ internal static class AuraRegisters
 {
     public const int MaxWritesPerCommand = 64;
 
-    private static readonly (uint First, uint Last)[] GateRanges =
+    /// <summary>The gate SET and CLEAR bytes of each engine: one bit a voice, the CLEAR block right after SET.</summary>
+    internal static IReadOnlyList<(GateMaskTarget Target, uint SetBase, uint ClearBase, uint ByteCount)> GateBlocks { get; } =
     [
-        (AURA_REG_GATE_DIRECT_SET_BASE, AURA_REG_GATE_DIRECT_CLEAR_END),
-        (AURA_REG_GATE_APG_SET_BASE, AURA_REG_GATE_APG_CLEAR_END),
-        (AURA_REG_GATE_PWM32_SET_BASE, AURA_REG_GATE_PWM32_CLEAR_END),
-        (AURA_REG_GATE_SID16_SET_BASE, AURA_REG_GATE_SID16_CLEAR_END),
-        (AURA_REG_GATE_ORGAN16_SET_BASE, AURA_REG_GATE_ORGAN16_CLEAR_END),
-        (AURA_REG_GATE_PCM5_SET_BASE, AURA_REG_GATE_PCM5_CLEAR_END),
+        (GateMaskTarget.Direct, AURA_REG_GATE_DIRECT_SET_BASE, AURA_REG_GATE_DIRECT_CLEAR_BASE, AURA_REG_GATE_DIRECT_BYTE_COUNT),
+        (GateMaskTarget.Apg, AURA_REG_GATE_APG_SET_BASE, AURA_REG_GATE_APG_CLEAR_BASE, AURA_REG_GATE_APG_BYTE_COUNT),
+        (GateMaskTarget.Pwm32, AURA_REG_GATE_PWM32_SET_BASE, AURA_REG_GATE_PWM32_CLEAR_BASE, AURA_REG_GATE_PWM32_BYTE_COUNT),
+        (GateMaskTarget.Sid16, AURA_REG_GATE_SID16_SET_BASE, AURA_REG_GATE_SID16_CLEAR_BASE, AURA_REG_GATE_SID16_BYTE_COUNT),
+        (GateMaskTarget.Organ16, AURA_REG_GATE_ORGAN16_SET_BASE, AURA_REG_GATE_ORGAN16_CLEAR_BASE, AURA_REG_GATE_ORGAN16_BYTE_COUNT),
+        (GateMaskTarget.Pcm5, AURA_REG_GATE_PCM5_SET_BASE, AURA_REG_GATE_PCM5_CLEAR_BASE, AURA_REG_GATE_PCM5_BYTE_COUNT),
     ];
 
+    /// <summary>0xFF to every gate CLEAR byte of every engine: no voice stays gated.</summary>
+    public static IReadOnlyList<RegisterWrite> AllGatesOff { get; } = GateBlocks
+        .SelectMany(block => Enumerable.Range(0, (int)block.ByteCount).Select(index => new RegisterWrite((ushort)(block.ClearBase + index), 0xFF)))
+        .ToArray();
+
     public static bool IsGateRegister(ushort address) =>
-        GateRanges.Any(range => address >= range.First && address <= range.Last);
+        GateBlocks.Any(block => address >= block.SetBase && address < block.ClearBase + block.ByteCount);
 
     /// <summary>
     /// Splits a batch into `W` lines of at most 64 writes, in order. With gate control the gate

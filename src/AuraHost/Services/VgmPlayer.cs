@@ -16,19 +16,6 @@ internal sealed class VgmPlayer
     private const long LoopPollSamples = 4410;
     private const double ProgressIntervalSeconds = 0.05;
 
-    /// <summary>0xFF to every gate CLEAR byte of every engine: no voice stays gated.</summary>
-    private static readonly RegisterWrite[] GateOffWrites = new (uint First, uint Last)[]
-        {
-            (AURA_REG_GATE_DIRECT_CLEAR_BASE, AURA_REG_GATE_DIRECT_CLEAR_END),
-            (AURA_REG_GATE_APG_CLEAR_BASE, AURA_REG_GATE_APG_CLEAR_END),
-            (AURA_REG_GATE_PWM32_CLEAR_BASE, AURA_REG_GATE_PWM32_CLEAR_END),
-            (AURA_REG_GATE_SID16_CLEAR_BASE, AURA_REG_GATE_SID16_CLEAR_END),
-            (AURA_REG_GATE_ORGAN16_CLEAR_BASE, AURA_REG_GATE_ORGAN16_CLEAR_END),
-            (AURA_REG_GATE_PCM5_CLEAR_BASE, AURA_REG_GATE_PCM5_CLEAR_END),
-        }
-        .SelectMany(range => Enumerable.Range((int)range.First, (int)(range.Last - range.First + 1)))
-        .Select(address => new RegisterWrite((ushort)address, 0xFF))
-        .ToArray();
 
     private readonly AuraRunClient _client;
 
@@ -127,7 +114,7 @@ internal sealed class VgmPlayer
             }
             catch (OperationCanceledException)
             {
-                await player._client.SendBatchFastAsync(GateOffWrites, CancellationToken.None).ConfigureAwait(false);
+                await player._client.SendBatchFastAsync(AuraRegisters.AllGatesOff, CancellationToken.None).ConfigureAwait(false);
                 throw;
             }
         }
@@ -305,7 +292,7 @@ internal sealed class VgmPlayer
             if (player.Paused)
             {
                 _clock.Stop();
-                await player._client.SendBatchFastAsync(GateOffWrites, ct).ConfigureAwait(false);
+                await player._client.SendBatchFastAsync(AuraRegisters.AllGatesOff, ct).ConfigureAwait(false);
                 while (player.Paused) await Task.Delay(20, ct).ConfigureAwait(false);
                 _clock.Start();
             }
