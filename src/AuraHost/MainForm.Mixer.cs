@@ -232,7 +232,8 @@ public sealed partial class MainForm
 
     /// <summary>
     /// Sends what the user changed since the last tick: held volumes and pans, mute and solo (as
-    /// level writes), and EX values, each on the slot the row plays on now.
+    /// level writes, and the file's AY mixer and levels again through the playback filter), and EX
+    /// values, each on the slot the row plays on now.
     /// </summary>
     private async Task SendPendingMixerChangesAsync()
     {
@@ -275,6 +276,7 @@ public sealed partial class MainForm
         }
 
         _exSendPending = false;
+        if (muteChanged) writes.AddRange(TransformPlaybackWrites(Enumerable.Range(7, 4).Where(register => _sourceAyRegisters[register] >= 0).Select(register => new RegisterWrite((ushort)(AURA_REG_AY_BASE + register), (byte)_sourceAyRegisters[register])).ToArray(), playBuffer: false));
         if (muteChanged) AppendLog("INFO Mixer: mute/solo applied.");
         if (writes.Count > 0) await _client.SendBatchFastAsync(writes, CancellationToken.None);
     }

@@ -127,7 +127,7 @@ public sealed partial class MainForm
         {
             if (TryDecodeAyRegisterAddress(write.Address, out int ayRegister))
             {
-                if (playBuffer) _liveAyRegisters[ayRegister] = write.Value;
+                if (playBuffer) _sourceAyRegisters[ayRegister] = write.Value;
                 output.Add(ayRegister switch
                 {
                     7 => write with { Value = ApplySunsoft5bMixerMask(write.Value, anySolo) },

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using static AuraHost.Services.AuraFirmwareConstants;
 
 namespace AuraHost.Tests;
 
@@ -90,7 +91,7 @@ public abstract class ConnectedFormTests : IDisposable
     protected string Status => FormAccess.Field<Label>(_form, "_vgmStatusLabel").Text;
 }
 
-/// <summary>Play, seek, phrase, reverse and sub-songs through the main window, on the board stand-in (J4-J6, J8).</summary>
+/// <summary>Play, seek, phrase, reverse, sub-songs and mute through the main window, on the board stand-in (J4-J6, J8, J9).</summary>
 public sealed class TransportTests : ConnectedFormTests
 {
     [Fact]
@@ -145,6 +146,25 @@ public sealed class TransportTests : ConnectedFormTests
 
         Assert.Equal(Enumerable.Range(0, 10).Reverse(), ToneALowBytes());
         Assert.Equal("Reverse playback complete", Status);
+    }
+
+    [Fact]
+    public void MutingAnAyRowSilencesItsHeldNoteAtOnce()
+    {
+        LoadFrames(150);
+        var muteA = FormAccess.Field<CheckBox[]>(_form, "_channelMuteCheckBoxes")[5];
+        byte LevelA() => File.ReadAllBytes(_board.StatePath("registers.bin"))[AURA_REG_AY_BASE + 8];
+        var play = FormAccess.Call<Task>(_form, "PlayFromSliderAsync");
+        Assert.True(Pump(Task.Run(() => SpinWait.SpinUntil(() => File.Exists(_board.StatePath("registers.bin")) && LevelA() == 0x0F, 10000))));
+
+        muteA.Checked = true;
+        Pump(FormAccess.Call<Task>(_form, "SendPendingMixerChangesAsync"));
+        Assert.Equal(0, LevelA());
+        muteA.Checked = false;
+        Pump(FormAccess.Call<Task>(_form, "SendPendingMixerChangesAsync"));
+        Assert.Equal(0x0F, LevelA());
+        Pump(FormAccess.Call<Task>(_form, "StopPlaybackAndWaitAsync"));
+        Pump(play);
     }
 
     [Fact]
