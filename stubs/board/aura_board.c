@@ -3,7 +3,8 @@
  *
  * It makes a pseudo-terminal, links its slave side at the --link path (e.g. /tmp/ttyAURA) and
  * speaks the board protocol on the master side, the one the program's client speaks
- * (src/AuraHost/Services/AuraRunClient.cs): one reply line per received line. It keeps the 8766-byte register file (AURA_REG_COUNT),
+ * (src/AuraHost/Services/AuraRunClient.cs): one reply line per received line. It keeps the
+ * 8766-byte register file (AURA_REG_COUNT),
  * per-engine gate bitmaps fed by the gate SET/CLEAR registers, the 964096-byte PCM drum flash
  * (AURA_PCM_DRUM_PACK_BYTES, erased = 0xFF) and a capture of the host PCM it receives, and logs
  * every line it gets ("<") and every reply (">") with a monotonic ms timestamp.
