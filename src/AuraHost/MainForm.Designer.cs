@@ -108,7 +108,15 @@ public sealed partial class MainForm
         var midiPage = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true };
         var drumAssignments = BuildMidiPcmDrumToneAssignmentPanel();
         drumAssignments.Dock = DockStyle.None;
-        midiPage.Controls.AddRange([_midiPcmDrumsCheckBox, drumAssignments, _midiPcmDrumStatusLabel, BuildMidiInputPanel(), BuildOverloadLimiterPanel()]);
+        _midiSourceFilterEnabledCheckBox = new CheckBox { Text = "Filter files:", AutoSize = true };
+        _midiFilterVelocityCheckBox = new CheckBox { Text = "Velocity", AutoSize = true, Checked = true };
+        _midiFilterVolumeCheckBox = new CheckBox { Text = "Volume", AutoSize = true, Checked = true };
+        _midiFilterExpressionCheckBox = new CheckBox { Text = "Expression", AutoSize = true, Checked = true };
+        _midiFilterToneCheckBox = new CheckBox { Text = "Tone", AutoSize = true, Checked = true };
+        _midiFilterDrumChannelCheckBox = new CheckBox { Text = "Drum channel", AutoSize = true, Checked = true };
+        var fileFilters = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
+        fileFilters.Controls.AddRange([_midiSourceFilterEnabledCheckBox, _midiFilterVelocityCheckBox, _midiFilterVolumeCheckBox, _midiFilterExpressionCheckBox, _midiFilterToneCheckBox, _midiFilterDrumChannelCheckBox]);
+        midiPage.Controls.AddRange([_midiPcmDrumsCheckBox, drumAssignments, _midiPcmDrumStatusLabel, fileFilters, BuildMidiInputPanel(), BuildOverloadLimiterPanel()]);
         _midiTab.Controls.Add(midiPage);
         _tonesTab.Controls.Add(BuildToneControllerPanel());
         _pcmFlashTab.Controls.Add(BuildPcmDrumFlashPanel());

@@ -178,7 +178,17 @@ public sealed partial class MainForm
     private MidiPcmWaveSlotSource? CurrentMidiPcmWaveSlotSource() =>
         Enumerable.Range(0, (int)Services.AuraFirmwareConstants.AURA_PCM_DRUM_SLOT_COUNT).Any(slot => _pcmDrumFlashPack.GetSlot(slot).WaveEnabled) ? new(_midiChannelPcmWaveSlots.ToArray()) : null;
 
-    private MidiFilterSettings CurrentMidiFilterSettings() => new MidiFilterSettings().CloneNormalized();
+    /// <summary>The file filter's boxes, read at each load.</summary>
+    private MidiFilterSettings CurrentMidiFilterSettings() =>
+        new MidiFilterSettings
+        {
+            SourceFilterEnabled = _midiSourceFilterEnabledCheckBox!.Checked,
+            VelocityEnabled = _midiFilterVelocityCheckBox!.Checked,
+            VolumeEnabled = _midiFilterVolumeCheckBox!.Checked,
+            ExpressionEnabled = _midiFilterExpressionCheckBox!.Checked,
+            ToneEnabled = _midiFilterToneCheckBox!.Checked,
+            DrumChannelEnabled = _midiFilterDrumChannelCheckBox!.Checked,
+        }.CloneNormalized();
 
     private MidiEngineSelection BuildMidiEngineSelection() => new(_midiEngineSelections, _overloadLimiterSuppressedRows);
 

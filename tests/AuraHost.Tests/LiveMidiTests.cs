@@ -1,6 +1,6 @@
 namespace AuraHost.Tests;
 
-/// <summary>Live MIDI input and the overload limiter through the main window, on the board and MIDI stand-ins (J15, J16).</summary>
+/// <summary>Live MIDI input, the MIDI file filter and the overload limiter through the main window, on the board and MIDI stand-ins (J14-J16).</summary>
 public sealed class LiveMidiTests : ConnectedFormTests
 {
     private readonly string _fifo;
@@ -25,6 +25,14 @@ public sealed class LiveMidiTests : ConnectedFormTests
     }
 
     private IReadOnlyList<string> Lines => _board.ReceivedLines();
+
+    private VgmFile LoadMidi(params byte[] track)
+    {
+        var path = Path.Combine(_board.Dir, "song.mid");
+        File.WriteAllBytes(path, [.. "MThd"u8.ToArray(), 0, 0, 0, 6, 0, 0, 0, 1, 1, 0xE0, .. "MTrk"u8.ToArray(), 0, 0, 0, (byte)track.Length, .. track]);
+        Assert.True(Pump(FormAccess.Call<Task<bool>>(_form, "LoadVgmPathAsync", path, "Loaded", null)));
+        return FormAccess.Field<VgmFile>(_form, "_loadedVgm");
+    }
 
     [Fact]
     public void ANoteFromTheDeviceSoundsOnItsRowsEngine()
@@ -69,15 +77,24 @@ public sealed class LiveMidiTests : ConnectedFormTests
     }
 
     [Fact]
+    public void AFileLoadedWithVelocityFilteredOffPlaysEveryNoteAtOneVelocity()
+    {
+        FormAccess.Field<CheckBox>(_form, "_midiSourceFilterEnabledCheckBox").Checked = true;
+        FormAccess.Field<CheckBox>(_form, "_midiFilterVelocityCheckBox").Checked = false;
+
+        var file = LoadMidi(0, 0x90, 60, 20, 0x60, 0x80, 60, 0, 0, 0x90, 62, 120, 0x60, 0x80, 62, 0, 0, 0xFF, 0x2F, 0);
+
+        var velocity = AuraRegisters.ApgStateAddress(0, 1);
+        Assert.Equal([200, 200], file.Events.SelectMany(item => item.Writes).Where(write => write.Address == velocity).Select(write => (int)write.Value));
+    }
+
+    [Fact]
     public void TheLimiterGatesOffTheVoicesOverTheLimitWhenTheLoadPassesTheThreshold()
     {
         FormAccess.Field<NumericUpDown>(_form, "_overloadThresholdNumeric").Value = 50;
         FormAccess.Field<NumericUpDown>(_form, "_overloadPolyphonyNumeric").Value = 2;
         var chord = Enumerable.Range(0, 4).SelectMany(channel => new byte[] { 0, (byte)(0x90 | channel), (byte)(60 + channel), 100 });
-        byte[] track = [.. chord, 0x8F, 0x00, 0x80, 60, 0, 0, 0xFF, 0x2F, 0];
-        var path = Path.Combine(_board.Dir, "chord.mid");
-        File.WriteAllBytes(path, [.. "MThd"u8.ToArray(), 0, 0, 0, 6, 0, 0, 0, 1, 1, 0xE0, .. "MTrk"u8.ToArray(), 0, 0, 0, (byte)track.Length, .. track]);
-        Assert.True(Pump(FormAccess.Call<Task<bool>>(_form, "LoadVgmPathAsync", path, "Loaded", null)));
+        LoadMidi([.. chord, 0x8F, 0x00, 0x80, 60, 0, 0, 0xFF, 0x2F, 0]);
         var play = FormAccess.Call<Task>(_form, "PlayFromSliderAsync");
         Pump(Task.Delay(200));
         var breakdown = new AuraDeviceLoadBreakdown(4, 4, 0, 0, 0, 0, 0, 4, 0, 0, 0, 0, 0, 0, 0);
