@@ -85,9 +85,10 @@ public sealed partial class MainForm
         _volumeOnLoadOnlyCheckBox = new CheckBox { Text = "Volumes at load only", AutoSize = true };
         _volumeOnLoadOnlyCheckBox.CheckedChanged += (_, _) => _volumeOnLoadOnly = _volumeOnLoadOnlyCheckBox.Checked;
         _keepUserMidiEngineSelectionCheckBox = new CheckBox { Text = "Keep engines at load", AutoSize = true };
+        _keepUserMidiToneSelectionCheckBox = new CheckBox { Text = "Keep tones at load", AutoSize = true };
         _midiEngineStatusLabel = new Label { AutoSize = true, Margin = new Padding(8, 4, 3, 3) };
         var options = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Top };
-        options.Controls.AddRange([_volumeOnLoadOnlyCheckBox, _keepUserMidiEngineSelectionCheckBox, _midiEngineStatusLabel]);
+        options.Controls.AddRange([_volumeOnLoadOnlyCheckBox, _keepUserMidiEngineSelectionCheckBox, _keepUserMidiToneSelectionCheckBox, _midiEngineStatusLabel]);
 
         var mixer = new Panel { Dock = DockStyle.Fill, AutoScroll = true };
         mixer.Controls.AddRange([lanes, rows, options]);
