@@ -44,6 +44,11 @@ public sealed partial class MainForm : Form
                 Anchor = AnchorStyles.Left,
                 Margin = new Padding(0, 4, 8, 4)
             };
+            checkBox.CheckedChanged += (_, _) =>
+            {
+                _settings.MidiPcmDrumToneEnabled = CurrentMidiPcmDrumToneAssignments();
+                SaveSettingsFile();
+            };
             _midiPcmDrumToneCheckBoxes[i] = checkBox;
             panel.Controls.Add(checkBox);
         }
