@@ -107,6 +107,24 @@ public sealed class VgmPlayerTests : IDisposable
     }
 
     [Fact]
+    public async Task APhraseInsideWaitsKeepsTheFilesTimesOnEveryPass()
+    {
+        await _board.ConnectAndRunAsync();
+        var file = MakeFile(VgmEvent.RegisterBatch([Ay(0, 1)]), VgmEvent.Wait(4410), VgmEvent.RegisterBatch([Ay(1, 2)]), VgmEvent.Wait(4410), VgmEvent.RegisterBatch([Ay(2, 3)]));
+        var applied = new List<double>();
+        var progress = new List<VgmPlaybackProgress>();
+        _player.RegisterBatchApplied += batch => applied.Add(batch.Position.TotalMilliseconds);
+        _player.ProgressChanged += progress.Add;
+
+        // From 50 ms (in the first wait) to 180 ms (in the second), as Set Start and Set End keep them.
+        await PlayAsync(file, startEvent: 1, startSample: 2205, endEvent: 3, endSample: 7938);
+        Assert.Equal(new VgmPlaybackProgress(3, TimeSpan.FromMilliseconds(180)), progress.Last());
+
+        await PlayAsync(file, startEvent: 1, startSample: 2205, endEvent: 3, endSample: 7938, loop: true, continueRequested: () => applied.Count >= 3);
+        Assert.Equal([100, 100, 100, 200], applied);
+    }
+
+    [Fact]
     public async Task ReverseReachesTheBoardInReverseOrder()
     {
         await _board.ConnectAndRunAsync();

@@ -123,7 +123,7 @@ internal sealed class VgmPlayer
         {
             var events = file.Events;
             var first = Math.Clamp(startEvent, 0, events.Count);
-            var last = endEvent <= 0 || endEvent > events.Count ? events.Count : Math.Max(endEvent, first);
+            var last = endEvent <= 0 || endEvent >= events.Count ? events.Count : Math.Max(endEvent + 1, first);
             _offset = Math.Max(0, startSample);
             _stop = endSample > 0 ? endSample : long.MaxValue;
             _fadeFrom = fromVolume;
@@ -136,8 +136,10 @@ internal sealed class VgmPlayer
             await PumpPcmAsync().ConfigureAwait(false);
             _clock.Start();
 
+            // A start inside the first wait plays only what is left of it, on every pass.
+            var startInWait = _offset - WaitSum(0, first);
             var i = first;
-            long doneInWait = 0;
+            var doneInWait = startInWait;
             while (true)
             {
                 var passStart = _elapsed;
@@ -176,7 +178,7 @@ internal sealed class VgmPlayer
                 await SendAsync(player.LoopBoundaryWritesProvider(file)).ConfigureAwait(false);
                 await SendAsync(seekWrites).ConfigureAwait(false);
                 i = first;
-                doneInWait = 0;
+                doneInWait = startInWait;
                 _offset = Math.Max(0, startSample) - _elapsed;
             }
 
