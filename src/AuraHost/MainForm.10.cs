@@ -265,6 +265,7 @@ public sealed partial class MainForm : Form
             var shouldLoadNextTrack = false;
             if (ReferenceEquals(_playbackCancellation, cts))
             {
+                ResetPlaybackOverloadLimiterState();
                 _pauseButton.Enabled = false;
                 _stopButton.Enabled = false;
                 _playButton.Enabled = _client.IsOpen && _loadedVgm is not null;

@@ -90,5 +90,13 @@ public sealed class LiveMidiTests : ConnectedFormTests
         Assert.Contains(Lines, line => line.StartsWith("A 0190", StringComparison.Ordinal));
         Pump(FormAccess.Call<Task>(_form, "StopPlaybackAndWaitAsync"));
         Pump(play);
+
+        // Stopped while limiting, the next Play sounds every voice of the chord again.
+        play = FormAccess.Call<Task>(_form, "PlayFromSliderAsync");
+        Pump(Task.Delay(300));
+        var load = Pump(FormAccess.Field<AuraRunClient>(_form, "_client").QueryLoadAsync(CancellationToken.None));
+        Assert.Equal((4, 0), (load!.Breakdown.TotalActive, FormAccess.Field<int>(_form, "_playbackOverloadDroppedVoices")));
+        Pump(FormAccess.Call<Task>(_form, "StopPlaybackAndWaitAsync"));
+        Pump(play);
     }
 }
