@@ -261,7 +261,7 @@ public sealed partial class MainForm
         var writes = new List<RegisterWrite>();
         if (patch.Engine == MidiMelodicEngineKind.Apg32 && patch.Waveform == AURA_REG_WAVEFORM_APG_CUSTOM32) writes.AddRange(BuildApgCustomCycleWrites(channel, patch.Samples));
         writes.AddRange(BuildToneVoiceWrites(patch.Engine, channel, patch.Note, 220, patch.Volume, 128, tone, patch.Duty, patch.Detune, true));
-        var changed = writes.Where(write => !_toneWaveRamShadow.TryGetValue(write.Address, out var value) || value != write.Value || AuraRegisters.IsGateRegister(write.Address)).ToArray();
+        var changed = writes.Where(write => !TryDecodeChannelWave32DataAddress(write.Address, out _, out _) || !_toneWaveRamShadow.TryGetValue(write.Address, out var value) || value != write.Value).ToArray();
         foreach (var write in writes) _toneWaveRamShadow[write.Address] = write.Value;
         await _client.SendBatchFastAsync(changed, CancellationToken.None);
         await Task.Delay(420);

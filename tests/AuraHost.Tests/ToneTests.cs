@@ -5,6 +5,8 @@ namespace AuraHost.Tests;
 /// <summary>Tone choice and the tone cycle editor through the main window, on the board stand-in (J11, J12).</summary>
 public sealed class ToneTests : ConnectedFormTests
 {
+    private static readonly byte[] Ramp = Enumerable.Range(0, 32).Select(index => (byte)(index * 8)).ToArray();
+
     [Fact]
     public void AToneChosenForARowGoesToItsChannelAndToTheEngine()
     {
@@ -29,5 +31,16 @@ public sealed class ToneTests : ConnectedFormTests
 
         var option = Assert.Single(ToneComboOption.OptionsFor(MidiMelodicEngineKind.Wave32), option => option.UserPatch?.Name == name);
         Assert.Equal(patch.Samples, option.UserPatch!.Samples);
+    }
+
+    [Fact]
+    public void EveryPreviewOfACycleSoundsItsNote()
+    {
+        var patch = new AuraTonePatch { Engine = MidiMelodicEngineKind.Wave32, Samples = Ramp };
+
+        Pump(FormAccess.Call<Task>(_form, "PreviewToneCycleAsync", patch));
+        Pump(FormAccess.Call<Task>(_form, "PreviewToneCycleAsync", patch));
+
+        Assert.Equal(2, _board.ReceivedLines().SelectMany(line => line.Split(' ')).Count(write => write == $"{AURA_REG_CH_STATE_BASE + AURA_REG_CH_STATE_VELOCITY_OFFSET:X4}DC"));
     }
 }
