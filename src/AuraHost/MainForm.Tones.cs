@@ -25,6 +25,7 @@ public sealed partial class MainForm
         switch (engine)
         {
             case MidiMelodicEngineKind.Apg32:
+                if (patch?.Waveform == AURA_REG_WAVEFORM_APG_CUSTOM32) writes.AddRange(BuildApgCustomCycleWrites(channel, patch.Samples));
                 writes.AddRange(AuraRegisters.BuildApgChannelState(channel, note, velocity, gate, (byte)tone.Value, paramB, volume, pan, paramA));
                 break;
             case MidiMelodicEngineKind.Wave32:
@@ -258,9 +259,7 @@ public sealed partial class MainForm
         if (!_client.IsOpen) throw new InvalidOperationException("Connect to the AURA board to preview the cycle.");
         var tone = new ToneComboOption(patch.Name, "User", patch.Waveform, paramADefault: patch.Duty, paramBDefault: patch.Detune, userPatch: patch);
         var channel = (byte)Math.Clamp(patch.Channel, 0, ToneControlChannelLimit(patch.Engine) - 1);
-        var writes = new List<RegisterWrite>();
-        if (patch.Engine == MidiMelodicEngineKind.Apg32 && patch.Waveform == AURA_REG_WAVEFORM_APG_CUSTOM32) writes.AddRange(BuildApgCustomCycleWrites(channel, patch.Samples));
-        writes.AddRange(BuildToneVoiceWrites(patch.Engine, channel, patch.Note, 220, patch.Volume, 128, tone, patch.Duty, patch.Detune, true));
+        var writes = BuildToneVoiceWrites(patch.Engine, channel, patch.Note, 220, patch.Volume, 128, tone, patch.Duty, patch.Detune, true);
         var changed = writes.Where(write => !TryDecodeChannelWave32DataAddress(write.Address, out _, out _) || !_toneWaveRamShadow.TryGetValue(write.Address, out var value) || value != write.Value).ToArray();
         foreach (var write in writes) _toneWaveRamShadow[write.Address] = write.Value;
         await _client.SendBatchFastAsync(changed, CancellationToken.None);

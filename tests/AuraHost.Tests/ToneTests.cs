@@ -43,4 +43,14 @@ public sealed class ToneTests : ConnectedFormTests
 
         Assert.Equal(2, _board.ReceivedLines().SelectMany(line => line.Split(' ')).Count(write => write == $"{AURA_REG_CH_STATE_BASE + AURA_REG_CH_STATE_VELOCITY_OFFSET:X4}DC"));
     }
+
+    [Fact]
+    public void AnApgUserToneChosenForARowSendsItsCycleToTheUserWaveBank()
+    {
+        var patch = new AuraTonePatch { Name = "Apg Sq", Engine = MidiMelodicEngineKind.Apg32, Waveform = (byte)AURA_REG_WAVEFORM_APG_CUSTOM32, Samples = Ramp };
+
+        Pump(FormAccess.Call<Task>(_form, "ApplyToneToRowAsync", 1, MidiMelodicEngineKind.Apg32, new ToneComboOption(patch.Name, "User", patch.Waveform, userPatch: patch), (byte)128, (byte)128));
+
+        Assert.Contains(_board.ReceivedLines(), line => line.Contains($"{AURA_REG_WAVE32_USER_BANK:X4}01 {AURA_REG_WAVE32_USER_INDEX:X4}01 {AURA_REG_WAVE32_USER_DATA_LO:X4}08 {AURA_REG_WAVE32_USER_DATA_HI:X4}08 {AURA_REG_WAVE32_COMMAND:X4}03"));
+    }
 }
