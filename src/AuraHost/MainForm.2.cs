@@ -87,7 +87,8 @@ public sealed partial class MainForm : Form
     private readonly byte[][] _channelExValues = Enumerable.Range(0, 32).Select(_ => BuildDefaultExValues()).ToArray();
     private readonly byte[] _channelWave32Presets = new byte[32];
     private readonly bool[] _channelWave32ToneUserLocked = new bool[32];
-    private readonly byte?[] _routedWave32AppliedPresets = new byte?[16];
+    /// <summary>What routing loaded into each direct channel's wave memory: a preset number or a user tone; null when not known.</summary>
+    private readonly object?[] _routedWave32AppliedPresets = new object?[16];
     private readonly LiveChannelState[] _liveChannelStates = Enumerable.Range(0, 32).Select(_ => new LiveChannelState()).ToArray();
     private readonly byte[] _liveAyRegisters = new byte[16];
     /// <summary>

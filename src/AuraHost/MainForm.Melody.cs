@@ -410,7 +410,17 @@ public sealed partial class MainForm
                     AuraRegisters.BuildChannelVolume(slot.Channel, routedVolume),
                     AuraRegisters.BuildChannelEx(slot.Channel, 16, routedPan),
                 };
-                writes.AddRange(BuildRoutedWave32PresetWrites(slot.Channel, _channelWave32Presets[row]));
+                // A user tone brings its own cycle, loaded once like a preset's.
+                if (_selectedUserTones.TryGetValue((row, MidiMelodicEngineKind.Wave32), out var userTone))
+                {
+                    if (_routedWave32AppliedPresets[slot.Channel] != userTone) writes.AddRange(BuildWave32CycleWrites(slot.Channel, userTone.Samples));
+                    _routedWave32AppliedPresets[slot.Channel] = userTone;
+                }
+                else
+                {
+                    writes.AddRange(BuildRoutedWave32PresetWrites(slot.Channel, _channelWave32Presets[row]));
+                }
+
                 writes.AddRange(AuraRegisters.BuildDirectChannelPwm(slot.Channel, false, 128));
                 writes.AddRange(AuraRegisters.BuildDirectChannelState(
                     slot.Channel,

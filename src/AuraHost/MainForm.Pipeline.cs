@@ -265,7 +265,7 @@ public sealed partial class MainForm
     /// <summary>Loads a Wave32 preset cycle into a direct channel's wave memory, once per preset.</summary>
     private IEnumerable<RegisterWrite> BuildRoutedWave32PresetWrites(byte channel, byte preset)
     {
-        if (_routedWave32AppliedPresets[channel] == preset) return [];
+        if (Equals(_routedWave32AppliedPresets[channel], preset)) return [];
         _routedWave32AppliedPresets[channel] = preset;
         return BuildWave32CycleWrites(channel, Wave32PresetCatalog.BuildSamples(preset, 255)).ToArray();
     }

@@ -53,4 +53,17 @@ public sealed class ToneTests : ConnectedFormTests
 
         Assert.Contains(_board.ReceivedLines(), line => line.Contains($"{AURA_REG_WAVE32_USER_BANK:X4}01 {AURA_REG_WAVE32_USER_INDEX:X4}01 {AURA_REG_WAVE32_USER_DATA_LO:X4}08 {AURA_REG_WAVE32_USER_DATA_HI:X4}08 {AURA_REG_WAVE32_COMMAND:X4}03"));
     }
+
+    [Fact]
+    public void ARowRoutedToWave32PlaysItsUserTonesCycle()
+    {
+        var patch = new AuraTonePatch { Name = "Ramp Up", Engine = MidiMelodicEngineKind.Wave32, Samples = Ramp };
+        FormAccess.Field<MidiMelodicEngineKind[]>(_form, "_midiEngineSelections")[0] = MidiMelodicEngineKind.Wave32;
+        Pump(FormAccess.Call<Task>(_form, "ApplyToneToRowAsync", 0, MidiMelodicEngineKind.Wave32, new ToneComboOption(patch.Name, "User", patch.Waveform, userPatch: patch), (byte)3, (byte)128));
+        RegisterWrite[] apgNote = [new(AuraRegisters.ApgStateAddress(0, 0), 60), new(AuraRegisters.ApgStateAddress(0, 1), 100), new((ushort)AURA_REG_GATE_APG_SET_BASE, 1)];
+
+        var writes = FormAccess.Call<IReadOnlyList<RegisterWrite>>(_form, "TransformPlaybackWrites", apgNote, true);
+
+        Assert.Equal(Ramp, writes.Where(write => write.Address >= AURA_REG_CH_WAVE32_DATA_LO_BASE && write.Address < AURA_REG_CH_WAVE32_DATA_LO_BASE + 32).Select(write => write.Value));
+    }
 }
