@@ -168,6 +168,6 @@ namespace AuraHost
             engine == MidiMelodicEngineKind.Apg32 ? 32 : 256;
 
         public static int SampleCountFor(MidiMelodicEngineKind engine, byte waveform) =>
-            engine == MidiMelodicEngineKind.Apg32 && waveform == 82 ? 32 : SampleCountFor(engine);
+            engine == MidiMelodicEngineKind.Apg32 && waveform == 82 ? 32 : 256;
     }
 }

@@ -45,6 +45,16 @@ public sealed class ToneTests : ConnectedFormTests
     }
 
     [Fact]
+    public void APulseToneKeepsItsTableAndItsInvertedHalfCycleStaysHalf()
+    {
+        Assert.Equal(256, new AuraTonePatch { Engine = MidiMelodicEngineKind.Apg32, Waveform = 0, Samples = new byte[256] }.Normalize().Samples.Length);
+
+        var preview = ToneWaveformPreview.Build(new AuraTonePatch { Engine = MidiMelodicEngineKind.Pwm32, Duty = 0, Inverted = true });
+
+        Assert.Equal(127, preview.Count(value => value == 255));
+    }
+
+    [Fact]
     public void AnApgUserToneChosenForARowSendsItsCycleToTheUserWaveBank()
     {
         var patch = new AuraTonePatch { Name = "Apg Sq", Engine = MidiMelodicEngineKind.Apg32, Waveform = (byte)AURA_REG_WAVEFORM_APG_CUSTOM32, Samples = Ramp };

@@ -496,7 +496,8 @@ internal static class AuraFirmwareConstants
     public const uint AURA_REG_PCM_FLASH_COMMAND_WAVE_RELEASE_OWNER = 5;
     public const uint AURA_REG_PCM_FLASH_COMMAND_WAVE_STOP_OWNER = 6;
     /// <summary>
-    /// 8478 + 32 APG voices * 6 - 1 = 8573, which matches the literal END.
+    /// 8478 + 16 APG voices (16..31; voices 0..15 keep their envelope in CH_EX) * 6 - 1 = 8573,
+    /// which matches the literal END.
     /// </summary>
     public const uint AURA_REG_APG_ENV_EXT_BASE = 8478;
     public const uint AURA_REG_APG_ENV_EXT_STRIDE = 6;

@@ -39,9 +39,9 @@ internal static class ToneWaveformPreview
         patch = patch.Copy().Normalize();
         if (patch.Inverted && patch.Engine != MidiMelodicEngineKind.Wave32)
         {
-            // Inversion mirrors the duty around 255. The lower bound of 1 keeps an inverted duty
-            // of 255 from becoming 0, which EffectiveDuty would read as 128.
-            patch.Duty = (byte)Math.Clamp(255 - patch.Duty, 1, 255);
+            // Inversion mirrors the effective duty around 255. The lower bound of 1 keeps an inverted
+            // duty of 255 from becoming 0, which EffectiveDuty would read as 128.
+            patch.Duty = (byte)Math.Clamp(255 - EffectiveDuty(patch.Duty), 1, 255);
         }
 
         switch (patch.Engine)
