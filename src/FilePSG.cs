@@ -275,6 +275,7 @@ class FilePSG
                     }
                     for (byte j = 0; j < 16; j++) //New filling on new non-zero frame
                     {
+                        if ((j == 13) && (odata[i * 16 + j] == 255)) continue; //Reg13 255 is no change
                         if (odata[i * 16 + j] != last_values[j])
                         {
                             bw.BaseStream.WriteByte(j);

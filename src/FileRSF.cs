@@ -294,6 +294,9 @@ class FileRSF
 			// compare frames
 			for (int j = 1; j < minfo.frameCount; j++)
 			{
+				// A shape written last frame has done its retrigger, so this frame's register 13
+				// is compared with "no update" and any shape in it is written again.
+				regz[13] = 0xff;
 				bool match = true;
 				for (byte i = 0; i < 14; i++)
 				{

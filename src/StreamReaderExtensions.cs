@@ -132,7 +132,10 @@ public static class StreamReaderExtensions
         stream.Position = offset;
         for (int i = 0; i < maxLength; i++)
         {
-            char ch = (char)stream.ReadByte();
+            int value = stream.ReadByte();
+            if (value < 0)
+                break;
+            char ch = (char)value;
 
             if (ch == '\0' && nullTerminator)
                 break;
@@ -173,7 +176,7 @@ public static class StreamReaderExtensions
         string str = encoding.GetString(bytes);
 
         if (nullTerminator)
-            str = str.TrimEnd(new char[] { '\0' });
+            str = str.Split('\0')[0];
 
         return str;
     }

@@ -247,23 +247,23 @@ public static class StreamWriterExtensions
     {
         // while loop is a hack for weird fixed length strings i have found while loading some music...
         byte[] temp = new byte[1];
-        StringBuilder stringBuilder = new StringBuilder();
-        while ((temp[0] = reader.ReadByte()) > 0 && reader.BaseStream.Position < reader.BaseStream.Length)
+        List<byte> bytes = new List<byte>();
+        while (reader.BaseStream.Position < reader.BaseStream.Length && (temp[0] = reader.ReadByte()) > 0)
         {
-            stringBuilder.Append(encoding.GetString(temp));
+            bytes.Add(temp[0]);
         }
-        return stringBuilder.ToString();
+        return encoding.GetString(bytes.ToArray());
     }
 
     public static string ReadNullTerminationString(MemoryStream reader, Encoding encoding)
     {
         // while loop is a hack for weird fixed length strings i have found while loading some music...
         byte[] temp = new byte[1];
-        StringBuilder stringBuilder = new StringBuilder();
-        while ((temp[0] = (byte)reader.ReadByte()) > 0 && reader.Position < reader.Length)
+        List<byte> bytes = new List<byte>();
+        while (reader.Position < reader.Length && (temp[0] = (byte)reader.ReadByte()) > 0)
         {
-            stringBuilder.Append(encoding.GetString(temp));
+            bytes.Add(temp[0]);
         }
-        return stringBuilder.ToString();
+        return encoding.GetString(bytes.ToArray());
     }
 }
