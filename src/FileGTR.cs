@@ -238,16 +238,16 @@ internal class FileGTR
 					if ((CurrentPosition==-1)||(position>63)||(buffer[A.Address_In_Pattern]==0xff)) {
 						if (++CurrentPosition>=PLEnd) break;
 						if (CurrentPosition==loopPos) minfo.loopFrame=index;
-						ind=(int)(patterns_ptr+buffer[PLstart+CurrentPosition]-address);
+						ind=(int)(patterns_ptr+buffer[PLstart+CurrentPosition]);
 						pattern=(byte)(buffer[PLstart+CurrentPosition]/6);
 						position=0;
 						A.position=0;
 						B.position=0;
 						C.position=0;
 
-						A.Address_In_Pattern=(ushort)(buffer[ind++]|(buffer[ind++]<<8));
-						B.Address_In_Pattern=(ushort)(buffer[ind++]|(buffer[ind++]<<8));
-						C.Address_In_Pattern=(ushort)(buffer[ind++]|(buffer[ind++]<<8));
+						A.Address_In_Pattern=(ushort)((buffer[ind++]|(buffer[ind++]<<8))-address);
+						B.Address_In_Pattern=(ushort)((buffer[ind++]|(buffer[ind++]<<8))-address);
+						C.Address_In_Pattern=(ushort)((buffer[ind++]|(buffer[ind++]<<8))-address);
 
 					}
 

@@ -133,7 +133,7 @@ internal class FilePSC
 				chan.Break_Sample_Loop=true;
 			} else if (val>0x7f)
 			{
-				if (val<0x9f)
+				if (val<0xa0)
 				{
 		       			// Sample decode
 					val-=0x80;

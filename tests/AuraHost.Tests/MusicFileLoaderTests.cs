@@ -106,6 +106,44 @@ public sealed class MusicFileLoaderTests : IDisposable
     }
 
     [Fact]
+    public void GtrPatternTableWordsAreMemoryAddressesLikeTheSampleAndOrnamentWords()
+    {
+        // Delay 3, "GTR", version 16, loaded at 0x8000, title; 15 sample words, 16 ornament words, 32 patterns of
+        // three channel words (pattern 0: A plays note 24, B and C pause), one position (pattern 0); then the data.
+        // Every table word is 0x8000 + the file offset of what it points at.
+        static byte[] Word(int offset) => [(byte)offset, (byte)(0x80 + (offset >> 8))];
+        byte[] gtr = [3, .. Encoding.ASCII.GetBytes("GTR"), 16, .. Word(0), .. Encoding.ASCII.GetBytes("aura gtr".PadRight(32)),
+            .. Enumerable.Repeat(Word(296), 15).SelectMany(word => word), .. Enumerable.Repeat(Word(302), 16).SelectMany(word => word),
+            .. Word(305), .. Word(307), .. Word(307), .. new byte[31 * 6], 1, 0, 0,
+            0, 4, 0x0F, 0x40, 0, 0, 0, 1, 0, 0x18, 0xFF, 0xD0];
+
+        var file = Load(Write("tune.gtr", gtr));
+
+        // Tone A = 958 (0x3BE), mixer: tone A only, amplitude A 15; three frames.
+        Assert.Equal(["156=BE 157=03 158=00 159=00 160=00 161=00 162=00 163=3E 164=0F 165=00 166=00 167=00 168=00", "W2646"], Describe(file.Events));
+    }
+
+    [Fact]
+    public void PscPatternByte9FSelectsSample31()
+    {
+        // "PSC V1.03" (absolute pointers), title, author; positions at 204, delay 3, ornament table at 140; 32 sample
+        // words (sample 31 differs from the rest), 32 ornament words; one position of one line, the 0xFF end; then
+        // samples 0 and 31, ornament 0, pattern 0 (A: volume 15, sample 31, note 24, next line), B/C (next line).
+        static byte[] Word(int offset) => [(byte)offset, (byte)(offset >> 8)];
+        byte[] psc = [.. Encoding.ASCII.GetBytes("PSC V1.03".PadRight(0x19) + "aura psc".PadRight(24) + "tester".PadRight(20)),
+            0, 0, .. Word(204), 3, .. Word(140), .. Enumerable.Repeat(Word(214), 31).SelectMany(word => word), .. Word(220),
+            .. Enumerable.Repeat(Word(226), 32).SelectMany(word => word), 0, 1, .. Word(229), .. Word(233), .. Word(233), 0, 0xFF,
+            0, 0, 0, 0x0F, 0x08, 0, 5, 0, 0, 0x08, 0x08, 0, 0, 0, 0, 0x66, 0x9F, 0x18, 0xC0, 0xC0];
+
+        var file = Load(Write("tune.psc", psc));
+
+        // Sample 31 adds 5 to tone A each frame (951 + 5 = 0x3BC, then 0x3C1, 0x3C6) at its volume 8; sample 0 would
+        // give a steady 951 at volume 15.
+        Assert.Equal(["156=BC 157=03 158=00 159=00 160=00 161=00 162=00 163=08 164=08 165=00 166=00 167=00 168=00",
+            "W882", "156=C1", "W882", "156=C6", "W882"], Describe(file.Events));
+    }
+
+    [Fact]
     public void UnsupportedSourcesAndWrongContentAreRefused()
     {
         var nsf = Assert.Throws<UnsupportedMusicSourceException>(() => Load(Write("game.nsf", new byte[128])));
