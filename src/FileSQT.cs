@@ -554,7 +554,7 @@ class FileSQT
 		// Make output structure
 		output = new byte[4096];
 		int index = 0;
-		if (flength < 2)
+		if (flength < 12)
 		{
 			minfo.error_string = "Wrong SQT file!";
 			return false;
@@ -629,7 +629,7 @@ class FileSQT
 					SQT_C.Transposit = (sbyte)((int)buffer[(int)positions_ptr] >> 4);
 					if ((SQT_C.Transposit & 8) != 0)
 					{
-						SQT_C.Transposit = (sbyte)((int)SQT_C.Transposit & 8 | 128);
+						SQT_C.Transposit = (sbyte)((int)SQT_C.Transposit | 0xF0);
 					}
 					positions_ptr += 1;
 					SQT_C.ix21 = 0;
@@ -651,7 +651,7 @@ class FileSQT
 					SQT_B.Transposit = (sbyte)((int)buffer[(int)positions_ptr] >> 4);
 					if ((SQT_B.Transposit & 8) != 0)
 					{
-						SQT_B.Transposit = (sbyte)((int)SQT_B.Transposit & 8 | 128);
+						SQT_B.Transposit = (sbyte)((int)SQT_B.Transposit | 0xF0);
 					}
 					positions_ptr += 1;
 					SQT_B.ix21 = 0;
@@ -673,7 +673,7 @@ class FileSQT
 					SQT_A.Transposit = ((sbyte)((int)buffer[(int)positions_ptr] >> 4));
 					if ((SQT_A.Transposit & 8) != 0)
 					{
-						SQT_A.Transposit = (sbyte)((int)SQT_A.Transposit & 8 | 128);
+						SQT_A.Transposit = (sbyte)((int)SQT_A.Transposit | 0xF0);
 					}
 					positions_ptr += 1;
 					SQT_A.ix21 = 0;

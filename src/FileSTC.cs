@@ -111,7 +111,7 @@ class FileSTC {
                             position = 0;
                             pattern = buffer[PositionPointer + 1 + CurrentPosition * 2];
                             Transposition = (sbyte)buffer[PositionPointer + 2 + CurrentPosition * 2];
-                            byte PositionOfPattern = 0;
+                            int PositionOfPattern = 0;
                             while (buffer[patterns_ptr + 7 * PositionOfPattern] != pattern)
                             {
                                 PositionOfPattern++;

@@ -118,6 +118,41 @@ public sealed class MusicFileLoaderTests : IDisposable
         Assert.Contains("PSG", Assert.Throws<InvalidDataException>(() => Load(Write("bad.psg", new byte[32]))).Message);
     }
 
+    [Fact]
+    public void SqtSignExtendsNegativeTranspositionAndRefusesAShortHeader()
+    {
+        // Compiled at 0x6E00: header (length, sample/ornament/pattern/position tables, loop), sample 1,
+        // pattern 1, one position playing pattern 1 on C, B and A with transpositions 0, -3 (0xD) and
+        // -1 (0xF), delay 1; pattern 1: one line, note 24 with sample 1; sample 1: full amplitude, tone on.
+        byte[] sqt = [32, 0, 10, 0x6E, 12, 0x6E, 12, 0x6E, 16, 0x6E, 16, 0x6E, 27, 0x6E, 24, 0x6E,
+            1, 0x00, 1, 0xD0, 1, 0xF0, 1, 0, 1, 24, 0x82, 32, 1, 0x0F, 0x40, 0x00];
+
+        var file = Load(Write("transposed.sqt", sqt));
+
+        // Tone periods of notes 23 (906), 21 (1017) and 24 (855) for A, B and C.
+        Assert.Equal([0x8A, 0x03, 0xF9, 0x03, 0x57, 0x03], file.Events[0].Writes.Take(6).Select(write => write.Value));
+        // A 10-byte file whose first word is its length still lacks the loop word at offset 10.
+        Assert.Contains("Wrong SQT file!", Assert.Throws<InvalidDataException>(() => Load(Write("short.sqt", [10, 0, 10, 0x6E, 12, 0x6E, 12, 0x6E, 16, 0x6E]))).Message);
+    }
+
+    [Fact]
+    public async Task StcPositionNamingAPatternMissingFromTheTableIsRefused()
+    {
+        // Padded to 8 TR-DOS sectors: delay 6, positions at 126, ornaments at 129, patterns at 162; sample 1
+        // at 27; one position naming pattern 2, while the table holds only pattern 1 (then 0xFF).
+        var stc = new byte[2048];
+        byte[] header = [6, 126, 0, 129, 0, 162, 0, .. Encoding.ASCII.GetBytes("aura test tune    ")];
+        header.CopyTo(stc, 0);
+        stc[27] = 1;
+        new byte[] { 0, 2, 0 }.CopyTo(stc, 126);
+        new byte[] { 1, 170, 0, 173, 0, 175, 0, 0xFF, 0x61, 24, 0xFF, 0x80, 0xFF, 0x80, 0xFF }.CopyTo(stc, 162);
+
+        var load = Task.Run(() => Load(Write("missing.stc", stc)));
+
+        Assert.Same(load, await Task.WhenAny(load, Task.Delay(TimeSpan.FromSeconds(10))));
+        Assert.Contains("Wrong STC file structure", (await Assert.ThrowsAsync<InvalidDataException>(() => load)).Message);
+    }
+
     private static VgmFile Load(string path) => MusicFileLoader.Load(
         path, null, false, new MidiPcmDrumSlotSource([]), false, false, [], [], [],
         new MidiFilterSettings(), null, new MidiEngineSelection([]), false, null);
