@@ -62,7 +62,6 @@ class FilePSG
                     {
                         epsg_gos = true;
                     }
-                    else
                     {
                         if (epsg_gos) //Put all register array on output as singlw frame (not maning is not a loop repeat!)
                         {
@@ -111,7 +110,7 @@ class FilePSG
                                 }
                             }
                         }
-                        else
+                        else if (reg != 0xff)
                         {
                             if (br.BaseStream.Position < flength) r = br.ReadByte();
                             if ((reg == 13) && (r != regz[13])) rt13f = true ;

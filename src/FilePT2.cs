@@ -248,7 +248,7 @@ class FilePT2
         {
             flength=65536;
             buffer = new byte[flength];
-            br.Read(buffer, 0, flength);
+            flength = br.Read(buffer, 0, flength);
             br.Close();
         }
         catch (IOException)

@@ -333,7 +333,7 @@ class FileSTP
             }
             else
             {
-                if ((Byte1 & 64) == 1)
+                if ((Byte1 & 64) != 0)
                     chan.Amplitude = 0;
             }
             if ((Byte2 & 1) == 1)

@@ -49,6 +49,48 @@ public sealed class MusicFileLoaderTests : IDisposable
         Assert.Equal(6 * 735, file.TotalWaitSamples);
     }
 
+    [Fact]
+    public void EpsgEmitsOneFrameForEveryEndOfFrameMarker()
+    {
+        // "EPSG" 0x1A, version, a 4-byte tact count; records are register, value and 3 skipped bytes.
+        byte[] header = [.. Encoding.ASCII.GetBytes("EPSG\x1A"), 1, .. new byte[10]];
+        byte[] data = [7, 0x3E, 0, 0, 0, 8, 0x0F, 0, 0, 0, 0xFF, 0xFF, 0, 0x55, 0, 0, 0, 0xFF];
+
+        var file = Load(Write("extended.psg", [.. header, .. data]));
+
+        Assert.Equal(["W1764", "156=55", "W882"], Describe(file.Events.Skip(1)));
+        Assert.Equal(3 * 882, file.TotalWaitSamples);
+    }
+
+    [Fact]
+    public void StpSampleRowWithNoiseOffAndBit6IsSilent()
+    {
+        // Delay 1; positions at 10, patterns at 14, 16 ornament pointers at 20, samples at 52;
+        // ornament 0 at 82, sample 0 at 85 (one row: 0xCF = noise off, bit 6, volume 15), channel A at 91.
+        byte[] stp = [1, 10, 0, 14, 0, 20, 0, 52, 0, 0, 1, 0, 0, 0, 91, 0, 93, 0, 93, 0,
+            82, 0, .. new byte[30], 85, 0, .. new byte[28], 0, 1, 0, 0, 1, 0xCF, 0, 0, 0, 0x61, 0x19, 0];
+
+        var file = Load(Write("tune.stp", stp));
+
+        Assert.Equal(0, file.Events[0].Writes.Single(write => write.Address == 164).Value);
+    }
+
+    [Fact]
+    public void Pt2WithASamplePastTheEndOfTheFileIsRefused()
+    {
+        // Delay 3, one position; sample 1 at 0x100 lies past this 143-byte file; patterns at 133,
+        // the position list (pattern 0, 0xFF) at 131; channel A plays sample 1, B and C are off.
+        var pt2 = new byte[143];
+        pt2[0] = 3;
+        pt2[1] = 1;
+        pt2[6] = 1;
+        pt2[99] = 133;
+        Encoding.ASCII.GetBytes("short tune".PadRight(30)).CopyTo(pt2, 101);
+        new byte[] { 0, 0xFF, 139, 0, 142, 0, 142, 0, 0xE1, 0x98, 0, 0xE0 }.CopyTo(pt2, 131);
+
+        Assert.Contains("Wrong PT2 file", Assert.Throws<InvalidDataException>(() => Load(Write("short.pt2", pt2))).Message);
+    }
+
     [Theory]
     [InlineData("tune.vgm")]
     [InlineData("tune.vgz")]
