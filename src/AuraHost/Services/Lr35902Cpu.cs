@@ -595,13 +595,13 @@ internal sealed class Lr35902Cpu
     private void XorA(byte value)
     {
         A ^= value;
-        F = A == 0 ? (byte)FlagZ : (byte)0;
+        F = A == 0 ? FlagZ : (byte)0;
     }
 
     private void OrA(byte value)
     {
         A |= value;
-        F = A == 0 ? (byte)FlagZ : (byte)0;
+        F = A == 0 ? FlagZ : (byte)0;
     }
 
     /// <summary>
@@ -681,7 +681,7 @@ internal sealed class Lr35902Cpu
     private byte Swap(byte value)
     {
         var result = (byte)((value << 4) | (value >> 4));
-        F = result == 0 ? (byte)FlagZ : (byte)0;
+        F = result == 0 ? FlagZ : (byte)0;
         return result;
     }
 
