@@ -223,9 +223,9 @@ internal static class AuraFirmwareConstants
     /// The three EQ bands follow the CH_SYNTH_LEVEL register at 2904, giving 2905..2907. The PCM5
     /// state block starts at 2908.
     /// </summary>
-    public const uint AURA_REG_DAC_EQ_LOW = 2904 + 1;
-    public const uint AURA_REG_DAC_EQ_MID = 2904 + 2;
-    public const uint AURA_REG_DAC_EQ_HIGH = 2904 + 3;
+    public const uint AURA_REG_DAC_EQ_LOW = AURA_REG_CH_SYNTH_LEVEL + 1;
+    public const uint AURA_REG_DAC_EQ_MID = AURA_REG_CH_SYNTH_LEVEL + 2;
+    public const uint AURA_REG_DAC_EQ_HIGH = AURA_REG_CH_SYNTH_LEVEL + 3;
     public const uint AURA_REG_DAC_EQ_DEFAULT = 127;
 
     // Named gate-register byte footprints. "SET" and "CLEAR" have the same size,
