@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using static AuraHost.Services.AuraFirmwareConstants;
 
 namespace AuraHost.Services;
 
@@ -226,12 +227,12 @@ internal static class ToneWaveformPreview
         byte waveform = patch.Waveform;
         int duty = EffectiveDuty(patch.Duty);
         // This path returns at most 32 bytes, like the Wave32 engine.
-        if (waveform == 82)
+        if (waveform == AURA_REG_WAVEFORM_APG_CUSTOM32)
         {
             return patch.Samples.Take(32).ToArray();
         }
 
-        if (waveform == 17)
+        if (waveform == AURA_REG_WAVEFORM_WAVE32)
         {
             // Duty is taken modulo the catalog size, so any duty picks a valid preset.
             byte[] sampled = Wave32PresetCatalog.BuildSamples(
