@@ -169,10 +169,10 @@ internal static class ToneWaveformPreview
         byte waveform = patch.Waveform;
         // Counts how many of the four waveform bits are set. Noise only sounds when it is the sole
         // selection, and noise mixed with anything else gives a flat midpoint.
-        int selected = ((waveform & 0x01) != 0 ? 1 : 0) +
-                       ((waveform & 0x02) != 0 ? 1 : 0) +
-                       ((waveform & 0x04) != 0 ? 1 : 0) +
-                       ((waveform & 0x08) != 0 ? 1 : 0);
+        int selected = ((waveform & AURA_REG_SID16_WAVEFORM_TRIANGLE) != 0 ? 1 : 0) +
+                       ((waveform & AURA_REG_SID16_WAVEFORM_SAW) != 0 ? 1 : 0) +
+                       ((waveform & AURA_REG_SID16_WAVEFORM_PULSE) != 0 ? 1 : 0) +
+                       ((waveform & AURA_REG_SID16_WAVEFORM_NOISE) != 0 ? 1 : 0);
         int duty = EffectiveDuty(patch.Duty);
         // The shift register always starts from the same seed, so the noise preview is the same on
         // every call.
@@ -183,7 +183,7 @@ internal static class ToneWaveformPreview
             {
                 output[phase] = 128;
             }
-            else if ((waveform & 0x08) != 0)
+            else if ((waveform & AURA_REG_SID16_WAVEFORM_NOISE) != 0)
             {
                 if (selected > 1)
                 {
@@ -211,10 +211,10 @@ internal static class ToneWaveformPreview
                 // Combined waveforms are ANDed bitwise on their unsigned bytes. For example,
                 // triangle plus saw keeps only the bits common to both.
                 int product = 0xFF;
-                if ((waveform & 0x01) != 0) product &= TriangleByte(phase);
-                if ((waveform & 0x02) != 0) product &= phase;
+                if ((waveform & AURA_REG_SID16_WAVEFORM_TRIANGLE) != 0) product &= TriangleByte(phase);
+                if ((waveform & AURA_REG_SID16_WAVEFORM_SAW) != 0) product &= phase;
                 // Pulse is all ones while the phase is below the duty and zero after it.
-                if ((waveform & 0x04) != 0) product &= phase < duty ? 0xFF : 0;
+                if ((waveform & AURA_REG_SID16_WAVEFORM_PULSE) != 0) product &= phase < duty ? 0xFF : 0;
                 output[phase] = (byte)product;
             }
         }
