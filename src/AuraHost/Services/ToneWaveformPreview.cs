@@ -13,7 +13,7 @@ internal static class ToneWaveformPreview
     /// The bytes are centred on zero in the same way. Sine masks every index with 255, so this
     /// relies on the table holding 256 entries.
     /// </summary>
-    private static readonly int[] SineTable = ApgWavePreview.Get(1).Select(value => value - 128).ToArray();
+    private static readonly int[] SineTable = ApgWavePreview.Get((byte)AURA_REG_WAVEFORM_SINE).Select(value => value - 128).ToArray();
     private static readonly int[] PwmSineTable = LoadPwmSine();
 
     private static int[] LoadPwmSine()
