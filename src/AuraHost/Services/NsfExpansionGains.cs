@@ -34,7 +34,7 @@ internal static class NsfExpansionGains
         // +3 dB per volume step.
         var individualTripled = Math.Floor(
             Math.Pow(10d, (level & 0x0f) * 3d / 20d));
-        return NativeNesLevels.Velocity(individualTripled * 30d / 2d, 100);
+        return NativeNesLevels.Velocity(individualTripled * NativeNesLevels.SunsoftDacStep / 2d, 100);
     }
 
     public static string DescribeProfile(byte expansion,
