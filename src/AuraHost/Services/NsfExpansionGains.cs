@@ -32,9 +32,9 @@ internal static class NsfExpansionGains
         // Only the low four bits hold the volume, and level 0 is silent.
         if ((level & 0x0f) == 0) return 0;
         // +3 dB per volume step.
-        var individualTripled = Math.Floor(
+        var amplitude = Math.Floor(
             Math.Pow(10d, (level & 0x0f) * 3d / 20d));
-        return NativeNesLevels.Velocity(individualTripled * NativeNesLevels.SunsoftDacStep / 2d, 100);
+        return NativeNesLevels.Velocity(amplitude * NativeNesLevels.SunsoftDacStep / 2d, 100);
     }
 
     public static string DescribeProfile(byte expansion,
