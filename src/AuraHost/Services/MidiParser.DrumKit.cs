@@ -85,7 +85,7 @@ internal static partial class MidiParser
                 AuraRegisters.BuildChannelVolume(spec.Channel, 200),
                 AuraRegisters.BuildChannelEx(spec.Channel, AURA_REG_CH_EX_PAN_OFFSET, 128),
             }
-            .Concat(AuraRegisters.BuildDirectChannelPwm(spec.Channel, false, 128))
+            .Concat(AuraRegisters.BuildDirectChannelPwm(spec.Channel, false, (byte)AURA_PWM_DUTY_CENTER))
             .Concat(NoiseDrumWrites(spec, 60, 0, false)));
 
     /// <summary>A live channel 10 note as its noise drum; nothing for a note with no drum tone.</summary>
