@@ -27,7 +27,7 @@ internal sealed class MidiEngineSelection
         engine is MidiMelodicEngineKind.Apg32 or MidiMelodicEngineKind.Pwm32 ? 32 : 16;
 
     /// <summary>Rows 0-15 and 16-31 both follow MIDI channels 1-16.</summary>
-    public static byte MidiChannelForVoice(int row) => (byte)(row % 16);
+    public static byte MidiChannelForVoice(int row) => (byte)(row % MidiFilterSettings.MidiChannelCount);
 
     public static string ShortName(MidiMelodicEngineKind engine) => engine switch
     {
