@@ -72,12 +72,12 @@ internal static class ZipMusicArchive
 
     private static bool IsMusicEntry(ZipArchiveEntry entry)
     {
-        string n = entry.FullName.Replace('\\', '/');
+        string name = entry.FullName.Replace('\\', '/');
         // Backslashes are normalized first, so directories, rooted paths and any ".." segment are
         // rejected in either separator style.
-        if (n.EndsWith('/') || n.StartsWith('/') || n.Split('/').Any(part => part == ".."))
+        if (name.EndsWith('/') || name.StartsWith('/') || name.Split('/').Any(part => part == ".."))
             return false;
-        string ext = Path.GetExtension(n);
+        string ext = Path.GetExtension(name);
         return ext.Equals(".vgm", StringComparison.OrdinalIgnoreCase) || ext.Equals(".vgz", StringComparison.OrdinalIgnoreCase);
     }
 
