@@ -160,20 +160,20 @@ sealed class ChannelToneDialog : Form {
     _paramBNumeric.Maximum = 255;
     _paramBNumeric.Value = paramB;
     _paramBNumeric.Width = 78;
-    var params2 = new TableLayoutPanel {
+    var paramGrid = new TableLayoutPanel {
       Dock = DockStyle.Top,
       AutoSize = true,
       ColumnCount = 2,
       RowCount = 2
     };
-    params2.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 76));
-    params2.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-    AddDialogRow(params2, 0, paramALabel, _paramANumeric);
-    AddDialogRow(params2, 1, paramBLabel, _paramBNumeric);
+    paramGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 76));
+    paramGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+    AddDialogRow(paramGrid, 0, paramALabel, _paramANumeric);
+    AddDialogRow(paramGrid, 1, paramBLabel, _paramBNumeric);
     _toneDefaultsEnabled = true;
 
     content.Controls.Add(toneGrid, 0, 0);
-    content.Controls.Add(params2, 1, 0);
+    content.Controls.Add(paramGrid, 1, 0);
 
     var buttons = new FlowLayoutPanel {
       Dock = DockStyle.Bottom,
