@@ -36,16 +36,16 @@ public sealed partial class MainForm : Form
                     yield return AuraRegisters.BuildPwmEnvelope(slot.Channel, offset, value);
                 else
                 {
-                    int cf = MidiEngineSelection.MidiChannelForVoice(row);
+                    int midiChannel = MidiEngineSelection.MidiChannelForVoice(row);
                     // Only rows 0 and 1 of a Game Boy DMG playback file get forced flags, and only
                     // when the user has not locked this MIDI channel's tone.
-                    bool pwm32Gb = !_midiChannelPwm32ToneUserLocked[cf]
+                    bool pwm32Gb = !_midiChannelPwm32ToneUserLocked[midiChannel]
                                    && _loadedVgm != null
                                    && IsGameBoyDmgPlaybackFile(_loadedVgm)
                                    && row is >= 0 and <= 1;
                     // Under that override the flags are 2, so bit 0 starts clear and only the
                     // sustain and pan rule below can set it.
-                    byte pwm32Flags = pwm32Gb ? (byte)2 : _midiChannelPwm32Flags[cf];
+                    byte pwm32Flags = pwm32Gb ? (byte)2 : _midiChannelPwm32Flags[midiChannel];
 
                     // Offsets 34 to 37 pass through as channel-ex writes only for channels below
                     // 16. For higher channels this offset produces nothing.
@@ -154,18 +154,18 @@ public sealed partial class MainForm : Form
                     // Four channels share each filter bus, for example channels 5, 9 and 13 all
                     // use bus 1. The bus index is written into the channel state before the bus
                     // registers.
-                    var idxr = (byte)(slot.Channel % 4);
-                    yield return new RegisterWrite(AuraRegisters.Sid16StateAddress(slot.Channel, 13), idxr);
+                    var filterBus = (byte)(slot.Channel % 4);
+                    yield return new RegisterWrite(AuraRegisters.Sid16StateAddress(slot.Channel, 13), filterBus);
                     yield return new RegisterWrite(AuraRegisters.Sid16StateAddress(slot.Channel, 12), sidRouteEnabled ? (byte)255 : (byte)0);
-                    yield return new RegisterWrite(AuraRegisters.SidFilterBusAddress(idxr, 1),
+                    yield return new RegisterWrite(AuraRegisters.SidFilterBusAddress(filterBus, 1),
                         sidRouteEnabled && sidWaveformFlags == 0 ? (byte)1 : sidWaveformFlags);
                     // With routing via setting 19, setting 21 adds half its value to the ring
                     // value, clamped to 0..255. For example, ring 200 and setting 21 at 120 give
                     // 255.
-                    yield return new RegisterWrite(AuraRegisters.SidFilterBusAddress(idxr, 2),
+                    yield return new RegisterWrite(AuraRegisters.SidFilterBusAddress(filterBus, 2),
                         sidRouteEnabled && values[19] != 0 ? (byte)Math.Clamp(sidRing + values[21] / 2, 0, 255) : sidRing);
                     // The bus enable is written last, after its mode and ring registers.
-                    yield return new RegisterWrite(AuraRegisters.SidFilterBusAddress(idxr, 0), (byte)(sidRouteEnabled ? 1 : 0));
+                    yield return new RegisterWrite(AuraRegisters.SidFilterBusAddress(filterBus, 0), (byte)(sidRouteEnabled ? 1 : 0));
                 }
                 else if (offset == 25 || offset == 22 || offset == 24)
                 {
@@ -174,17 +174,17 @@ public sealed partial class MainForm : Form
                 }
                 else if (offset is 31 or 38 or 39 or 32 or 33)
                 {
-                    var idx = (byte)(slot.Channel % 4);
+                    var filterBus = (byte)(slot.Channel % 4);
                     var sidCutoff = values[31];
                     // Resonance is the larger of setting 38 and setting 32. Hard restart adds 32,
                     // capped at 255.
                     var sidResonance = Math.Max(sidAdMode, values[32]);
-                    yield return new RegisterWrite(AuraRegisters.Sid16StateAddress(slot.Channel, 13), idx);
-                    yield return new RegisterWrite(AuraRegisters.SidFilterBusAddress(idx, 5),
+                    yield return new RegisterWrite(AuraRegisters.Sid16StateAddress(slot.Channel, 13), filterBus);
+                    yield return new RegisterWrite(AuraRegisters.SidFilterBusAddress(filterBus, 5),
                         (byte)Math.Min(255, sidResonance + (sidHardRestart ? 32 : 0)));
                     // Cutoff 0 switches the bus off by writing 0. Any other cutoff writes setting
                     // 33, but never below 96.
-                    yield return new RegisterWrite(AuraRegisters.SidFilterBusAddress(idx, 4),
+                    yield return new RegisterWrite(AuraRegisters.SidFilterBusAddress(filterBus, 4),
                         sidCutoff == 0 ? (byte)0 : (byte)Math.Max(96, (int)values[33]));
                 }
 
