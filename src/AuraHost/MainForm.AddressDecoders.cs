@@ -163,7 +163,7 @@ public sealed partial class MainForm : Form
     {
         Text = text,
         AutoSize = false,
-        Size = new Size(PcmWavetableSelectedPlaybackRootNote, 30),
+        Size = new Size(PlaybackButtonWidth, 30),
         Margin = new Padding(0, 2, 6, 2),
         Enabled = enabled
     };

@@ -120,9 +120,9 @@ public sealed partial class MainForm : Form
     private const int PcmPrimaryControlIndex = 0;
     private const int PcmPlaybackPathCount = 4;
     /// <summary>
-    /// MIDI note 72 is the C one octave above middle C (60).
+    /// Width in pixels of the transport buttons (Play, Stop, track and playlist buttons).
     /// </summary>
-    private const int PcmWavetableSelectedPlaybackRootNote = 72;
+    private const int PlaybackButtonWidth = 72;
     private const int ChannelMeterReleaseStep = 24;
     /// <summary>
     /// 16 ms is about 60 meter refreshes per second.
