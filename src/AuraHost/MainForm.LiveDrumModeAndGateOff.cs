@@ -40,7 +40,7 @@ public sealed partial class MainForm : Form
 
                 // Silence MIDI channel 10 (index 9) before changing drum mode so no drum note is
                 // left sounding under the old mode.
-                await SendLiveMidiWritesAsync(BuildLiveMidiAllNotesOffWrites(BuildLiveMidiEngineSelection(), 9));
+                await SendLiveMidiWritesAsync(BuildLiveMidiAllNotesOffWrites(BuildLiveMidiEngineSelection(), LiveMidiDrumChannel));
 
                 bool usePcmDrums = _midiPcmDrumsCheckBox.Checked;
                 _liveMidiUsesPcmDrums = usePcmDrums;
@@ -80,9 +80,9 @@ public sealed partial class MainForm : Form
                         {
                             MidiEngineRoute? route = selection.Routes.FirstOrDefault(r => r.Voice == item.Value.RouteVoice);
                             bool usesDrumChannel = route != null && route.Slots.Any(slot =>
-                                slot.Engine == default &&
+                                slot.Engine == MidiMelodicEngineKind.Wave32 &&
                                 slot.Channel >= 13 &&
-                                slot.Channel <= OverloadLimiterReleaseMarginPercent);
+                                slot.Channel <= 15);
                             if (usesDrumChannel)
                                 RemoveLiveMidiVoice(item.Key, selection, writes);
                         }
