@@ -121,7 +121,7 @@ public sealed partial class MainForm : Form
         lock (_playbackOverloadLock)
         {
             // A limit of 32 or more covers all 32 rows, so there is nothing to cut.
-            if (!_playbackOverloadLimiterEnabled || !_playbackOverloadLimiterActive || _playbackOverloadPolyphonyLimit >= 32 || _loadedVgm == null || !IsMidiFile(_loadedVgm.Path))
+            if (!_playbackOverloadLimiterEnabled || !_playbackOverloadLimiterActive || _playbackOverloadPolyphonyLimit >= ChannelCount || _loadedVgm == null || !IsMidiFile(_loadedVgm.Path))
                 return;
 
             int limit = PlaybackOverloadEffectiveLimitLocked();
@@ -133,7 +133,7 @@ public sealed partial class MainForm : Form
             // Rows are dropped from the highest index down until the active count reaches the
             // limit. With 10 active voices and a limit of 7, the three highest active rows are
             // cut.
-            for (int row = 31; row >= 0 && activeVoices > limit; row--)
+            for (int row = ChannelCount - 1; row >= 0 && activeVoices > limit; row--)
             {
                 if (_overloadLimiterActiveRows[row])
                 {
