@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using AuraHost.Services;
+using static AuraHost.Services.AuraFirmwareConstants;
 
 namespace AuraHost
 {
@@ -11,7 +12,7 @@ namespace AuraHost
         public MidiMelodicEngineKind Engine { get; set; }
         public int Channel { get; set; }
         public byte Note { get; set; } = 60;
-        public byte Waveform { get; set; } = 0x11;
+        public byte Waveform { get; set; } = (byte)AURA_REG_WAVEFORM_WAVE32;
         public byte Preset { get; set; }
         public byte Flags { get; set; }
         public byte Duty { get; set; } = 0x80;
@@ -72,7 +73,7 @@ namespace AuraHost
             Version = 2;
             Waveform = Engine switch
             {
-                MidiMelodicEngineKind.Wave32 => 0x11,
+                MidiMelodicEngineKind.Wave32 => (byte)AURA_REG_WAVEFORM_WAVE32,
                 MidiMelodicEngineKind.Pwm32 => 0x00,
                 MidiMelodicEngineKind.Sid16 => (Waveform & 0x0F) == 0 ? (byte)0x04 : (byte)(Waveform & 0x0F),
                 MidiMelodicEngineKind.Organ16 when Waveform is not 0 and not 1 => 0x00,
@@ -85,7 +86,7 @@ namespace AuraHost
             // The inversion is applied to the samples here and the flag is then cleared, so a
             // second Normalize call cannot flip the table back. This runs only for Apg32 with
             // waveform 82; for every other combination Inverted is left as it is.
-            if (Inverted && Engine == MidiMelodicEngineKind.Apg32 && Waveform == 82)
+            if (Inverted && Engine == MidiMelodicEngineKind.Apg32 && Waveform == AURA_REG_WAVEFORM_APG_CUSTOM32)
             {
                 Samples = Samples.Select(value => (byte)(255 - value)).ToArray();
                 Inverted = false;
@@ -168,6 +169,6 @@ namespace AuraHost
             engine == MidiMelodicEngineKind.Apg32 ? 32 : 256;
 
         public static int SampleCountFor(MidiMelodicEngineKind engine, byte waveform) =>
-            engine == MidiMelodicEngineKind.Apg32 && waveform == 82 ? 32 : 256;
+            engine == MidiMelodicEngineKind.Apg32 && waveform == AURA_REG_WAVEFORM_APG_CUSTOM32 ? 32 : 256;
     }
 }

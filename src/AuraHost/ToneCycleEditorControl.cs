@@ -1,4 +1,5 @@
 using AuraHost.Services;
+using static AuraHost.Services.AuraFirmwareConstants;
 
 namespace AuraHost;
 
@@ -9,9 +10,9 @@ namespace AuraHost;
 internal sealed class ToneCycleEditorControl : Control
 {
     private const int CycleSamples = 32;
-    private const byte ApgCustomWaveform = 82;
+    private const byte ApgCustomWaveform = (byte)AURA_REG_WAVEFORM_APG_CUSTOM32;
     private const byte ApgPulseWaveform = 0;
-    private const byte Wave32Waveform = 0x11;
+    private const byte Wave32Waveform = (byte)AURA_REG_WAVEFORM_WAVE32;
 
     private readonly ComboBox _engineBox = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 90 };
     private readonly ComboBox _modeBox = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 100 };
