@@ -5,6 +5,7 @@ using System.IO.Ports;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows.Forms;
+using static AuraHost.Services.AuraFirmwareConstants;
 
 namespace AuraHost;
 
@@ -32,13 +33,13 @@ public sealed partial class MainForm : Form
         }
 
         // Yields offsets 0 through 7 for the eight flash registers.
-        offset = address - 7198;
+        offset = address - (int)AURA_REG_PCM_FLASH_BASE;
         return true;
     }
 
     private static bool IsPcmFlashRegisterAddress(ushort address) =>
-        address >= 7198 &&
-        address <= 7205;
+        address >= AURA_REG_PCM_FLASH_BASE &&
+        address <= AURA_REG_PCM_FLASH_END;
 
     private static bool TryDecodeStridedStateAddress(ushort address, ushort baseAddress, ushort stride, int count, out int channel, out int offset)
     {
@@ -67,7 +68,7 @@ public sealed partial class MainForm : Form
     {
         // Addresses below 156 give a negative register and fall outside 0..15, so no separate
         // lower check is needed.
-        register = address - 156;
+        register = address - (int)AURA_REG_AY_BASE;
         return register is >= 0 and < 16;
     }
 
@@ -93,7 +94,7 @@ public sealed partial class MainForm : Form
     private static bool TryDecodeChannelWave32DataLoAddress(ushort address, out int channel, out int index) =>
         TryDecodeChannelWave32DataAddress(
             address,
-            (ushort)420,
+            (ushort)AURA_REG_CH_WAVE32_DATA_LO_BASE,
             out channel,
             out index);
 
@@ -104,12 +105,12 @@ public sealed partial class MainForm : Form
     private static bool TryDecodeChannelWave32DataAddress(ushort address, out int channel, out int index) =>
         TryDecodeChannelWave32DataAddress(
             address,
-            (ushort)420,
+            (ushort)AURA_REG_CH_WAVE32_DATA_LO_BASE,
             out channel,
             out index) ||
         TryDecodeChannelWave32DataAddress(
             address,
-            (ushort)932,
+            (ushort)AURA_REG_CH_WAVE32_DATA_HI_BASE,
             out channel,
             out index);
 
