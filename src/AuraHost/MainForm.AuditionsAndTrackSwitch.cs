@@ -40,9 +40,7 @@ public sealed partial class MainForm : Form
         var pan = row is >= 0 and < 32 ? _channelPans[row] : (byte)128;
         if (engine == MidiMelodicEngineKind.PcmWavetable)
         {
-            var slot = tone.Value;
-            var pcmOk = await SendPcmFlashPlayRegisterAsync(slot, volume, pan, true, 60, CancellationToken.None).ConfigureAwait(true);
-            if (!pcmOk)
+            if (!await SendPcmFlashPlayRegisterAsync(tone.Value, volume, pan, true, 60, CancellationToken.None).ConfigureAwait(true))
             {
                 UpdateMidiEngineSelectionStatus(CountMidiEngineSelections(), "Tone audition send failed");
                 return;
