@@ -50,7 +50,7 @@ class FileSQT
 			case 2:
 				if (chan.b4ix0)
 				{
-					chan.Volume = (byte)((byte)((int)chan.Volume + (int)buffer[Ptr]) & 15);
+					chan.Volume = (byte)((byte)(chan.Volume + buffer[Ptr]) & 15);
 					return;
 				}
 				break;
@@ -106,12 +106,12 @@ class FileSQT
 				// parameter 5 gives a step of -5.
 				chan.Current_Ton_Sliding = 0;
 				chan.Gliss = true;
-				chan.Ton_Slide_Step = (int)(-(int)buffer[Ptr]);
+				chan.Ton_Slide_Step = -buffer[Ptr];
 				return;
 			case 8:
 				chan.Current_Ton_Sliding = 0;
 				chan.Gliss = true;
-				chan.Ton_Slide_Step = (int)buffer[Ptr];
+				chan.Ton_Slide_Step = buffer[Ptr];
 				return;
 			default:
 				// Shape (a-1)&15 goes to register 13 and the parameter to register 11, so command
@@ -137,7 +137,7 @@ class FileSQT
 		}
 		else
 		{
-			if ((int)(b >> 1 & 31) != 0)
+			if ((b >> 1 & 31) != 0)
 			{
 				chan.Envelope_Enabled = false;
 				chan.Ornament_Enabled = false;
@@ -146,23 +146,23 @@ class FileSQT
 				// Table entries are little-endian addresses; subtracting offset_ptr gives buffer
 				// indexes. Playback skips the two-byte sample header and runs 32 rows before the
 				// header is read.
-				chan.SamplePointer = (ushort)(BitConverter.ToUInt16(buffer, ((int)b >> 1 & 31) * 2 + (int)samples_ptr) - (int)offset_ptr);
-				chan.Point_In_Sample = ((ushort)((int)chan.SamplePointer + 2));
+				chan.SamplePointer = (ushort)(BitConverter.ToUInt16(buffer, (b >> 1 & 31) * 2 + samples_ptr) - offset_ptr);
+				chan.Point_In_Sample = (ushort)(chan.SamplePointer + 2);
 				chan.Sample_Tik_Counter = 32;
 				chan.MixNoise = true;
 				chan.MixTon = true;
 			}
 			if ((b & 64) != 0)
 			{
-				byte b2 = (byte)((int)buffer[(int)Ptr + 1] >> 4);
+				byte b2 = (byte)(buffer[Ptr + 1] >> 4);
 				if ((b & 1) != 0)
 				{
 					b2 |= 16;
 				}
 				if (b2 != 0)
 				{
-					chan.OrnamentPointer = (ushort)(BitConverter.ToUInt16(buffer, (int)b2 * 2 + (int)ornaments_ptr) - (int)offset_ptr);
-					chan.Point_In_Ornament = ((ushort)((int)chan.OrnamentPointer + 2));
+					chan.OrnamentPointer = (ushort)(BitConverter.ToUInt16(buffer, b2 * 2 + ornaments_ptr) - offset_ptr);
+					chan.Point_In_Ornament = (ushort)(chan.OrnamentPointer + 2);
 					chan.Ornament_Tik_Counter = 32;
 					chan.Ornament_Enabled = true;
 				}
@@ -304,8 +304,8 @@ class FileSQT
 				chan.Ornament_Enabled = false;
 				chan.Gliss = false;
 				chan.Enabled = true;
-				chan.SamplePointer = (ushort)(BitConverter.ToUInt16(buffer, ((int)buffer[num] & 31) * 2 + (int)samples_ptr) - (int)offset_ptr);
-				chan.Point_In_Sample = ((ushort)((int)chan.SamplePointer + 2));
+				chan.SamplePointer = (ushort)(BitConverter.ToUInt16(buffer, (buffer[num] & 31) * 2 + samples_ptr) - offset_ptr);
+				chan.Point_In_Sample = (ushort)(chan.SamplePointer + 2);
 				chan.Sample_Tik_Counter = 32;
 				chan.MixNoise = true;
 				chan.MixTon = true;
@@ -315,7 +315,7 @@ class FileSQT
 		num = chan.Address_In_Pattern;
 		chan.b6ix0 = true;
 		chan.b7ix0 = false;
-		byte b = buffer[(int)num];
+		byte b = buffer[num];
 		if (b <= 95)
 		{
 			chan.Note = b;
@@ -387,8 +387,8 @@ class FileSQT
 				chan.Ornament_Enabled = false;
 				chan.Gliss = false;
 				chan.Enabled = true;
-				chan.SamplePointer = (ushort)(BitConverter.ToUInt16(buffer, ((int)buffer[num] & 31) * 2 + (int)samples_ptr) - (int)offset_ptr);
-				chan.Point_In_Sample = ((ushort)((int)chan.SamplePointer + 2));
+				chan.SamplePointer = (ushort)(BitConverter.ToUInt16(buffer, (buffer[num] & 31) * 2 + samples_ptr) - offset_ptr);
+				chan.Point_In_Sample = (ushort)(chan.SamplePointer + 2);
 				chan.Sample_Tik_Counter = 32;
 				chan.MixNoise = true;
 				chan.MixTon = true;
@@ -402,8 +402,8 @@ class FileSQT
 				chan.Ornament_Enabled = false;
 				chan.Gliss = false;
 				chan.Enabled = true;
-				chan.SamplePointer = (ushort)(BitConverter.ToUInt16(buffer, ((int)buffer[num] & 31) * 2 + (int)samples_ptr) - (int)offset_ptr);
-				chan.Point_In_Sample = ((ushort)((int)chan.SamplePointer + 2));
+				chan.SamplePointer = (ushort)(BitConverter.ToUInt16(buffer, (buffer[num] & 31) * 2 + samples_ptr) - offset_ptr);
+				chan.Point_In_Sample = (ushort)(chan.SamplePointer + 2);
 				chan.Sample_Tik_Counter = 32;
 				chan.MixNoise = true;
 				chan.MixTon = true;
@@ -416,10 +416,10 @@ class FileSQT
 	/// </summary>
 	void SQT_GetRegisters(ref SQT_Channel_Parameters chan, ref byte TempMixer)
 	{
-		TempMixer = (byte)((int)TempMixer << 1);
+		TempMixer = (byte)(TempMixer << 1);
 		if (chan.Enabled)
 		{
-			byte b = buffer[(int)chan.Point_In_Sample];
+			byte b = buffer[chan.Point_In_Sample];
 			chan.Amplitude = (byte)(b & 15);
 			if (chan.Amplitude != 0)
 			{
@@ -436,13 +436,13 @@ class FileSQT
 				// 0.
 				chan.Amplitude = 16;
 			}
-			byte b2 = buffer[(int)chan.Point_In_Sample + 1];
+			byte b2 = buffer[chan.Point_In_Sample + 1];
 			if ((b2 & 32) != 0)
 			{
 				TempMixer |= 8;
 				// The high nibble doubled, plus 1 when bit 7 of the second byte is set: 0xA0 gives
 				// 21 with bit 7.
-				byte b3 = (byte)(((int)b & 240) >> 3);
+				byte b3 = (byte)((b & 240) >> 3);
 				if ((sbyte)b2 < 0)
 				{
 					b3 += 1;
@@ -453,24 +453,24 @@ class FileSQT
 			{
 				TempMixer |= 1;
 			}
-			int num = (int)chan.Note;
+			int num = chan.Note;
 			if (chan.Ornament_Enabled)
 			{
-				num += (int)((sbyte)buffer[(int)chan.Point_In_Ornament]);
+				num += (sbyte)buffer[chan.Point_In_Ornament];
 				int ornament_Tik_Counter;
 				ornament_Tik_Counter = chan.Ornament_Tik_Counter - 1;
 				chan.Ornament_Tik_Counter = ornament_Tik_Counter;
 				if (ornament_Tik_Counter == 0)
 				{
-					if (buffer[(int)chan.OrnamentPointer] != 32)
+					if (buffer[chan.OrnamentPointer] != 32)
 					{
-						chan.Ornament_Tik_Counter = (int)buffer[(int)chan.OrnamentPointer + 1];
-						chan.Point_In_Ornament = (ushort)((int)chan.OrnamentPointer + 2 + (int)buffer[(int)chan.OrnamentPointer]);
+						chan.Ornament_Tik_Counter = buffer[chan.OrnamentPointer + 1];
+						chan.Point_In_Ornament = (ushort)(chan.OrnamentPointer + 2 + buffer[chan.OrnamentPointer]);
 					}
 					else
 					{
-						chan.Ornament_Tik_Counter = (int)buffer[(int)chan.SamplePointer + 1];
-						chan.Point_In_Ornament = (ushort)((int)chan.OrnamentPointer + 2 + (int)buffer[(int)chan.SamplePointer]);
+						chan.Ornament_Tik_Counter = buffer[chan.SamplePointer + 1];
+						chan.Point_In_Ornament = (ushort)(chan.OrnamentPointer + 2 + buffer[chan.SamplePointer]);
 					}
 				}
 				else
@@ -478,7 +478,7 @@ class FileSQT
 					chan.Point_In_Ornament += 1;
 				}
 			}
-			num += (int)chan.Transposit;
+			num += chan.Transposit;
 			// Out-of-range notes, including byte wrap from note shifts, play as note 95.
 			if (num > 95 || num < 0)
 			{
@@ -488,11 +488,11 @@ class FileSQT
 			{
 				// Rows are 3 bytes; the second byte's low nibble and the third byte form a 12-bit
 				// offset, added when bit 4 is set.
-				chan.Ton = (ushort)((int)SQT_Table[num] - (((int)b2 & 15) << 8 | (int)buffer[(int)chan.Point_In_Sample + 2]));
+				chan.Ton = (ushort)(SQT_Table[num] - ((b2 & 15) << 8 | buffer[chan.Point_In_Sample + 2]));
 			}
 			else
 			{
-				chan.Ton = (ushort)((int)SQT_Table[num] + (((int)b2 & 15) << 8 | (int)buffer[(int)chan.Point_In_Sample + 2]));
+				chan.Ton = (ushort)(SQT_Table[num] + ((b2 & 15) << 8 | buffer[chan.Point_In_Sample + 2]));
 			}
 			int sample_Tik_Counter;
 			sample_Tik_Counter = chan.Sample_Tik_Counter - 1;
@@ -501,13 +501,13 @@ class FileSQT
 			// and ornament.
 			if (sample_Tik_Counter == 0)
 			{
-				chan.Sample_Tik_Counter = (int)buffer[(int)chan.SamplePointer + 1];
-				if (buffer[(int)chan.SamplePointer] == 32)
+				chan.Sample_Tik_Counter = buffer[chan.SamplePointer + 1];
+				if (buffer[chan.SamplePointer] == 32)
 				{
 					chan.Enabled = false;
 					chan.Ornament_Enabled = false;
 				}
-				chan.Point_In_Sample = (ushort)((int)chan.SamplePointer + 2 + (int)buffer[(int)chan.SamplePointer] * 3);
+				chan.Point_In_Sample = (ushort)(chan.SamplePointer + 2 + buffer[chan.SamplePointer] * 3);
 			}
 			else
 			{
@@ -515,7 +515,7 @@ class FileSQT
 			}
 			if (chan.Gliss)
 			{
-				chan.Ton = (ushort)((int)chan.Ton + chan.Current_Ton_Sliding);
+				chan.Ton = (ushort)(chan.Ton + chan.Current_Ton_Sliding);
 				chan.Current_Ton_Sliding += chan.Ton_Slide_Step;
 				return;
 			}
@@ -571,10 +571,10 @@ class FileSQT
 		// wrap large and fail the bounds check.
 		offset_ptr = (ushort)(BitConverter.ToUInt16(buffer, 2) - 10);
 		samples_ptr = 10;
-		ornaments_ptr = (ushort)(BitConverter.ToUInt16(buffer, 4) - (int)offset_ptr);
-		patterns_ptr = (ushort)(BitConverter.ToUInt16(buffer, 6) - (int)offset_ptr);
-		positions_ptr = (ushort)(BitConverter.ToUInt16(buffer, 8) - (int)offset_ptr);
-		var loop = (ushort)(BitConverter.ToUInt16(buffer, 10) - (int)offset_ptr);
+		ornaments_ptr = (ushort)(BitConverter.ToUInt16(buffer, 4) - offset_ptr);
+		patterns_ptr = (ushort)(BitConverter.ToUInt16(buffer, 6) - offset_ptr);
+		positions_ptr = (ushort)(BitConverter.ToUInt16(buffer, 8) - offset_ptr);
+		var loop = (ushort)(BitConverter.ToUInt16(buffer, 10) - offset_ptr);
 		if (ornaments_ptr >= flength || patterns_ptr >= flength || positions_ptr >= flength || loop >= flength)
 		{
 			minfo.error_string = "Wrong SQT file structure!";
@@ -620,16 +620,16 @@ class FileSQT
 						minfo.loopFrame = index;
 					}
 					SQT_C.b4ix0 = ((sbyte)buffer[positions_ptr] < 0);
-					SQT_C.Address_In_Pattern = (ushort)(BitConverter.ToUInt16(buffer, (byte)(buffer[positions_ptr] * 2) + patterns_ptr) - (int)offset_ptr);
-					int num = (int)((byte)((int)buffer[(int)positions_ptr] * 2));
+					SQT_C.Address_In_Pattern = (ushort)(BitConverter.ToUInt16(buffer, (byte)(buffer[positions_ptr] * 2) + patterns_ptr) - offset_ptr);
+					int num = (byte)(buffer[positions_ptr] * 2);
 					// Only C's pattern supplies the line count; B and A skip their first byte.
-					Lines_Counter = (int)buffer[(int)SQT_C.Address_In_Pattern++];
+					Lines_Counter = buffer[SQT_C.Address_In_Pattern++];
 					positions_ptr += 1;
-					SQT_C.Volume = (byte)((int)buffer[(int)positions_ptr] & 15);
-					SQT_C.Transposit = (sbyte)((int)buffer[(int)positions_ptr] >> 4);
+					SQT_C.Volume = (byte)(buffer[positions_ptr] & 15);
+					SQT_C.Transposit = (sbyte)(buffer[positions_ptr] >> 4);
 					if ((SQT_C.Transposit & 8) != 0)
 					{
-						SQT_C.Transposit = (sbyte)((int)SQT_C.Transposit | 0xF0);
+						SQT_C.Transposit = (sbyte)(SQT_C.Transposit | 0xF0);
 					}
 					positions_ptr += 1;
 					SQT_C.ix21 = 0;
@@ -643,15 +643,15 @@ class FileSQT
 						minfo.loopFrame = index;
 					}
 					SQT_B.b4ix0 = ((sbyte)buffer[positions_ptr] < 0);
-					SQT_B.Address_In_Pattern = (ushort)(BitConverter.ToUInt16(buffer, (byte)(buffer[positions_ptr] * 2) + patterns_ptr) - (int)offset_ptr);
-					num += (int)((byte)((int)buffer[(int)positions_ptr] * 2));
+					SQT_B.Address_In_Pattern = (ushort)(BitConverter.ToUInt16(buffer, (byte)(buffer[positions_ptr] * 2) + patterns_ptr) - offset_ptr);
+					num += (byte)(buffer[positions_ptr] * 2);
 					SQT_B.Address_In_Pattern += 1;
 					positions_ptr += 1;
-					SQT_B.Volume = (byte)((int)buffer[(int)positions_ptr] & 15);
-					SQT_B.Transposit = (sbyte)((int)buffer[(int)positions_ptr] >> 4);
+					SQT_B.Volume = (byte)(buffer[positions_ptr] & 15);
+					SQT_B.Transposit = (sbyte)(buffer[positions_ptr] >> 4);
 					if ((SQT_B.Transposit & 8) != 0)
 					{
-						SQT_B.Transposit = (sbyte)((int)SQT_B.Transposit | 0xF0);
+						SQT_B.Transposit = (sbyte)(SQT_B.Transposit | 0xF0);
 					}
 					positions_ptr += 1;
 					SQT_B.ix21 = 0;
@@ -665,23 +665,23 @@ class FileSQT
 						minfo.loopFrame = index;
 					}
 					SQT_A.b4ix0 =  ((sbyte)buffer[positions_ptr] < 0);
-					SQT_A.Address_In_Pattern = (ushort)(BitConverter.ToUInt16(buffer, (byte)(buffer[positions_ptr] * 2) + patterns_ptr) - (int)offset_ptr);
-					num += (int)((byte)((int)buffer[(int)positions_ptr] * 2));
+					SQT_A.Address_In_Pattern = (ushort)(BitConverter.ToUInt16(buffer, (byte)(buffer[positions_ptr] * 2) + patterns_ptr) - offset_ptr);
+					num += (byte)(buffer[positions_ptr] * 2);
 					SQT_A.Address_In_Pattern += 1;
 					positions_ptr += 1;
-					SQT_A.Volume = (byte)((int)buffer[(int)positions_ptr] & 15);
-					SQT_A.Transposit = ((sbyte)((int)buffer[(int)positions_ptr] >> 4));
+					SQT_A.Volume = (byte)(buffer[positions_ptr] & 15);
+					SQT_A.Transposit = ((sbyte)(buffer[positions_ptr] >> 4));
 					if ((SQT_A.Transposit & 8) != 0)
 					{
-						SQT_A.Transposit = (sbyte)((int)SQT_A.Transposit | 0xF0);
+						SQT_A.Transposit = (sbyte)(SQT_A.Transposit | 0xF0);
 					}
 					positions_ptr += 1;
 					SQT_A.ix21 = 0;
 					pattern = (byte)(num / 2);
 					byte[] array = buffer;
 					ushort num2 = positions_ptr;
-					positions_ptr = (ushort)((int)num2 + 1);
-					delay = (int)array[num2];
+					positions_ptr = (ushort)(num2 + 1);
+					delay = array[num2];
 					DelayCounter = delay;
 				}
 				this.SQT_PatternInterpreter(ref SQT_C);
@@ -719,15 +719,15 @@ class FileSQT
 				b |= 4;
 			}
 			regz[0] = (byte)(SQT_A.Ton);
-			regz[1] = (byte)((int)SQT_A.Ton >> 8 & 15);
+			regz[1] = (byte)(SQT_A.Ton >> 8 & 15);
 			regz[2] = (byte)(SQT_B.Ton);
-			regz[3] = (byte)((int)SQT_B.Ton >> 8 & 15);
+			regz[3] = (byte)(SQT_B.Ton >> 8 & 15);
 			regz[4] = (byte)(SQT_C.Ton);
-			regz[5] = (byte)(((int)SQT_C.Ton >> 8) & 15);
-			regz[7] = (byte)b;
-			regz[8] = (byte)(SQT_A.Amplitude);
-			regz[9] = (byte)(SQT_B.Amplitude);
-			regz[10] = (byte)(SQT_C.Amplitude);
+			regz[5] = (byte)((SQT_C.Ton >> 8) & 15);
+			regz[7] = b;
+			regz[8] = SQT_A.Amplitude;
+			regz[9] = SQT_B.Amplitude;
+			regz[10] = SQT_C.Amplitude;
 			regz[14] = pattern;
 			regz[15] = position;
 			regz.CopyTo(output, index * 16);
