@@ -37,8 +37,7 @@ class FileSQT
 			chan.Address_In_Pattern = ((ushort)(Ptr + 1));
 			chan.b6ix0 = false;
 		}
-		int j = (int)a;
-		switch (j)
+		switch (a)
 		{
 			case 1:
 				if (chan.b4ix0)
@@ -457,10 +456,7 @@ class FileSQT
 			if (chan.Ornament_Enabled)
 			{
 				num += (sbyte)buffer[chan.Point_In_Ornament];
-				int ornament_Tik_Counter;
-				ornament_Tik_Counter = chan.Ornament_Tik_Counter - 1;
-				chan.Ornament_Tik_Counter = ornament_Tik_Counter;
-				if (ornament_Tik_Counter == 0)
+				if (--chan.Ornament_Tik_Counter == 0)
 				{
 					if (buffer[chan.OrnamentPointer] != 32)
 					{
@@ -494,12 +490,9 @@ class FileSQT
 			{
 				chan.Ton = (ushort)(SQT_Table[num] + ((b2 & 15) << 8 | buffer[chan.Point_In_Sample + 2]));
 			}
-			int sample_Tik_Counter;
-			sample_Tik_Counter = chan.Sample_Tik_Counter - 1;
-			chan.Sample_Tik_Counter = sample_Tik_Counter;
 			// Header byte 0 is the loop row and byte 1 the tick count; loop row 32 ends the sample
 			// and ornament.
-			if (sample_Tik_Counter == 0)
+			if (--chan.Sample_Tik_Counter == 0)
 			{
 				chan.Sample_Tik_Counter = buffer[chan.SamplePointer + 1];
 				if (buffer[chan.SamplePointer] == 32)
@@ -598,11 +591,11 @@ class FileSQT
 			regz[13] = 255;
 			// Each pass is one frame. DelayCounter counts frames per line and Lines_Counter lines
 			// per pattern.
-			if ((DelayCounter = DelayCounter - 1) <= 0)
+			if (--DelayCounter <= 0)
 			{
 				DelayCounter = delay;
 				position += 1;
-				if ((Lines_Counter = Lines_Counter - 1) <= 0)
+				if (--Lines_Counter <= 0)
 				{
 					position = 0;
 					// An entry is 7 bytes: for C, B and A a pattern byte and a
@@ -678,10 +671,7 @@ class FileSQT
 					positions_ptr += 1;
 					SQT_A.ix21 = 0;
 					pattern = (byte)(num / 2);
-					byte[] array = buffer;
-					ushort num2 = positions_ptr;
-					positions_ptr = (ushort)(num2 + 1);
-					delay = array[num2];
+					delay = buffer[positions_ptr++];
 					DelayCounter = delay;
 				}
 				this.SQT_PatternInterpreter(ref SQT_C);
