@@ -153,14 +153,14 @@ class FileSQT
 			}
 			if ((b & 64) != 0)
 			{
-				byte b2 = (byte)(buffer[Ptr + 1] >> 4);
+				byte ornament = (byte)(buffer[Ptr + 1] >> 4);
 				if ((b & 1) != 0)
 				{
-					b2 |= 16;
+					ornament |= 16;
 				}
-				if (b2 != 0)
+				if (ornament != 0)
 				{
-					chan.OrnamentPointer = (ushort)(BitConverter.ToUInt16(buffer, b2 * 2 + ornaments_ptr) - offset_ptr);
+					chan.OrnamentPointer = (ushort)(BitConverter.ToUInt16(buffer, ornament * 2 + ornaments_ptr) - offset_ptr);
 					chan.Point_In_Ornament = (ushort)(chan.OrnamentPointer + 2);
 					chan.Ornament_Tik_Counter = 32;
 					chan.Ornament_Enabled = true;
@@ -283,7 +283,7 @@ class FileSQT
 	/// </summary>
 	void SQT_PatternInterpreter(ref SQT_Channel_Parameters chan)
 	{
-		ushort num = 0;
+		ushort ptr = 0;
 		// While ix21 counts down no pattern bytes are read; with b7ix0 set the line at ix27 is
 		// replayed.
 		if (chan.ix21 != 0)
@@ -291,19 +291,19 @@ class FileSQT
 			(chan.ix21)--;
 			if (chan.b7ix0)
 			{
-				num = chan.ix27;
+				ptr = chan.ix27;
 				chan.b6ix0 = false;
-				if (buffer[num] <= 127)
+				if (buffer[ptr] <= 127)
 				{
-					num++;
-					this.SQT_Call_LC283(ref chan, ref num);
+					ptr++;
+					this.SQT_Call_LC283(ref chan, ref ptr);
 					return;
 				}
 				chan.Envelope_Enabled = false;
 				chan.Ornament_Enabled = false;
 				chan.Gliss = false;
 				chan.Enabled = true;
-				chan.SamplePointer = (ushort)(BitConverter.ToUInt16(buffer, (buffer[num] & 31) * 2 + samples_ptr) - offset_ptr);
+				chan.SamplePointer = (ushort)(BitConverter.ToUInt16(buffer, (buffer[ptr] & 31) * 2 + samples_ptr) - offset_ptr);
 				chan.Point_In_Sample = (ushort)(chan.SamplePointer + 2);
 				chan.Sample_Tik_Counter = 32;
 				chan.MixNoise = true;
@@ -311,19 +311,19 @@ class FileSQT
 			}
 			return;
 		}
-		num = chan.Address_In_Pattern;
+		ptr = chan.Address_In_Pattern;
 		chan.b6ix0 = true;
 		chan.b7ix0 = false;
-		byte b = buffer[num];
+		byte b = buffer[ptr];
 		if (b <= 95)
 		{
 			chan.Note = b;
-			chan.ix27 = num;
-			num++;
-			this.SQT_Call_LC283(ref chan, ref num);
+			chan.ix27 = ptr;
+			ptr++;
+			this.SQT_Call_LC283(ref chan, ref ptr);
 			if (chan.b6ix0)
 			{
-				chan.Address_In_Pattern = num;
+				chan.Address_In_Pattern = ptr;
 				return;
 			}
 		}
@@ -332,7 +332,7 @@ class FileSQT
 			if (b <= 110)
 			{
 				b -= 96;
-				this.SQT_Call_LC1D1(ref chan, ref num, b);
+				this.SQT_Call_LC1D1(ref chan, ref ptr, b);
 				return;
 			}
 			if (b <= 127)
@@ -342,15 +342,15 @@ class FileSQT
 				chan.Enabled = false;
 				if (b != 111)
 				{
-					this.SQT_Call_LC1D1(ref chan, ref num, (byte)(b - 111));
+					this.SQT_Call_LC1D1(ref chan, ref ptr, (byte)(b - 111));
 					return;
 				}
-				chan.Address_In_Pattern = (ushort)unchecked(num + 1);
+				chan.Address_In_Pattern = (ushort)unchecked(ptr + 1);
 				return;
 			}
 			else if (b <= 191)
 			{
-				chan.Address_In_Pattern = (ushort)unchecked(num + 1);
+				chan.Address_In_Pattern = (ushort)unchecked(ptr + 1);
 				if (b <= 159)
 				{
 					if ((b & 16) == 0)
@@ -374,19 +374,19 @@ class FileSQT
 						chan.b7ix0 = true;
 					}
 				}
-				num = chan.ix27;
+				ptr = chan.ix27;
 				chan.b6ix0 = false;
-				if (buffer[num] <= 127)
+				if (buffer[ptr] <= 127)
 				{
-					num++;
-					this.SQT_Call_LC283(ref chan, ref num);
+					ptr++;
+					this.SQT_Call_LC283(ref chan, ref ptr);
 					return;
 				}
 				chan.Envelope_Enabled = false;
 				chan.Ornament_Enabled = false;
 				chan.Gliss = false;
 				chan.Enabled = true;
-				chan.SamplePointer = (ushort)(BitConverter.ToUInt16(buffer, (buffer[num] & 31) * 2 + samples_ptr) - offset_ptr);
+				chan.SamplePointer = (ushort)(BitConverter.ToUInt16(buffer, (buffer[ptr] & 31) * 2 + samples_ptr) - offset_ptr);
 				chan.Point_In_Sample = (ushort)(chan.SamplePointer + 2);
 				chan.Sample_Tik_Counter = 32;
 				chan.MixNoise = true;
@@ -395,13 +395,13 @@ class FileSQT
 			}
 			else
 			{
-				chan.Address_In_Pattern = (ushort)unchecked(num + 1);
-				chan.ix27 = num;
+				chan.Address_In_Pattern = (ushort)unchecked(ptr + 1);
+				chan.ix27 = ptr;
 				chan.Envelope_Enabled = false;
 				chan.Ornament_Enabled = false;
 				chan.Gliss = false;
 				chan.Enabled = true;
-				chan.SamplePointer = (ushort)(BitConverter.ToUInt16(buffer, (buffer[num] & 31) * 2 + samples_ptr) - offset_ptr);
+				chan.SamplePointer = (ushort)(BitConverter.ToUInt16(buffer, (buffer[ptr] & 31) * 2 + samples_ptr) - offset_ptr);
 				chan.Point_In_Sample = (ushort)(chan.SamplePointer + 2);
 				chan.Sample_Tik_Counter = 32;
 				chan.MixNoise = true;
@@ -418,8 +418,8 @@ class FileSQT
 		TempMixer = (byte)(TempMixer << 1);
 		if (chan.Enabled)
 		{
-			byte b = buffer[chan.Point_In_Sample];
-			chan.Amplitude = (byte)(b & 15);
+			byte firstByte = buffer[chan.Point_In_Sample];
+			chan.Amplitude = (byte)(firstByte & 15);
 			if (chan.Amplitude != 0)
 			{
 				// Sample amplitude 5 with volume 7 wraps the byte to 254, which is clamped to 0.
@@ -435,27 +435,27 @@ class FileSQT
 				// 0.
 				chan.Amplitude = 16;
 			}
-			byte b2 = buffer[chan.Point_In_Sample + 1];
-			if ((b2 & 32) != 0)
+			byte secondByte = buffer[chan.Point_In_Sample + 1];
+			if ((secondByte & 32) != 0)
 			{
 				TempMixer |= 8;
 				// The high nibble doubled, plus 1 when bit 7 of the second byte is set: 0xA0 gives
 				// 21 with bit 7.
-				byte b3 = (byte)((b & 240) >> 3);
-				if ((sbyte)b2 < 0)
+				byte noise = (byte)((firstByte & 240) >> 3);
+				if ((sbyte)secondByte < 0)
 				{
-					b3 += 1;
+					noise += 1;
 				}
-				regz[6] = b3;
+				regz[6] = noise;
 			}
-			if ((b2 & 64) != 0)
+			if ((secondByte & 64) != 0)
 			{
 				TempMixer |= 1;
 			}
-			int num = chan.Note;
+			int note = chan.Note;
 			if (chan.Ornament_Enabled)
 			{
-				num += (sbyte)buffer[chan.Point_In_Ornament];
+				note += (sbyte)buffer[chan.Point_In_Ornament];
 				if (--chan.Ornament_Tik_Counter == 0)
 				{
 					if (buffer[chan.OrnamentPointer] != 32)
@@ -474,21 +474,21 @@ class FileSQT
 					chan.Point_In_Ornament += 1;
 				}
 			}
-			num += chan.Transposit;
+			note += chan.Transposit;
 			// Out-of-range notes, including byte wrap from note shifts, play as note 95.
-			if (num > 95 || num < 0)
+			if (note > 95 || note < 0)
 			{
-				num = 95;
+				note = 95;
 			}
-			if ((b2 & 16) == 0)
+			if ((secondByte & 16) == 0)
 			{
 				// Rows are 3 bytes; the second byte's low nibble and the third byte form a 12-bit
 				// offset, added when bit 4 is set.
-				chan.Ton = (ushort)(SQT_Table[num] - ((b2 & 15) << 8 | buffer[chan.Point_In_Sample + 2]));
+				chan.Ton = (ushort)(SQT_Table[note] - ((secondByte & 15) << 8 | buffer[chan.Point_In_Sample + 2]));
 			}
 			else
 			{
-				chan.Ton = (ushort)(SQT_Table[num] + ((b2 & 15) << 8 | buffer[chan.Point_In_Sample + 2]));
+				chan.Ton = (ushort)(SQT_Table[note] + ((secondByte & 15) << 8 | buffer[chan.Point_In_Sample + 2]));
 			}
 			// Header byte 0 is the loop row and byte 1 the tick count; loop row 32 ends the sample
 			// and ornament.
@@ -578,7 +578,7 @@ class FileSQT
 		DelayCounter = 1;
 		// Loop Frame = 0
 		minfo.loopFrame = 0;
-		bool flag = false;
+		bool loopFound = false;
 		try
 		{
 		while (true)
@@ -607,14 +607,14 @@ class FileSQT
 					}
 					// The loop frame is the first frame rendered from the loop entry; it stays 0
 					// if that entry is never reached.
-					if (!flag && loop == positions_ptr)
+					if (!loopFound && loop == positions_ptr)
 					{
-						flag = true;
+						loopFound = true;
 						minfo.loopFrame = index;
 					}
 					SQT_C.b4ix0 = ((sbyte)buffer[positions_ptr] < 0);
 					SQT_C.Address_In_Pattern = (ushort)(BitConverter.ToUInt16(buffer, (byte)(buffer[positions_ptr] * 2) + patterns_ptr) - offset_ptr);
-					int num = (byte)(buffer[positions_ptr] * 2);
+					int patternSum = (byte)(buffer[positions_ptr] * 2);
 					// Only C's pattern supplies the line count; B and A skip their first byte.
 					Lines_Counter = buffer[SQT_C.Address_In_Pattern++];
 					positions_ptr += 1;
@@ -630,14 +630,14 @@ class FileSQT
 					{
 						break;
 					}
-					if (!flag && loop == positions_ptr)
+					if (!loopFound && loop == positions_ptr)
 					{
-						flag = true;
+						loopFound = true;
 						minfo.loopFrame = index;
 					}
 					SQT_B.b4ix0 = ((sbyte)buffer[positions_ptr] < 0);
 					SQT_B.Address_In_Pattern = (ushort)(BitConverter.ToUInt16(buffer, (byte)(buffer[positions_ptr] * 2) + patterns_ptr) - offset_ptr);
-					num += (byte)(buffer[positions_ptr] * 2);
+					patternSum += (byte)(buffer[positions_ptr] * 2);
 					SQT_B.Address_In_Pattern += 1;
 					positions_ptr += 1;
 					SQT_B.Volume = (byte)(buffer[positions_ptr] & 15);
@@ -652,14 +652,14 @@ class FileSQT
 					{
 						break;
 					}
-					if (!flag && loop == positions_ptr)
+					if (!loopFound && loop == positions_ptr)
 					{
-						flag = true;
+						loopFound = true;
 						minfo.loopFrame = index;
 					}
 					SQT_A.b4ix0 =  ((sbyte)buffer[positions_ptr] < 0);
 					SQT_A.Address_In_Pattern = (ushort)(BitConverter.ToUInt16(buffer, (byte)(buffer[positions_ptr] * 2) + patterns_ptr) - offset_ptr);
-					num += (byte)(buffer[positions_ptr] * 2);
+					patternSum += (byte)(buffer[positions_ptr] * 2);
 					SQT_A.Address_In_Pattern += 1;
 					positions_ptr += 1;
 					SQT_A.Volume = (byte)(buffer[positions_ptr] & 15);
@@ -670,7 +670,7 @@ class FileSQT
 					}
 					positions_ptr += 1;
 					SQT_A.ix21 = 0;
-					pattern = (byte)(num / 2);
+					pattern = (byte)(patternSum / 2);
 					delay = buffer[positions_ptr++];
 					DelayCounter = delay;
 				}
@@ -678,35 +678,35 @@ class FileSQT
 				this.SQT_PatternInterpreter(ref SQT_B);
 				this.SQT_PatternInterpreter(ref SQT_A);
 			}
-			byte b = 0;
-			this.SQT_GetRegisters(ref SQT_C, ref b);
-			this.SQT_GetRegisters(ref SQT_B, ref b);
-			this.SQT_GetRegisters(ref SQT_A, ref b);
-			// -(b+1) equals ~b, making the bits active-low: b=0x09 gives 0x36.
-			b = (byte)(-(b + 1) & 63);
+			byte TempMixer = 0;
+			this.SQT_GetRegisters(ref SQT_C, ref TempMixer);
+			this.SQT_GetRegisters(ref SQT_B, ref TempMixer);
+			this.SQT_GetRegisters(ref SQT_A, ref TempMixer);
+			// -(TempMixer+1) equals ~TempMixer, making the bits active-low: 0x09 gives 0x36.
+			TempMixer = (byte)(-(TempMixer + 1) & 63);
 			if (!SQT_A.MixNoise)
 			{
-				b |= 8;
+				TempMixer |= 8;
 			}
 			if (!SQT_A.MixTon)
 			{
-				b |= 1;
+				TempMixer |= 1;
 			}
 			if (!SQT_B.MixNoise)
 			{
-				b |= 16;
+				TempMixer |= 16;
 			}
 			if (!SQT_B.MixTon)
 			{
-				b |= 2;
+				TempMixer |= 2;
 			}
 			if (!SQT_C.MixNoise)
 			{
-				b |= 32;
+				TempMixer |= 32;
 			}
 			if (!SQT_C.MixTon)
 			{
-				b |= 4;
+				TempMixer |= 4;
 			}
 			regz[0] = (byte)(SQT_A.Ton);
 			regz[1] = (byte)(SQT_A.Ton >> 8 & 15);
@@ -714,7 +714,7 @@ class FileSQT
 			regz[3] = (byte)(SQT_B.Ton >> 8 & 15);
 			regz[4] = (byte)(SQT_C.Ton);
 			regz[5] = (byte)((SQT_C.Ton >> 8) & 15);
-			regz[7] = b;
+			regz[7] = TempMixer;
 			regz[8] = SQT_A.Amplitude;
 			regz[9] = SQT_B.Amplitude;
 			regz[10] = SQT_C.Amplitude;
@@ -739,9 +739,9 @@ class FileSQT
 		buffer = null;
 		minfo.frameCount = index;
 		minfo.frate = 50;
-		uint num3 = 3500000;
+		uint freq = 3500000;
 		minfo.chiptype = 22849;
-		minfo.freq = num3 / 2U;
+		minfo.freq = freq / 2U;
 		minfo.filled = true; minfo.patterninfo = true;
 		return true;
 	}
