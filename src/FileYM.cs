@@ -8,14 +8,14 @@ class FileYM
     {
         minfo.clear();
 
-        byte[] b2 = new byte[br.BaseStream.Length];
+        byte[] fileData = new byte[br.BaseStream.Length];
         try
         {
             int len = (int)br.BaseStream.Length;
 
-            br.Read(b2, 0, len);
+            br.Read(fileData, 0, len);
             br.Close();
-            MemoryStream ms = new MemoryStream(b2);
+            MemoryStream ms = new MemoryStream(fileData);
 
             LZH_Header LzH_Header = new LZH_Header();
 
@@ -38,7 +38,7 @@ class FileYM
                 LzH_Header.Level = ms.ReadByte(20);
                 ushort ch = 0;
 
-                for (int i = 0; i < (int)LzH_Header.HSize; i++)
+                for (int i = 0; i < LzH_Header.HSize; i++)
                 {
                     ch += ms.ReadByte(2 + i);    // plus 2 for LzH_Header.HSize & LzH_Header.ChkSum
                 }
@@ -53,19 +53,19 @@ class FileYM
                     minfo.error_string = "LHARC Header Level > 0 is not supported!";
                     return false;
                 }
-                if ((long)LzH_Header.CompSize > b2.Length - ((int)LzH_Header.HSize + 2) || (long)LzH_Header.UCompSize > Array.MaxLength)
+                if (LzH_Header.CompSize > fileData.Length - (LzH_Header.HSize + 2) || LzH_Header.UCompSize > Array.MaxLength)
                 {
                     minfo.error_string = "Packed YM file has wrong archiver header!";
                     return false;
                 }
                 LZH lzh = new();
-                byte[] b2l = new byte[(int)LzH_Header.UCompSize];
+                byte[] unpackedData = new byte[(int)LzH_Header.UCompSize];
 
-                if (!lzh.LzUnpack(ref b2, (int)LzH_Header.HSize + 2, (int)LzH_Header.CompSize, ref b2l, (int)LzH_Header.UCompSize))
+                if (!lzh.LzUnpack(ref fileData, LzH_Header.HSize + 2, (int)LzH_Header.CompSize, ref unpackedData, (int)LzH_Header.UCompSize))
                 {
                     minfo.error_string = "Sorry, but YM file unpacked incorrectly!";
                 }
-                ms = new MemoryStream(b2l);
+                ms = new MemoryStream(unpackedData);
             }
             ms.Position = 0;
 
