@@ -76,35 +76,35 @@ internal class FilePSC
 				chan.Address_In_Pattern+=2;
 			} else if (val>=0x69 && val<=0x79)
 			{
-       				byte val1=buffer[chan.Address_In_Pattern++];
+       				byte param=buffer[chan.Address_In_Pattern++];
 				switch (val)
 				{
 						
 					case 0x6b: // Ton Slide Up
-						chan.Addition_To_Ton=val1;
+						chan.Addition_To_Ton=param;
 						chan.Gliss=false;
 						chan.Ton_Slide_Enabled=true;
 						break;
 					case 0x6c: // Ton Slide Down
-						chan.Addition_To_Ton=-val1;
+						chan.Addition_To_Ton=-param;
 						chan.Gliss=false;
 						chan.Ton_Slide_Enabled=true;
 						break;
 					case 0x6d: // Gliss
-						chan.Addition_To_Ton=val1;
+						chan.Addition_To_Ton=param;
 						chan.Current_Ton_Sliding=chan.Ton-ASM_Table[chan.Note];
 						chan.Gliss=true;
 						if (chan.Current_Ton_Sliding>=0) chan.Addition_To_Ton=-chan.Addition_To_Ton;
 						chan.Ton_Slide_Enabled=true;
 						break;
 					case 0x6e: // delay
-						delay=val1;
+						delay=param;
 						break;
 					case 0x6f: // Ornament off
 						chan.Ornament_Enabled=false;
 						break;
 					case 0x70: // Volume counter
-						chan.Volume_Counter=(sbyte)val1;
+						chan.Volume_Counter=(sbyte)param;
 						chan.Volume_Counter_Init=chan.Volume_Counter;
 						break;
 					case 0x71: 
@@ -164,19 +164,19 @@ internal class FilePSC
 			{
                 	        if (chan.Ornament_Enabled)
 				{
-					byte j=buffer[chan.OrnamentPointer+chan.Position_In_Ornament*2];
-					chan.Noise_Adj+=(byte)(j&0x1f);
+					byte ornamentFlags=buffer[chan.OrnamentPointer+chan.Position_In_Ornament*2];
+					chan.Noise_Adj+=(byte)(ornamentFlags&0x1f);
 					chan.Note+=(sbyte)buffer[chan.OrnamentPointer+chan.Position_In_Ornament*2+1];
 					if (chan.Note<0) chan.Note+=0x56;
 					if (chan.Note>0x55) chan.Note-=0x56;
 					if (chan.Note>0x55) chan.Note=0x55;
-					if ((j&0x80)==0) chan.Loop_Ornament_Position=chan.Position_In_Ornament;
+					if ((ornamentFlags&0x80)==0) chan.Loop_Ornament_Position=chan.Position_In_Ornament;
 					chan.Position_In_Ornament++;
-					if ((j&0x40)==0) if (!(chan.Break_Ornament_Loop)) chan.Position_In_Ornament=chan.Loop_Ornament_Position; else 
+					if ((ornamentFlags&0x40)==0) if (!(chan.Break_Ornament_Loop)) chan.Position_In_Ornament=chan.Loop_Ornament_Position; else 
 					{
 						chan.Break_Ornament_Loop=false;
-						if ((j&0x20)==0) chan.Ornament_Enabled=false;
-					} else if ((j&0x20)==0) chan.Ornament_Enabled=false;
+						if ((ornamentFlags&0x20)==0) chan.Ornament_Enabled=false;
+					} else if ((ornamentFlags&0x20)==0) chan.Ornament_Enabled=false;
 				}
         	                chan.Tone_Adj+=BitConverter.ToInt16(buffer,chan.SamplePointer+chan.Position_In_Sample*6);
         	                chan.Ton=(ushort)(ASM_Table[chan.Note]+chan.Tone_Adj);
@@ -190,10 +190,10 @@ internal class FilePSC
 					chan.Ton=(ushort)(chan.Ton+chan.Current_Ton_Sliding);
 				}
 
-                	        byte j1=buffer[chan.SamplePointer+chan.Position_In_Sample*6+4];
-                	        TempMixer|=(byte)((j1&0x09)<<3);
-                	        if ((j1&0x02)!=0) chan.Volume++;
-                	        if ((j1&0x04)!=0) chan.Volume--;
+                	        byte sampleFlags=buffer[chan.SamplePointer+chan.Position_In_Sample*6+4];
+                	        TempMixer|=(byte)((sampleFlags&0x09)<<3);
+                	        if ((sampleFlags&0x02)!=0) chan.Volume++;
+                	        if ((sampleFlags&0x04)!=0) chan.Volume--;
                 	        if (chan.Volume_Counter!=0)
 				{
 					int k=0;
@@ -206,9 +206,9 @@ internal class FilePSC
 				}
                 	        if ((sbyte)chan.Volume<0) chan.Volume=0; else if (chan.Volume>0xf) chan.Volume=0xf;
                 	        chan.Amplitude=(byte)((((chan.Volume+1)*(buffer[chan.SamplePointer+chan.Position_In_Sample*6+3]&0xf))>>4));
-				if (chan.Envelope_Enabled) if ((j1&0x10)==0) chan.Amplitude|=0x10;
+				if (chan.Envelope_Enabled) if ((sampleFlags&0x10)==0) chan.Amplitude|=0x10;
                 
-                	        if (((chan.Amplitude&0x10)!=0)&&((j1&0x08)!=0))
+                	        if (((chan.Amplitude&0x10)!=0)&&((sampleFlags&0x08)!=0))
 				{
         	        	        int adval=(regz[11] | regz[12]<<8) + (sbyte)buffer[chan.SamplePointer+chan.Position_In_Sample*6+2];
           	                	if (adval<0) adval=0; else if (adval>0xffff) adval=0xffff;
@@ -216,12 +216,12 @@ internal class FilePSC
           	                	regz[12]=(byte)(adval>>8);
                 	        } else {
                 	        	chan.Noise_Adj+=buffer[chan.SamplePointer+chan.Position_In_Sample*6+2];
-                	        	if ((j1&0x08)==0) regz[6]=(byte)((Noise_Base+chan.Noise_Adj)&0x1f);
+                	        	if ((sampleFlags&0x08)==0) regz[6]=(byte)((Noise_Base+chan.Noise_Adj)&0x1f);
                 	        }
                 
-                	        if ((j1&0x80)==0) chan.Loop_Sample_Position=chan.Position_In_Sample;
+                	        if ((sampleFlags&0x80)==0) chan.Loop_Sample_Position=chan.Position_In_Sample;
                 	        chan.Position_In_Sample++;
-                	        if ((j1&0x40)==0) if (!(chan.Break_Sample_Loop)) chan.Position_In_Sample=chan.Loop_Sample_Position; else {chan.Break_Sample_Loop=false; if ((j1&0x20)==0) chan.Enabled=false; } else if ((j1&0x20)==0) chan.Enabled=false;
+                	        if ((sampleFlags&0x40)==0) if (!(chan.Break_Sample_Loop)) chan.Position_In_Sample=chan.Loop_Sample_Position; else {chan.Break_Sample_Loop=false; if ((sampleFlags&0x20)==0) chan.Enabled=false; } else if ((sampleFlags&0x20)==0) chan.Enabled=false;
 				
                 	        
 
@@ -322,7 +322,7 @@ internal class FilePSC
 			A.num=0;
 			B.num=1;
 			C.num=2;
-			A.SamplePointer=(ushort)BitConverter.ToUInt16(buffer,76);
+			A.SamplePointer=BitConverter.ToUInt16(buffer,76);
 			if (ver>3) A.SamplePointer+=samples_ptr;
 			B.SamplePointer=A.SamplePointer;
 			C.SamplePointer=A.SamplePointer;
