@@ -85,23 +85,23 @@ class FilePT1
 
     private void PT1_GetRegisters(ref PT1_Channel_Parameters chan, ref byte TempMixer)
     {
-        int AjustedTon;
+        int note;
         byte b;
         if (chan.Enabled)
         {
-            AjustedTon = chan.Note;
+            note = chan.Note;
             if (chan.Ornament_Enabled)
             {
-                AjustedTon += (sbyte)buffer[chan.OrnamentPointer + chan.Position_In_Sample];
+                note += (sbyte)buffer[chan.OrnamentPointer + chan.Position_In_Sample];
             }
 
-            if (AjustedTon < 0)
+            if (note < 0)
             {
-                AjustedTon = 0;
+                note = 0;
             }
-            else if (AjustedTon > 95)
+            else if (note > 95)
             {
-                AjustedTon = 95;
+                note = 95;
             }
 
             b = buffer[chan.SamplePointer + chan.Position_In_Sample * 3];
@@ -113,7 +113,7 @@ class FilePT1
                 chan.Ton = (ushort)(-chan.Ton);
             }
 
-            chan.Ton = (ushort)(chan.Ton + PT1_Table[AjustedTon] + ((AjustedTon == 46) ? 1 : 0));
+            chan.Ton = (ushort)(chan.Ton + PT1_Table[note] + ((note == 46) ? 1 : 0));
             if (chan.Envelope_Enabled) chan.Amplitude |= 16;
 
             if ((sbyte)b < 0)    //x80
