@@ -16,7 +16,7 @@ class FilePT2
     private void PT2_PatternInterpreter(ref PT2_Channel_Parameters chan)
     {
         byte b;
-        bool EnvelopeEnabled = false;
+        bool slideCommand = false;
         int i = 0;
         while ((i = i + 1) < 100)
         {
@@ -36,13 +36,13 @@ class FilePT2
                 chan.Ton_Delta = BitConverter.ToInt16(buffer, chan.Address_In_Pattern);
                 chan.Address_In_Pattern += 2;
                 chan.Portamento = true;
-                EnvelopeEnabled = true;
+                slideCommand = true;
             }
             else if (b == 0x0e)
             {
                 chan.Glissando_Value = (sbyte)buffer[chan.Address_In_Pattern++];
                 chan.Glissando = true;
-                EnvelopeEnabled = true;
+                slideCommand = true;
             }
             else if (b == 0x0f)
             {
@@ -94,7 +94,7 @@ class FilePT2
                 chan.Position_In_Ornament = 0;
                 chan.Current_Port_Sliding = 0;
                 chan.Current_Glis_Sliding = 0;
-                if (EnvelopeEnabled)
+                if (slideCommand)
                 {
                     chan.Slide_To_Note = b;
                     if (chan.Glissando) chan.Note = chan.Slide_To_Note;
@@ -131,12 +131,12 @@ class FilePT2
             }
         }
 
-        if (EnvelopeEnabled && chan.Portamento)
+        if (slideCommand && chan.Portamento)
         {
             if (chan.Note != 255)
             {
-                chan.Ton_Delta = Math.Abs((short)(PT2_Table[chan.Slide_To_Note] - (int)PT2_Table[chan.Note]));
-                if ((PT2_Table[chan.Slide_To_Note] - (int)PT2_Table[chan.Note]) < 0)
+                chan.Ton_Delta = Math.Abs((short)(PT2_Table[chan.Slide_To_Note] - PT2_Table[chan.Note]));
+                if ((PT2_Table[chan.Slide_To_Note] - PT2_Table[chan.Note]) < 0)
                 {
                     chan.Portamento_Value = (sbyte)(-chan.Portamento_Value);
                 }
