@@ -47,7 +47,7 @@ class FilePSG
                 }
            }
            byte[] regz = new byte[16];
-           List<byte> output1=new List<byte>();
+           List<byte> frames=new List<byte>();
            br.BaseStream.Position = 16;
            bool rt13f = false;
            bool epsg_gos = false;
@@ -71,17 +71,17 @@ class FilePSG
                                 {
                                     if (rt13f == true)
                                     {
-                                        output1.Add(regz[j]); //only changed registers
+                                        frames.Add(regz[j]); //only changed registers
                                         rt13f=false; //funct once per change only
                                     }
                                     else
                                     {
-                                        output1.Add(255); //no changes   
+                                        frames.Add(255); //no changes   
                                     }
                                 }
                                 else
                                 {
-                                    output1.Add(regz[j]);
+                                    frames.Add(regz[j]);
                                 }
                             }
                             minfo.frameCount++;
@@ -99,11 +99,11 @@ class FilePSG
                                     {
                                         if (i == 13)
                                         {
-                                            output1.Add(255);
+                                            frames.Add(255);
                                         }
                                         else
                                         {
-                                            output1.Add(regz[i]);
+                                            frames.Add(regz[i]);
                                         }
                                     }
                                     minfo.frameCount++;
@@ -141,11 +141,11 @@ class FilePSG
                                 {
                                     if (i == 13)
                                     {
-                                        output1.Add(255);
+                                        frames.Add(255);
                                     }
                                     else
                                     {
-                                        output1.Add(regz[i]);
+                                        frames.Add(regz[i]);
                                     }
                                 }
                                 minfo.frameCount++;
@@ -162,17 +162,17 @@ class FilePSG
                                 {
                                     if (rt13f == true)
                                     {
-                                        output1.Add(regz[i]); //only changed registers
+                                        frames.Add(regz[i]); //only changed registers
                                         rt13f=false; //funct once per change only
                                     }
                                     else
                                     {
-                                        output1.Add(255); //no changes   
+                                        frames.Add(255); //no changes   
                                     }
                                 }
                                 else
                                 {
-                                    output1.Add(regz[i]);
+                                    frames.Add(regz[i]);
                                 }
                             }
                             minfo.frameCount++;
@@ -187,7 +187,7 @@ class FilePSG
                 }
                 while (br.BaseStream.Position < flength);
            }
-           output = output1.ToArray();
+           output = frames.ToArray();
         }
         catch (IOException)
         {
@@ -258,16 +258,16 @@ class FilePSG
                 }
                 else
                 {
-                    byte skip3 = (byte)(skip_counter / 4);
-                    if (skip3 > 0)
+                    byte skipBlocks = (byte)(skip_counter / 4);
+                    if (skipBlocks > 0)
                     {
                         bw.BaseStream.WriteByte(0xfe);
-                        bw.BaseStream.WriteByte(skip3);
+                        bw.BaseStream.WriteByte(skipBlocks);
                     }
-                    byte skip4 = (byte)(skip_counter % 4);
-                    if (skip4 > 0)
+                    byte skipFrames = (byte)(skip_counter % 4);
+                    if (skipFrames > 0)
                     {
-                        for (int j = 0; j < skip4; j++)
+                        for (int j = 0; j < skipFrames; j++)
                         {
                             bw.BaseStream.WriteByte(0xff);
                         }
@@ -290,16 +290,16 @@ class FilePSG
             //Last skips
             if (skip_counter > 0)
             {
-                byte skip3 = (byte)(skip_counter / 4);
-                if (skip3 > 0)
+                byte skipBlocks = (byte)(skip_counter / 4);
+                if (skipBlocks > 0)
                 {
                    bw.BaseStream.WriteByte(0xfe);
-                   bw.BaseStream.WriteByte(skip3);
+                   bw.BaseStream.WriteByte(skipBlocks);
                 }
-                byte skip4 = (byte)(skip_counter % 4);
-                if (skip4 > 0)
+                byte skipFrames = (byte)(skip_counter % 4);
+                if (skipFrames > 0)
                 { 
-                   for (int j = 0; j < skip4; j++)
+                   for (int j = 0; j < skipFrames; j++)
                    {
                         bw.BaseStream.WriteByte(0xff);
                    }
