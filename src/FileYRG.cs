@@ -33,18 +33,18 @@ class FileYRG
     {
         try
         {
-            byte[] output2 = output;
+            byte[] frames = output;
 
             if (minfo.patterninfo)
             {
-                output2 = (byte[])output.Clone();
+                frames = (byte[])output.Clone();
                 for (int i = 0; i < minfo.frameCount; i++)
                 {
-                    output2[i * 16 + 14] = 0;
-                    output2[i * 16 + 15] = 0;
+                    frames[i * 16 + 14] = 0;
+                    frames[i * 16 + 15] = 0;
                 }
             }
-            bw.Write(output2, 0, minfo.frameCount * 16);
+            bw.Write(frames, 0, minfo.frameCount * 16);
         }
         catch (System.IO.IOException)
         {
