@@ -48,9 +48,9 @@ class FileVTX
             }
 
             // Uncompressed data size
-            uint fileSizePacked = br.ReadUInt32();
+            uint unpackedSize = br.ReadUInt32();
 
-            if (fileSizePacked / 14 > int.MaxValue / 16)
+            if (unpackedSize / 14 > int.MaxValue / 16)
             {
                 minfo.error_string = "Wrong VTX file!";
                 br.Close();
@@ -69,19 +69,19 @@ class FileVTX
                 minfo.Comments = ReadNullTerminationString(br, asci);
             }
 
-            int start_data = (int)(fileLength - br.BaseStream.Position);
-            byte[] tmp = new byte[start_data];
+            int packedSize = (int)(fileLength - br.BaseStream.Position);
+            byte[] packedData = new byte[packedSize];
 
-            tmp = br.ReadBytes(start_data);
+            packedData = br.ReadBytes(packedSize);
 
             br.Close();
 
-            minfo.frameCount = (int)(fileSizePacked / 14);
+            minfo.frameCount = (int)(unpackedSize / 14);
 
-            output = new byte[fileSizePacked];
+            output = new byte[unpackedSize];
 
             LZH tmp_lzh = new LZH();
-            if (!tmp_lzh.LzUnpack(ref tmp, 0, start_data, ref output, (int)fileSizePacked))
+            if (!tmp_lzh.LzUnpack(ref packedData, 0, packedSize, ref output, (int)unpackedSize))
             {
                 minfo.error_string = "Sorry, but song data unpacked incorrectly!";
             }
