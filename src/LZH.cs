@@ -83,7 +83,7 @@ class LZH
             if (fillbufsize != 0)
             {
                 --fillbufsize;
-                subbitbuf = (int)buf[fillbuf_i++];
+                subbitbuf = buf[fillbuf_i++];
             }
             else
                 subbitbuf = 0;
@@ -143,16 +143,16 @@ class LZH
             weight[i] = (ushort)(1 << (BITBUFSIZ - i));
         }
 
-        int i_ = start[tablebits + 1] >> (int)jutbits;
+        int firstUnused = start[tablebits + 1] >> (int)jutbits;
 
-        if (i_ != 0)
+        if (firstUnused != 0)
         {
             int k = 1 << tablebits;
-            while (i_ != k) table[i_++] = 0;
+            while (firstUnused != k) table[firstUnused++] = 0;
         }
 
         uint avail = (uint)(nchar);
-        uint tpos = (uint)(1U << (15 - tablebits));
+        uint tpos = 1U << (15 - tablebits);
         for (ushort ch = 0; ch < nchar; ch++)
         {
             byte len = bitlen[ch];
@@ -168,22 +168,22 @@ class LZH
             {
                 fixed (ushort* t = &table[0], l = &this.left[0], r = &this.right[0])
                 {
-                    ushort* _p = t + (start[len] >> (int)jutbits);
-                    uint _i = (uint)start[len];
+                    ushort* p = t + (start[len] >> (int)jutbits);
+                    uint code = start[len];
                     int j = len - tablebits;
 
                     while (j-- != 0)
                     {
-                        if (*_p == 0)
+                        if (*p == 0)
                         {
                             this.right[avail] = this.left[avail] = 0;
-                            *_p = (ushort)avail++;
+                            *p = (ushort)avail++;
 
                         }
-                        _p = (_i & tpos) != 0 ? r + (*_p) : l + (*_p);
-                        _i <<= 1;
+                        p = (code & tpos) != 0 ? r + (*p) : l + (*p);
+                        code <<= 1;
                     }
-                    *_p = (ushort)ch;
+                    *p = (ushort)ch;
                 }
             }
             start[len] = (ushort)k;
