@@ -238,7 +238,7 @@ internal class FileGTR
 					if ((CurrentPosition==-1)||(position>63)||(buffer[A.Address_In_Pattern]==0xff)) {
 						if (++CurrentPosition>=PLEnd) break;
 						if (CurrentPosition==loopPos) minfo.loopFrame=index;
-						ind=(int)(patterns_ptr+buffer[PLstart+CurrentPosition]);
+						ind=patterns_ptr+buffer[PLstart+CurrentPosition];
 						pattern=(byte)(buffer[PLstart+CurrentPosition]/6);
 						position=0;
 						A.position=0;

@@ -210,7 +210,7 @@ class FileRSF
 			output = newstream.ToArray();
 			br.Close();
 			// The header count is only an upper bound; a shorter decoded stream wins.
-			if (frame < minfo.frameCount) minfo.frameCount = (int)frame;
+			if (frame < minfo.frameCount) minfo.frameCount = frame;
 		}
 		catch (System.IO.IOException)
 		{
