@@ -98,10 +98,6 @@ internal static class AuraRegisters
         Gate(AURA_REG_GATE_PWM32_SET_BASE, AURA_REG_GATE_PWM32_CLEAR_BASE, AURA_PWM_VOICE_COUNT, channel, gate);
 
     /// <summary>
-    /// Owner is the PCM-WT voice owner (the routed row). Release lets the owner's notes fade
-    /// through their release instead of cutting them.
-    /// </summary>
-    /// <summary>
     /// The PCM flash play block: slot, volume, pan, mode and note, then the play command; an owner
     /// makes the voice one that BuildPcmWtNoteOff(owner) releases, keyed by its note.
     /// </summary>
