@@ -246,11 +246,11 @@ public static class StreamWriterExtensions
     public static string ReadNullTerminationString(BinaryReader reader, Encoding encoding)
     {
         // while loop is a hack for weird fixed length strings i have found while loading some music...
-        byte[] temp = new byte[1];
+        byte value;
         List<byte> bytes = new List<byte>();
-        while (reader.BaseStream.Position < reader.BaseStream.Length && (temp[0] = reader.ReadByte()) > 0)
+        while (reader.BaseStream.Position < reader.BaseStream.Length && (value = reader.ReadByte()) > 0)
         {
-            bytes.Add(temp[0]);
+            bytes.Add(value);
         }
         return encoding.GetString(bytes.ToArray());
     }
@@ -258,11 +258,11 @@ public static class StreamWriterExtensions
     public static string ReadNullTerminationString(MemoryStream reader, Encoding encoding)
     {
         // while loop is a hack for weird fixed length strings i have found while loading some music...
-        byte[] temp = new byte[1];
+        byte value;
         List<byte> bytes = new List<byte>();
-        while (reader.Position < reader.Length && (temp[0] = (byte)reader.ReadByte()) > 0)
+        while (reader.Position < reader.Length && (value = (byte)reader.ReadByte()) > 0)
         {
-            bytes.Add(temp[0]);
+            bytes.Add(value);
         }
         return encoding.GetString(bytes.ToArray());
     }
